@@ -1,0 +1,42 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using System.Windows.Forms;
+
+namespace Alledor
+{
+	/// <summary>
+	/// 水平方向のマウスホイール操作を、向きを反転した垂直方向の操作として親コントロールに転送する<see cref="CountListBox"/>。
+	/// </summary>
+	class ScrollableListBox : CountListBox
+	{
+		/// <summary>
+		/// 新しいインスタンスを初期化します。
+		/// </summary>
+		public ScrollableListBox()
+		{
+		}
+
+		[SuppressMessage("Microsoft.MSInternal", "CA908:AvoidTypesThatRequireJitCompilationInPrecompiledAssemblies")]
+		protected override void WndProc(ref Message m)
+		{
+			const int WM_MOUSEWHEEL = 0x020A;
+			const int WM_MOUSEHWHEEL = 0x020E;
+			if (m.Msg == WM_MOUSEHWHEEL)
+			{
+				int delta = (int)(long)m.WParam;
+				// The high word of WParam holds the wheel delta, and the low word holds the key
+				// state flags.
+				int deltaHi = delta >> 16;
+				int deltaLo = delta & 0xFFFF;
+				// Negates the delta, so a right tilt scrolls the parent as the wheel rotated
+				// toward the user.
+				int cappedDelta = ((~deltaHi + 1) << 16) | (deltaLo);
+				// The message goes to the parent, so Parent must be set before any horizontal
+				// wheel message arrives.
+				NativeMethods.SendMessage(new System.Runtime.InteropServices.HandleRef(this, Parent!.Handle), WM_MOUSEWHEEL, new IntPtr(cappedDelta), m.LParam);
+				m.Result = IntPtr.Zero;
+			}
+			base.WndProc(ref m);
+		}
+	}
+}

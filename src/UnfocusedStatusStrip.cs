@@ -1,0 +1,24 @@
+using System.Windows.Forms;
+
+namespace Alledor
+{
+	/// <summary>The status strip that can't be focused.</summary>
+	class UnfocusedStatusStrip : StatusStrip
+	{
+		protected override bool ProcessDialogKey(Keys keyData)
+		{
+			// Back (8) has all its bits inside Tab (9), so this value is just Shift+Tab.
+			if (keyData == (Keys.Back | Keys.Shift | Keys.Tab))
+			{
+				var containerControl = GetContainerControl();
+				var parentControl = containerControl.ActiveControl;
+				// Step backwards within the strip without wrapping; once that finds nothing, the
+				// parent moves focus to the control before the strip, wrapping.
+				return SelectNextControl(parentControl, false, true, true, false)
+					|| Parent.SelectNextControl(this, false, true, true, true);
+			}
+
+			return base.ProcessDialogKey(keyData);
+		}
+	}
+}
