@@ -43,7 +43,7 @@ namespace Alledor
                 for (int i = 0; i < listBoxes.Length && i < widths.Length; i++) {
                     int width;
                     if (int.TryParse(widths[i], out width))
-                        listBoxes[i].Width = listBoxes[i].FillWeight = width;
+                        listBoxes[i].FillWeight = listBoxes[i].Width = width;
                 }
             }
         }
@@ -316,7 +316,7 @@ namespace Alledor
                     foreach (var listBox in ListBoxes) {
                         int width;
                         if (fillWeights.TryGetValue(listBox.HeaderName, out width))
-                            listBox.Width = listBox.FillWeight = width;
+                            listBox.FillWeight = listBox.Width = width;
                         else
                             listBox.FillWeight = listBox.Width;
                     }

@@ -19,3 +19,4 @@ using System.Runtime.InteropServices;
 [assembly: ComVisible(false)]
 [assembly: NeutralResourcesLanguage("ja")]
 [assembly: AssemblyVersion("0.27.0.0")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Alledor.Tests")]

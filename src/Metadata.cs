@@ -34,7 +34,7 @@ internal class Metadata : Dictionary<string, string>
                     // stream kinds are skipped.
                     string[] splits = column.ColumnName.Split('.');
                     string key;
-                    string tag = splits[^1];
+                    string tag = splits[splits.Length - 1];
                     if (splits.Length == 1)
                     {
                         key = tag;
