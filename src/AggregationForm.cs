@@ -123,7 +123,9 @@ namespace Alledor
                 // value = MinExtra としている。
                 // そのため、MinExtra に負の値を設定すれば DragPosition(int value) で value が負の値にならない限り
                 // 分割枠を好きな位置に動かせる。
-                typeof(Splitter).GetField("minExtra", BindingFlags.Instance | BindingFlags.NonPublic).
+                // Mono names the field "min_extra".
+                (typeof(Splitter).GetField("minExtra", BindingFlags.Instance | BindingFlags.NonPublic) ??
+                    typeof(Splitter).GetField("min_extra", BindingFlags.Instance | BindingFlags.NonPublic)).
                     SetValue(splitter, -1073741824);
                 splitter.SplitterMoved += AutoResizeBox;
 

@@ -109,7 +109,7 @@ namespace Alledor
                             }
                             catch (SystemException ex) when (ex is CustomException || ex is ArgumentException || ex is IOException)
                             {
-                                MessageBoxEx.Show(progress, ex, text: Resources.failedToLoadDatabase);
+                                MessageBoxEx.Show(progress, ex, caption: Resources.failedToLoadDatabase);
                                 dataSet.Dispose();
                                 // Reassigning the captured local makes the returned Database wrap
                                 // the fresh, empty set rather than the half-loaded one.
@@ -316,7 +316,7 @@ namespace Alledor
                                 break;
                             }
 
-                            Thumbnails.Delete(row: rows[i]);
+                            Thumbnails.Delete(thumbnailsRow: rows[i]);
                             progress.Increment();
                         }
 
@@ -456,9 +456,9 @@ namespace Alledor
             for (var i = 0; i < tables.Count; i++)
             {
                 var table = tables[i];
-                var xsdFile = $@"{directory}\{table.TableName}.xsd";
-                var xmlFile = $@"{directory}\{table.TableName}.xml";
-                var errorsFile = $@"{directory}\{table.TableName}_errors.xml";
+                var xsdFile = Path.Combine(directory, $"{table.TableName}.xsd");
+                var xmlFile = Path.Combine(directory, $"{table.TableName}.xml");
+                var errorsFile = Path.Combine(directory, $"{table.TableName}_errors.xml");
                 try
                 {
                     // Constraint checks and notifications are held back until EndLoadData.
@@ -498,9 +498,9 @@ namespace Alledor
             {
                 if (table != null)
                 {
-                    table.WriteXmlSchema(fileName: $@"{directory}\{table.TableName}.xsd");
-                    table.WriteXml(fileName: $@"{directory}\{table.TableName}.xml");
-                    WriteXmlErrors(table: table, fileName: $@"{directory}\{table.TableName}_errors.xml");
+                    table.WriteXmlSchema(fileName: Path.Combine(directory, $"{table.TableName}.xsd"));
+                    table.WriteXml(fileName: Path.Combine(directory, $"{table.TableName}.xml"));
+                    WriteXmlErrors(table: table, fileName: Path.Combine(directory, $"{table.TableName}_errors.xml"));
                 }
 
                 progress.Increment();

@@ -148,6 +148,7 @@ namespace Alledor
 				if (column.DataType == typeof(Thumbnails))
 				{
 					var subdirectories = new List<int>();
+					if (Thumbnails.ThumbDirectoryInfo.Exists)
 					foreach (var subdirInfo in Thumbnails.ThumbDirectoryInfo.EnumerateDirectories())
 					{
 						if (int.TryParse(subdirInfo.Name, out int key))

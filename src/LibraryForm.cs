@@ -219,7 +219,7 @@ internal class LibraryForm : CmdKeyDockContent
                 // is checked; the length test comes first so child[parent.Length] stays in range.
                 if (parent.Length >= child.Length ||
                     !child.StartsWith(parent, fileSystemCaseSensitivity) ||
-                    child[parent.Length] != '\\')
+                    child[parent.Length] != Path.DirectorySeparatorChar)
                 {
                     break;
                 }
@@ -237,7 +237,7 @@ internal class LibraryForm : CmdKeyDockContent
             if (items.Any(item =>
                 item.Text.Length < directory.Length &&
                 directory.StartsWith(item.Text, fileSystemCaseSensitivity) &&
-                directory[item.Text.Length] == '\\'))
+                directory[item.Text.Length] == Path.DirectorySeparatorChar))
             {
                 notContainedDirectories.RemoveAt(i);
             }
@@ -262,7 +262,7 @@ internal class LibraryForm : CmdKeyDockContent
                 // registered directory replaces its item and watcher.
                 if (notContainedDirectories.Exists(newItem =>
                     item.Text.StartsWith(newItem, fileSystemCaseSensitivity) &&
-                    (item.Text.Length == newItem.Length || item.Text[newItem.Length] == '\\')))
+                    (item.Text.Length == newItem.Length || item.Text[newItem.Length] == Path.DirectorySeparatorChar)))
                 {
                     if (item.Tag != null)
                     {

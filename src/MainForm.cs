@@ -32,6 +32,7 @@ namespace Alledor
 		private AggregationForm aggregationForm;
 		private ThumbnailsForm thumbnailsForm;
 		private WordsForm wordsForm;
+		private LogForm logForm;
 
 		private PreferencesForm preferencesForm;
 
@@ -155,6 +156,7 @@ namespace Alledor
 
 			tagsForm.Changed += mediaForm.UpdateMetadata;
 			tagsForm.Moved += mediaForm.MoveFile;
+			tagsForm.Logged += logForm.AppendText;
 
 			mediaForm.ItemSelected += propertiesForm.SetContent;
 			mediaForm.ItemSelected += thumbnailsForm.SetContent;
@@ -519,6 +521,7 @@ namespace Alledor
 				aggregationForm = new AggregationForm(),
 				thumbnailsForm = new ThumbnailsForm(),
 				wordsForm = new WordsForm(),
+				logForm = new LogForm(),
 			});
 
 			foreach (var form in forms)
@@ -585,7 +588,7 @@ namespace Alledor
 			// form to a panel.
 			tagsForm.DockPanel.DockBottomPortion = 0.5;
 			tagsForm.AutoHidePortion = 0.5;
-			// Tags, summary, aggregation and words are shown once and then hidden. This registers
+			// Tags, summary, aggregation, words and log are shown once and then hidden. This registers
 			// them with the panel so that later ActivateForm calls do not need to dock them from
 			// scratch.
 			tagsForm.IsHidden = true;
@@ -595,6 +598,8 @@ namespace Alledor
 			aggregationForm.IsHidden = true;
 			wordsForm.Show(dockPanel, DockState.DockRight);
 			wordsForm.IsHidden = true;
+			logForm.Show(dockPanel, DockState.DockBottomAutoHide);
+			logForm.IsHidden = true;
 		}
 
 		private void ActivateForm(object sender, EventArgs e)

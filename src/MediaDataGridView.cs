@@ -281,13 +281,14 @@ namespace Alledor
             if (IsMultiline && (e.Button & (MouseButtons.Left | MouseButtons.Right)) != 0)
             {
                 HitTestInfo hitTestInfo = HitTest(e.X, e.Y);
-                // Reads the non-public field typeInternal of HitTestInfo. If the framework has no
-                // such field, GetField returns null and GetValue throws.
+                // Reads the non-public field typeInternal of HitTestInfo. Mono has no such field; its
+                // public Type has the same values from None to RowHeader.
                 FieldInfo typeInfoField = typeof(HitTestInfo).GetField("typeInternal", BindingFlags.NonPublic | BindingFlags.Instance);
-                var hitTestTypeInternal = (DataGridViewEx.DataGridViewHitTestTypeInternal)typeInfoField.GetValue(hitTestInfo);
+                var hitTestTypeInternal = (DataGridViewEx.DataGridViewHitTestTypeInternal)(typeInfoField?.GetValue(hitTestInfo) ?? (int)hitTestInfo.Type);
                 if (hitTestTypeInternal == DataGridViewEx.DataGridViewHitTestTypeInternal.Cell)
                 {
-                    DataGridViewColumn viewColumn = HitTestInRow(e.X, e.Y - hitTestInfo.RowY);
+                    // The row's top is read from its rectangle, because Mono's RowY is the mouse Y.
+                    DataGridViewColumn viewColumn = HitTestInRow(e.X, e.Y - GetRowDisplayRectangle(hitTestInfo.RowIndex, false).Y);
                     if (viewColumn == null)
                     {
                         return;
@@ -347,7 +348,7 @@ namespace Alledor
                 Point mousePos = PointToClient(MousePosition);
                 HitTestInfo hitTestInfo = HitTest(mousePos.X, mousePos.Y);
                 FieldInfo typeInfoField = typeof(HitTestInfo).GetField("typeInternal", BindingFlags.NonPublic | BindingFlags.Instance);
-                var hitTestTypeInternal = (DataGridViewEx.DataGridViewHitTestTypeInternal)typeInfoField.GetValue(hitTestInfo);
+                var hitTestTypeInternal = (DataGridViewEx.DataGridViewHitTestTypeInternal)(typeInfoField?.GetValue(hitTestInfo) ?? (int)hitTestInfo.Type);
                 if (hitTestTypeInternal == DataGridViewEx.DataGridViewHitTestTypeInternal.RowHeader)
                 {
                     DataGridViewRow row = Rows[e.RowIndex];
@@ -443,7 +444,7 @@ namespace Alledor
                     invalidRect.Offset(RowHeadersWidth + BORDER_WIDTH - HorizontalScrollingOffset, BORDER_WIDTH);
                     Invalidate(invalidRect);
 
-                    Size requiredSize = TextRenderer.MeasureText(viewColumn.HeaderText, viewColumn.InheritedStyle.Font);
+                    Size requiredSize = TextRenderer.MeasureText(viewColumn.HeaderText, viewColumn.HeaderCell.InheritedStyle.Font);
                     if (invalidRect.Width < requiredSize.Width)
                     {
                         columnName.SetToolTip(this, viewColumn.HeaderText);
@@ -589,7 +590,7 @@ namespace Alledor
             // for multiline mode
             Rectangle headerBounds = new Rectangle(
                 RowHeadersWidth + BORDER_WIDTH, BORDER_WIDTH,
-                Columns.GetColumnsWidth(DataGridViewElementStates.Visible),
+                VisibleColumnsWidth,
                 ColumnHeadersHeight);
             if (!headerBounds.IntersectsWith(e.ClipRectangle))
             {
@@ -743,7 +744,7 @@ namespace Alledor
 
             Rectangle rowBounds = e.RowBounds;
             rowBounds.X = RowHeadersWidth + BORDER_WIDTH;
-            rowBounds.Width = Columns.GetColumnsWidth(DataGridViewElementStates.Visible);
+            rowBounds.Width = VisibleColumnsWidth;
 
             using (Pen pen = new Pen(GridColor))
             {
@@ -762,7 +763,10 @@ namespace Alledor
             Point startPoint = rowBounds.Location;
             startPoint.X -= HorizontalScrollingOffset;
             Color foreColor, backColor;
-            GetColors(e.State, e.InheritedRowStyle, out foreColor, out backColor);
+            // Mono's InheritedRowStyle leaves out the grid's style, so it is laid over that here.
+            var rowStyle = new DataGridViewCellStyle(DefaultCellStyle);
+            rowStyle.ApplyStyle(e.InheritedRowStyle);
+            GetColors(e.State, rowStyle, out foreColor, out backColor);
 
             RectangleF prevClipBounds = e.Graphics.ClipBounds;
             e.Graphics.SetClip(rowBounds);
@@ -775,7 +779,10 @@ namespace Alledor
                     if (!cellRect.IsEmpty)
                     {
                         cellRect.Offset(startPoint);
-                        DataGridViewCellStyle cellStyle = viewColumn.InheritedStyle;
+                        // Built here because Mono's column InheritedStyle leaves out the grid's
+                        // style, the font among it.
+                        var cellStyle = new DataGridViewCellStyle(DefaultCellStyle);
+                        cellStyle.ApplyStyle(viewColumn.DefaultCellStyle);
 
                         if (viewColumn.DataPropertyName == "thumbnails")
                         {
@@ -810,7 +817,7 @@ namespace Alledor
             catch (TimeoutException ex)
             {
                 TextRenderer.DrawText(e.Graphics, ex.Message,
-                                      e.InheritedRowStyle.Font, e.RowBounds, foreColor);
+                                      rowStyle.Font, e.RowBounds, foreColor);
             }
 
             e.Graphics.SetClip(prevClipBounds);
@@ -887,7 +894,7 @@ namespace Alledor
             if (AutoSizeColumnsMode == DataGridViewAutoSizeColumnsMode.Fill)
             {
                 int entireWidth = GetViewSize().Width;
-                widthScale = Columns.GetColumnsWidth(DataGridViewElementStates.Visible) / (double)entireWidth;
+                widthScale = VisibleColumnsWidth / (double)entireWidth;
             }
         }
 
@@ -908,7 +915,7 @@ namespace Alledor
             int entireWidth = GetViewSize().Width;
             if (AutoSizeColumnsMode == DataGridViewAutoSizeColumnsMode.Fill)
             {
-                widthScale = Columns.GetColumnsWidth(DataGridViewElementStates.Visible) / (double)entireWidth;
+                widthScale = VisibleColumnsWidth / (double)entireWidth;
             }
             else
             {
@@ -1011,6 +1018,12 @@ namespace Alledor
         }
 
         /// <summary>
+        /// Sum of the visible columns' widths, counted here because Mono's
+        /// Columns.GetColumnsWidth always returns 0.
+        /// </summary>
+        private int VisibleColumnsWidth => Columns.Cast<DataGridViewColumn>().Where(column => column.Visible).Sum(column => column.Width);
+
+        /// <summary>
         /// Bounding box of all Tag rectangles measured from (0, 0), not from the smallest X or Y.
         /// With no tagged columns it is 0 by 0.
         /// </summary>
@@ -1057,7 +1070,7 @@ namespace Alledor
                 Columns[i].Width = i == 0 ? entireWidth - (columnWidth * (columnCount - 1)) : columnWidth;
             }
             AutoSizeColumnsMode = prevMode;
-            widthScale = Columns.GetColumnsWidth(DataGridViewElementStates.Visible) / (double)entireWidth;
+            widthScale = VisibleColumnsWidth / (double)entireWidth;
         }
 
         /// <summary>

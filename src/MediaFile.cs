@@ -75,7 +75,7 @@ namespace Alledor
                 ffprobe.StartInfo.StandardErrorEncoding = Encoding.UTF8;
                 // This relative path resolves against the working directory, so the tool must sit
                 // in an ffmpeg folder beside it.
-                ffprobe.StartInfo.FileName = @"ffmpeg\ffprobe";
+                ffprobe.StartInfo.FileName = Path.Combine("ffmpeg", "ffprobe");
                 ffprobe.StartInfo.Arguments = string.Join(" ", arguments);
 
                 try
@@ -539,7 +539,7 @@ namespace Alledor
                 ffmpeg.StartInfo.CreateNoWindow = true;
                 ffmpeg.StartInfo.RedirectStandardError = true;
                 ffmpeg.StartInfo.StandardErrorEncoding = Encoding.UTF8;
-                ffmpeg.StartInfo.FileName = @"ffmpeg\ffmpeg";
+                ffmpeg.StartInfo.FileName = Path.Combine("ffmpeg", "ffmpeg");
                 ffmpeg.StartInfo.Arguments = string.Join(" ", arguments);
 
                 try
@@ -781,7 +781,7 @@ namespace Alledor
                 }
             }
 
-            string newPath = string.Format(@"{0}\{1}{2}", file.DirectoryName, filename, file.Extension);
+            string newPath = Path.Combine(file.DirectoryName, filename + file.Extension);
 
             if (File.Exists(newPath))
             {
@@ -833,7 +833,7 @@ namespace Alledor
                 ffprobe.StartInfo.CreateNoWindow = true;
                 ffprobe.StartInfo.RedirectStandardOutput = true;
                 ffprobe.StartInfo.RedirectStandardError = true;
-                ffprobe.StartInfo.FileName = @"ffmpeg\ffprobe";
+                ffprobe.StartInfo.FileName = Path.Combine("ffmpeg", "ffprobe");
                 ffprobe.StartInfo.Arguments = string.Join(" ", arguments);
 
                 try

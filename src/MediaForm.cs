@@ -684,7 +684,7 @@ namespace Alledor
                 // under it is removed.
                 var row = rootTable.FindRow(path); // Added
                 var child = (row != null) ? new[] { row } :
-                    rootTable.SelectEx($"path LIKE '{this.specialCharsForLIKE.Replace(path.Replace("'", "''"), "[$1]")}\\*'"); // Archived
+                    rootTable.SelectEx($"path LIKE '{this.specialCharsForLIKE.Replace(path.Replace("'", "''"), "[$1]")}{Path.DirectorySeparatorChar}*'"); // Archived
                 rows.AddRange(child);
             }
 
@@ -744,7 +744,7 @@ namespace Alledor
             if (!isDirectory)
             {
                 var source = rootTable.FindRow(oldPath);
-                if (source != null) // FileSystemWatcher send events also about hidden files (e.g., thumbs.db)
+                if (source != null && !rootTable.Contains(newPath)) // FileSystemWatcher send events also about hidden files (e.g., thumbs.db); Mono reports a rename as an add, which may come first
                 {
                     sources = new[] { source };
                 }
@@ -752,7 +752,7 @@ namespace Alledor
             else
             {
                 string oldPathEscaped = this.specialCharsForLIKE.Replace(oldPath.Replace("'", "''"), "[$1]");
-                sources = rootTable.SelectEx($"path LIKE '{oldPathEscaped}\\*'");
+                sources = rootTable.SelectEx($"path LIKE '{oldPathEscaped}{Path.DirectorySeparatorChar}*'");
             }
 
             if (sources != null && 0 < sources.Length)
@@ -823,7 +823,7 @@ namespace Alledor
             { // unexpected creation
                 string escaped = this.specialCharsForLIKE.Replace(path.Replace("'", "''"), "[$1]");
                 // Every row under each folder is checked again against the disk.
-                rootRows.AddRange(rootTable.SelectEx($"path LIKE '{escaped}\\*'")); // trailing like operator is faster than RegExp
+                rootRows.AddRange(rootTable.SelectEx($"path LIKE '{escaped}{Path.DirectorySeparatorChar}*'")); // trailing like operator is faster than RegExp
             }
 
             var deletedRows = new List<DataRow>();

@@ -86,7 +86,7 @@ namespace Alledor
 		/// <param name="collection">コレクション</param>
 		/// <returns>empyだったら、<c>true</c>。違ったら、<c>false</c></returns>
 		[SuppressMessage("Microsoft.Design", "CA1062:CheckForNullReference", MessageId = "collection")]
-		public static bool NoElement(ICollection collection)
+		public static bool NoElement(this ICollection collection)
 		{
 			// A null collection throws a NullReferenceException here rather than counting as
 			// empty.

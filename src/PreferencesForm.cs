@@ -183,7 +183,10 @@ partial class PreferencesForm : Form {
 		if (cultureChanged) {
 			string text2 = Resources.restartNow;
 			if (MessageBoxEx.Show(this, text2, Resources.confirm, MessageBoxButtons.OKCancel, MessageBoxIcon.Information) is DialogResult.OK) {
-				RestartNeeded(this, EventArgs.Empty);
+				// The dialog ends first and the restart follows it: Mono does not close a window that a
+				// modal dialog disables.
+				DialogResult = DialogResult.OK;
+				BeginInvoke(RestartNeeded, this, EventArgs.Empty);
 			}
 		}
 	}

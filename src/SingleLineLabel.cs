@@ -30,8 +30,8 @@ namespace Alledor
 			var showToolTip = bounds.Width < textSize.Width || bounds.Height < textSize.Height;
 #pragma warning disable CS8600, CS8602, CS8604
 			// Label only shows its ellipsis tooltip when this private flag is set, and custom
-			// painting skips the code that sets it.
-			typeof(Label).GetField("showToolTip", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(this, showToolTip);
+			// painting skips the code that sets it. Mono's Label has no such field.
+			typeof(Label).GetField("showToolTip", BindingFlags.NonPublic | BindingFlags.Instance)?.SetValue(this, showToolTip);
 #pragma warning restore CS8600, CS8602, CS8604
 		}
 	}

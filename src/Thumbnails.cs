@@ -56,7 +56,7 @@ namespace Alledor
                 // ratio. If none exists, directory stays null and IsEmpty is true.
                 for (int i = count, index = 0; index < i; ++index)
                 {
-                    string path = string.Format("{0}\\{1}.jpg", directory.FullName, index);
+                    string path = Path.Combine(directory.FullName, $"{index}.jpg");
                     if (File.Exists(path))
                     {
                         using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read))
@@ -94,7 +94,7 @@ namespace Alledor
             try
             {
                 int rootId = row.GetDataEx<int>("file_id");
-                var thumbnails = new Thumbnails(new DirectoryInfo($"{thumbDirectory}\\{rootId}"));
+                var thumbnails = new Thumbnails(new DirectoryInfo(Path.Combine(thumbDirectory, rootId.ToString())));
                 DataColumn column = row.Table.Columns["images"];
                 // This re-checks the column because another load may have filled it meanwhile; the
                 // first result wins.
@@ -122,7 +122,7 @@ namespace Alledor
             // Settings can change on another thread; local copies keep one run consistent.
             int count = Thumbnails.count;
             int imageWidth = width;
-            DirectoryInfo directory = new DirectoryInfo($"{thumbDirectory}\\{rootId}");
+            DirectoryInfo directory = new DirectoryInfo(Path.Combine(thumbDirectory, rootId.ToString()));
             // Old frames are removed first so a shorter or failed run cannot leave stale indexes
             // mixed with new ones.
             if (directory.Exists)
@@ -180,7 +180,7 @@ namespace Alledor
                 process.StartInfo.StandardErrorEncoding = Encoding.UTF8;
                 // One Process object is reused; each loop pass starts a new run with new
                 // arguments.
-                process.StartInfo.FileName = "ffmpeg\\ffmpeg";
+                process.StartInfo.FileName = Path.Combine("ffmpeg", "ffmpeg");
 
                 // Frames are evenly spaced from zero. Duration 100 and count 8 give an interval of
                 // 12.5, so positions are 0, 12.5, 25 and so on.
@@ -242,7 +242,7 @@ namespace Alledor
                             }
                             SetProperty(image, position);
 
-                            string path2 = $"{directory.FullName}\\{i}.jpg";
+                            string path2 = Path.Combine(directory.FullName, $"{i}.jpg");
                             image.Save(path2, ImageFormat.Jpeg);
                             continue;
                         }
@@ -267,7 +267,7 @@ namespace Alledor
 
         private static void DeleteDirectory(int rootId)
         {
-            var directory = new DirectoryInfo($"{thumbDirectory}\\{rootId}");
+            var directory = new DirectoryInfo(Path.Combine(thumbDirectory, rootId.ToString()));
             if (directory.Exists)
             {
                 directory.Delete(true);
@@ -334,7 +334,7 @@ namespace Alledor
         /// </summary>
         public Image CreateImage(int index)
         {
-            string path = $"{directory}\\{index}.jpg";
+            string path = Path.Combine(directory, $"{index}.jpg");
             if (File.Exists(path))
             {
                 return Image.FromFile(path);
@@ -375,7 +375,7 @@ namespace Alledor
 
         public double GetPosition(int index)
         {
-            string path = $"{directory}\\{index}.jpg";
+            string path = Path.Combine(directory, $"{index}.jpg");
             if (File.Exists(path))
             {
                 using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read))

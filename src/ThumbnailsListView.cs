@@ -1,6 +1,7 @@
 using Alledor.Properties;
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 using System.Threading;
 using System.Threading.Tasks;
@@ -17,6 +18,9 @@ namespace Alledor
 		// Constants
 
 		const int TIMEOUT = -1;
+		const int WM_KEYDOWN = 0x0100;
+
+		static readonly bool isMono = Type.GetType("Mono.Runtime") != null;
 
 
 		// Variables
@@ -52,6 +56,15 @@ namespace Alledor
 			View = View.Tile;
 			Scrollable = false;
 			MultiSelect = false;
+
+			// Mono repaints a tile only within its item bounds, which leave out the tile size there,
+			// so what restyles a tile repaints the whole grid.
+			if (isMono)
+			{
+				GotFocus += (sender, e) => Invalidate();
+				LostFocus += (sender, e) => Invalidate();
+				ItemSelectionChanged += (sender, e) => Invalidate();
+			}
 		}
 
 
@@ -138,7 +151,12 @@ namespace Alledor
 		{
 			base.OnMouseMove(e);
 
-			var info = HitTest(e.Location);
+			// Mono hit-tests by the item bounds, which leave out the tile size there, so the tiles
+			// are searched instead.
+			var info = isMono
+				? new ListViewHitTestInfo(Items.Cast<ListViewItem>().FirstOrDefault(item => new Rectangle(item.Position, TileSize).Contains(e.Location)), null, ListViewHitTestLocations.None)
+				: HitTest(e.Location);
+			Console.Error.WriteLine($"DBG move {e.Location} item={info.Item?.Index} hot={hotItem?.Index}");
 
 			// Only the tiles losing and gaining hover are repainted, not the whole grid.
 			if (info.Item != hotItem)
@@ -188,9 +206,14 @@ namespace Alledor
 		protected override void OnDrawItem(DrawListViewItemEventArgs e)
 		{
 			// Ignore default drawing. Never call the base method, which calls Graphics.Dispose()
-			if (!inWmPaint) return;
+			// Under Mono an inner child of the list draws the items in its own paint, which never
+			// passes this WndProc, with bounds that leave out the tile size and a focus state that
+			// ignores whether the list has the focus.
+			if (!inWmPaint && !isMono) return;
+			if (isMono) e = new DrawListViewItemEventArgs(e.Graphics, e.Item, new Rectangle(e.Item.Position, TileSize), e.ItemIndex, Focused ? e.State : e.State & ~ListViewItemStates.Focused);
 
 			base.OnDrawItem(e);
+			Console.Error.WriteLine($"DBG draw {e.ItemIndex} {e.Bounds} hot={e.Item == hotItem} focused={e.Item.Focused} lvFocused={Focused}");
 
 			var imageBounds = thumbnails.GetImageBounds(e.Bounds.Size);
 			imageBounds.Offset(e.Bounds.Location);
@@ -322,11 +345,25 @@ namespace Alledor
 			return base.ProcessCmdKey(ref msg, keyData);
 		}
 
+		public override bool PreProcessMessage(ref Message msg)
+		{
+			// Mono's list moves the focus on the arrow keys in here, before ProcessCmdKey steps it
+			// once more, so there Left and Right go to ProcessCmdKey alone.
+			var keyCode = (Keys)(int)msg.WParam & Keys.KeyCode;
+			if (isMono && msg.Msg == WM_KEYDOWN && (keyCode == Keys.Left || keyCode == Keys.Right))
+			{
+				return ProcessCmdKey(ref msg, keyCode | ModifierKeys);
+			}
+
+			return base.PreProcessMessage(ref msg);
+		}
+
 		protected override void OnItemActivate(EventArgs e)
 		{
 			base.OnItemActivate(e);
 
-			if (ItemActivate != null)
+			// Mono raises this for a double-click outside the tiles too, with no item selected.
+			if (ItemActivate != null && SelectedItems.Count > 0)
 			{
 				var image = images[SelectedItems[0].Index];
 				// A slot not loaded yet reports NaN as its position.
@@ -449,6 +486,15 @@ namespace Alledor
 
 			// A container too small for one pixel per tile keeps the old layout.
 			if (width == 0 || height == 0) return;
+
+			// Under Mono the list keeps a vertical scroll bar's width free and leaves 4 px across and
+			// 22 px down between tiles, so the tiles shrink by that to keep their columns and rows.
+			if (isMono)
+			{
+				width = (containerSize.Width - SystemInformation.VerticalScrollBarWidth + 4) / (containerSize.Width / width) - 4;
+				height = (containerSize.Height + 22) / (containerSize.Height / height) - 22;
+				if (width <= 0 || height <= 0) return;
+			}
 
 			TileSize = new Size(width, height);
 

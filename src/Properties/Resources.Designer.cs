@@ -54,5 +54,854 @@ namespace Alledor.Properties {
                 resourceCulture = value;
             }
         }
+        
+        /// <summary>
+        ///   ライブラリにフォルダーを追加してください。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string addFolders {
+            get {
+                return ResourceManager.GetString("addFolders", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   ファイルを追加しています に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string addingFiles {
+            get {
+                return ResourceManager.GetString("addingFiles", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   集計(&amp;A) に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string aggregationMenu {
+            get {
+                return ResourceManager.GetString("aggregationMenu", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   型 System.Drawing.Bitmap のローカライズされたリソースを検索します。
+        /// </summary>
+        internal static System.Drawing.Bitmap arrow_down {
+            get {
+                object obj = ResourceManager.GetObject("arrow_down", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        /// <summary>
+        ///   型 System.Drawing.Bitmap のローカライズされたリソースを検索します。
+        /// </summary>
+        internal static System.Drawing.Bitmap arrow_up {
+            get {
+                object obj = ResourceManager.GetObject("arrow_up", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        /// <summary>
+        ///   列幅の自動調整(&amp;A) に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string autoSizeColumns {
+            get {
+                return ResourceManager.GetString("autoSizeColumns", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   列の選択 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string chooseColumns {
+            get {
+                return ResourceManager.GetString("chooseColumns", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   表示する列を指定してください。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string columnsExpected {
+            get {
+                return ResourceManager.GetString("columnsExpected", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   確認 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string confirm {
+            get {
+                return ResourceManager.GetString("confirm", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   作成中... に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string creating {
+            get {
+                return ResourceManager.GetString("creating", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   {0:日;日} に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string days {
+            get {
+                return ResourceManager.GetString("days", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   既定のアプリケーション に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string defaultApplication {
+            get {
+                return ResourceManager.GetString("defaultApplication", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   {0} 個のファイルを完全に削除しますか? に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string deleteFiles {
+            get {
+                return ResourceManager.GetString("deleteFiles", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   削除しています に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string deleting {
+            get {
+                return ResourceManager.GetString("deleting", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   ディレクトリ フィルター(&amp;D) に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string directoryFiltersMenu {
+            get {
+                return ResourceManager.GetString("directoryFiltersMenu", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   登録されている値 {0} と実際の値 {1} が異なります。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string expectedAndActual {
+            get {
+                return ResourceManager.GetString("expectedAndActual", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   ファイルのコピーに失敗しました に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string failedToCopyFile {
+            get {
+                return ResourceManager.GetString("failedToCopyFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   クリップボードへのコピーに失敗しました に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string failedToCopyToClipboard {
+            get {
+                return ResourceManager.GetString("failedToCopyToClipboard", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   ファイルの削除に失敗しました に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string failedToDeleteFile {
+            get {
+                return ResourceManager.GetString("failedToDeleteFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   アセンブリの読み込みに失敗しました に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string failedToLoadAssembly {
+            get {
+                return ResourceManager.GetString("failedToLoadAssembly", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   設定ファイルの読み込みに失敗しました に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string failedToLoadConfigFile {
+            get {
+                return ResourceManager.GetString("failedToLoadConfigFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   データベースの読み込みに失敗しました に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string failedToLoadDatabase {
+            get {
+                return ResourceManager.GetString("failedToLoadDatabase", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   ファイルの読み込みに失敗しました に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string failedToLoadFile {
+            get {
+                return ResourceManager.GetString("failedToLoadFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   ファイルの移動に失敗しました に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string failedToMoveFile {
+            get {
+                return ResourceManager.GetString("failedToMoveFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   フォルダーを開けませんでした に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string failedToOpenDirectory {
+            get {
+                return ResourceManager.GetString("failedToOpenDirectory", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   ファイル名の変更に失敗しました に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string failedToRenameFile {
+            get {
+                return ResourceManager.GetString("failedToRenameFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   データベースの保存に失敗しました に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string failedToSaveDatabase {
+            get {
+                return ResourceManager.GetString("failedToSaveDatabase", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   フォルダーの同期に失敗しました に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string failedToSyncDirectory {
+            get {
+                return ResourceManager.GetString("failedToSyncDirectory", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   更新に失敗しました に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string failedToUpdate {
+            get {
+                return ResourceManager.GetString("failedToUpdate", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   {0:ファイル;ファイル} に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string fileCount {
+            get {
+                return ResourceManager.GetString("fileCount", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   ファイルが見つかりません に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string fileNotFound {
+            get {
+                return ResourceManager.GetString("fileNotFound", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   変更の検出エラー に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string fileWatcherError {
+            get {
+                return ResourceManager.GetString("fileWatcherError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   同じ名前のファイル {0} が既にあります。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string fileWithTheSameName {
+            get {
+                return ResourceManager.GetString("fileWithTheSameName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   検索フィルター に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string filters {
+            get {
+                return ResourceManager.GetString("filters", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   変更されたファイルを探しています に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string findingModifiedFiles {
+            get {
+                return ResourceManager.GetString("findingModifiedFiles", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   次の文字は使えません: {0} に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string followingCharacterIsNotValid {
+            get {
+                return ResourceManager.GetString("followingCharacterIsNotValid", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   全般 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string general {
+            get {
+                return ResourceManager.GetString("general", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   この画像には再生位置の情報がありません。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string imageHasNoPositionInformation {
+            get {
+                return ResourceManager.GetString("imageHasNoPositionInformation", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   内部エラー に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string internalError {
+            get {
+                return ResourceManager.GetString("internalError", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   この操作はできません。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string invalidAction {
+            get {
+                return ResourceManager.GetString("invalidAction", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   ライブラリ(&amp;L) に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string libraryMenu {
+            get {
+                return ResourceManager.GetString("libraryMenu", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   読み込み中... に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string loading {
+            get {
+                return ResourceManager.GetString("loading", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   データベースを読み込んでいます に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string loadingDatabase {
+            get {
+                return ResourceManager.GetString("loadingDatabase", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   ログ(&amp;O) に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string logMenu {
+            get {
+                return ResourceManager.GetString("logMenu", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   メディア(&amp;M) に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string mediaMenu {
+            get {
+                return ResourceManager.GetString("mediaMenu", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   複数行表示 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string multiline {
+            get {
+                return ResourceManager.GetString("multiline", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   名前 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string name {
+            get {
+                return ResourceManager.GetString("name", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   このファイルに関連付けられたアプリケーションがありません。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string noApplicationIsAssociated {
+            get {
+                return ResourceManager.GetString("noApplicationIsAssociated", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   ファイルがありません に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string noFiles {
+            get {
+                return ResourceManager.GetString("noFiles", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   画像がありません に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string noImages {
+            get {
+                return ResourceManager.GetString("noImages", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   項目がありません に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string noItems {
+            get {
+                return ResourceManager.GetString("noItems", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   一致する項目はありません に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string noMatch {
+            get {
+                return ResourceManager.GetString("noMatch", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   応答がありません。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string noResponse {
+            get {
+                return ResourceManager.GetString("noResponse", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   {0} は {1} に使えません。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string notCapableIn {
+            get {
+                return ResourceManager.GetString("notCapableIn", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   {0} が見つかりません。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string notFound {
+            get {
+                return ResourceManager.GetString("notFound", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   {0} の処理がタイムアウトしました。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string operationTimedOut {
+            get {
+                return ResourceManager.GetString("operationTimedOut", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   {0} は既にあります。上書きしますか? に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string overwriteFile {
+            get {
+                return ResourceManager.GetString("overwriteFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   プライバシー に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string privacy {
+            get {
+                return ResourceManager.GetString("privacy", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   {0} の問題 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string problemWith {
+            get {
+                return ResourceManager.GetString("problemWith", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   {0} の変更の検出で問題が発生しました。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string problemWithChangeDetection {
+            get {
+                return ResourceManager.GetString("problemWithChangeDetection", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   プロパティ(&amp;P) に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string propertiesMenu {
+            get {
+                return ResourceManager.GetString("propertiesMenu", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   位置を指定して再生するには、再生アプリケーションを登録してください。設定を開きますか? に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string registerPlaybackApps {
+            get {
+                return ResourceManager.GetString("registerPlaybackApps", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   選択したフォルダーをライブラリから削除しますか? に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string removeDirectoriesFromLibrary {
+            get {
+                return ResourceManager.GetString("removeDirectoriesFromLibrary", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   名前の変更 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string renameFile {
+            get {
+                return ResourceManager.GetString("renameFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   言語の変更は再起動後に反映されます。今すぐ再起動しますか? に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string restartNow {
+            get {
+                return ResourceManager.GetString("restartNow", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   データベースを保存しています に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string savingDatabase {
+            get {
+                return ResourceManager.GetString("savingDatabase", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   検索フィルター(&amp;F) に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string searchFiltersMenu {
+            get {
+                return ResourceManager.GetString("searchFiltersMenu", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   「{0}」を検索(&amp;S) に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string searchMenu {
+            get {
+                return ResourceManager.GetString("searchMenu", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   コピー先のフォルダーを選んでください。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string selectCopyDestination {
+            get {
+                return ResourceManager.GetString("selectCopyDestination", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   {0:ファイル;ファイル}を選択 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string selectedFileCount {
+            get {
+                return ResourceManager.GetString("selectedFileCount", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   ファイルを選択してください に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string selectFiles {
+            get {
+                return ResourceManager.GetString("selectFiles", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   移動先のフォルダーを選んでください。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string selectMoveDestination {
+            get {
+                return ResourceManager.GetString("selectMoveDestination", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   単一行表示 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string singleline {
+            get {
+                return ResourceManager.GetString("singleline", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   指定したフォルダーは既に登録されています。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string specifiedDirectoryIsAlreadyRegistered {
+            get {
+                return ResourceManager.GetString("specifiedDirectoryIsAlreadyRegistered", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   指定された項目 {0} は存在しません。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string specifiedItemDoesNotExist {
+            get {
+                return ResourceManager.GetString("specifiedItemDoesNotExist", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   サマリー(&amp;S) に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string summaryMenu {
+            get {
+                return ResourceManager.GetString("summaryMenu", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   システムの既定 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string systemDefault {
+            get {
+                return ResourceManager.GetString("systemDefault", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   システムの更新が必要です に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string systemUpdateRequired {
+            get {
+                return ResourceManager.GetString("systemUpdateRequired", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   タグ(&amp;T) に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string tagsMenu {
+            get {
+                return ResourceManager.GetString("tagsMenu", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   このアプリケーションの実行には {2} 以降が必要です。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string thisApplicationRequires {
+            get {
+                return ResourceManager.GetString("thisApplicationRequires", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   型 System.Drawing.Bitmap のローカライズされたリソースを検索します。
+        /// </summary>
+        internal static System.Drawing.Bitmap throbber {
+            get {
+                object obj = ResourceManager.GetObject("throbber", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+        
+        /// <summary>
+        ///   サムネイル に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string thumbnails {
+            get {
+                return ResourceManager.GetString("thumbnails", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   サムネイル(&amp;N) に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string thumbnailsMenu {
+            get {
+                return ResourceManager.GetString("thumbnailsMenu", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   タイムアウトしました。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string timedOut {
+            get {
+                return ResourceManager.GetString("timedOut", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   {0:time} 以上 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string timeMore {
+            get {
+                return ResourceManager.GetString("timeMore", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   値 {0} の型が一致しません。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string typeMismatched {
+            get {
+                return ResourceManager.GetString("typeMismatched", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   ファイルを再生できません に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string unableToPlayFile {
+            get {
+                return ResourceManager.GetString("unableToPlayFile", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   不明 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string unknown {
+            get {
+                return ResourceManager.GetString("unknown", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   代わりに {0} を使ってください。 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string useInstead {
+            get {
+                return ResourceManager.GetString("useInstead", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   値 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string value {
+            get {
+                return ResourceManager.GetString("value", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   すべてのサムネイルを削除して作り直します。よろしいですか? に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string verifyProceed {
+            get {
+                return ResourceManager.GetString("verifyProceed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   表示 に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string view {
+            get {
+                return ResourceManager.GetString("view", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   単語(&amp;W) に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string wordsMenu {
+            get {
+                return ResourceManager.GetString("wordsMenu", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   書き込んでいないタグの変更があります。書き込みますか? に類似しているローカライズされた文字列を検索します。
+        /// </summary>
+        internal static string writeTagChanges {
+            get {
+                return ResourceManager.GetString("writeTagChanges", resourceCulture);
+            }
+        }
     }
 }

@@ -1,0 +1,249 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Alledor.Properties;
+using Xunit;
+
+namespace Alledor.Tests
+{
+	public class SidePanesTests
+	{
+		/// <summary>Two tagged files: "Alpha Beta" (Rock;Pop) and "Beta Gamma" (Pop).</summary>
+		private static readonly Lazy<DataTable> catalogue = new Lazy<DataTable>(() =>
+		{
+			var dir = TestWorkspace.NewFolder("panes");
+			var root = Database.Create(null).RootTable;
+			const string media = "-f lavfi -i testsrc=duration=3 -f lavfi -i sine=duration=3 -shortest";
+			SummaryTests.AddFile(root, TestWorkspace.MakeMedia(dir, "a1.mp4", media + " -metadata title=\"Alpha Beta\" -metadata genre=\"Rock;Pop\""));
+			SummaryTests.AddFile(root, TestWorkspace.MakeMedia(dir, "b2.mp4", media + " -metadata title=\"Beta Gamma\" -metadata genre=Pop"));
+			return root;
+		});
+
+		private static T Find<T>(Control parent, string name = null) where T : Control
+		{
+			foreach (Control child in parent.Controls)
+			{
+				if (child is T found && (name == null || child.Name == name)) return found;
+				if (Find<T>(child, name) is T inner) return inner;
+			}
+			return null;
+		}
+
+		private static void Invoke(Control control, string method, EventArgs e)
+		{
+			control.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { e.GetType() }, null).Invoke(control, new object[] { e });
+		}
+
+		[Fact]
+		public void PropertiesListTheFileByGroupAndSearchAValue()
+		{
+			var row = catalogue.Value.Rows[0];
+			using (var form = new PropertiesForm())
+			{
+				string filter = null;
+				form.FilterActivate += (sender, e) => filter = e.Text;
+				form.Show();
+				form.SetContent(null, new DataRowsEventArgs(new[] { row }));
+				var list = Find<AutoSizeListView>(form);
+				SummaryTests.WaitFor(() => list.Visible && list.Items.Count > 0);
+
+				Assert.Equal(new[] { "file", "format", "video.0", "audio.0" }, list.Groups.Cast<ListViewGroup>().Select(group => group.Header));
+				var title = list.Items["format.tags.title"];
+				Assert.Equal(new[] { "tags.title (タイトル)", "Alpha Beta", "format" }, new[] { title.Text, title.SubItems[1].Text, title.Group.Header });
+
+				Find<ToolStrip>(form).Items.OfType<StretchTextBox>().Single().Text = "タイトル";
+				SummaryTests.WaitFor(() => list.Items.Count == 1);
+				list.Items[0].Selected = true;
+				list.ContextMenuStrip.Show(list, Point.Empty);
+				list.ContextMenuStrip.Items.Cast<ToolStripItem>().Last().PerformClick();
+				Assert.Equal("format.tags.title=Alpha Beta", filter);
+			}
+		}
+
+		[Fact]
+		public void AutoSizeListViewUpdateShowsTheListAndFillsTheWidth()
+		{
+			using (var form = new Form { ClientSize = new Size(300, 200) })
+			{
+				var list = new AutoSizeListView { Dock = DockStyle.Fill, View = View.Details, Visible = false };
+				list.Columns.Add("name", 100);
+				list.Columns.Add("value", 50);
+				form.Controls.Add(list);
+				form.Show();
+				list.AutoSizeColumns = true;
+				var group = new ListViewGroup("file");
+				list.Update(new[] { group }, new[] { new ListViewItem("size", group) });
+				Assert.True(list.Visible);
+				Assert.Same(group, list.Items[0].Group);
+
+				foreach (int width in new[] { 300, 450 })
+				{
+					form.ClientSize = new Size(width, 200);
+					Application.DoEvents();
+					var widths = list.Columns.Cast<ColumnHeader>().Select(column => column.Width).ToArray();
+					Assert.Equal(list.ClientSize.Width, widths.Sum());
+					Assert.InRange(widths[0] / (double)widths[1], 1.9, 2.1);
+				}
+			}
+		}
+
+		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void RightClickOnTheHeaderAsksForTheHeaderMenuInsteadOfTheItemMenu(bool onHeader)
+		{
+			using (var list = new AutoSizeListView { View = View.Details, ContextMenuStrip = new ContextMenuStrip() })
+			{
+				Point? location = null;
+				bool itemMenu = false;
+				list.HeaderContextMenuStripNeeded += (sender, e) => location = e.Location;
+				list.ContextMenuStrip.Items.Add("Copy");
+				list.ContextMenuStrip.Opening += (sender, e) => itemMenu = true;
+				list.CreateControl();
+
+				// On Windows the header is a native child window, which FromHandle does not know.
+				var header = onHeader ? new IntPtr(1) : list.Handle;
+				var m = Message.Create(list.Handle, 0x007B, header, new IntPtr((300 << 16) | (-5 & 0xFFFF)));
+				typeof(AutoSizeListView).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(list, new object[] { m });
+				list.ContextMenuStrip.Close();
+
+				Assert.Equal(onHeader ? new Point(-5, 300) : (Point?)null, location);
+				Assert.Equal(!onHeader, itemMenu);
+			}
+		}
+
+		[Fact]
+		public void AggregationCountsSplitTagsAndAClickFiltersTheList()
+		{
+			var root = catalogue.Value;
+			using (var form = new AggregationForm())
+			{
+				string filter = null;
+				form.FilterActivate += (sender, e) => filter = e.Text;
+				form.Init(root.DataSet.Tables);
+				form.Show();
+				var genres = Find<ScrollableListBox>(form.Controls.Find("format.tags.genre", true)[0].Parent);
+				SummaryTests.WaitFor(() => genres.Visible && genres.Items.Count == 2);
+
+				Assert.Equal(new[] { "Pop=2", "Rock=1" }, genres.Items.Cast<KeyValuePair<string, int>>().Select(item => $"{item.Key}={item.Value}"));
+				genres.SelectedIndex = 1;
+				Invoke(genres, "OnKeyDown", new KeyEventArgs(Keys.Enter));
+				Assert.Equal("format.tags.genre=Rock;", filter);
+				Assert.Equal("a1.mp4", Path.GetFileName(new Filter(root, false).Apply(filter).Single().Field<string>("path")));
+			}
+		}
+
+		[Fact]
+		public void SearchFiltersListTheSavedSearchesAndRunOne()
+		{
+			using (var form = new SearchFiltersForm())
+			{
+				form.Show();
+				var tree = Find<TreeView>(form);
+				Assert.Equal(Settings.Default.searchFilters.Count, tree.Nodes.Count);
+				Assert.Equal("幅>=1920", tree.Nodes[0].Text);
+				Assert.Equal("幅>=1920", SummaryTests.Activate(tree, tree.Nodes[0], handler => form.FilterActivate += handler));
+			}
+		}
+
+		[Fact]
+		public void WordsCountTheWordsOfTheSelectedFilesAndSearchOne()
+		{
+			var root = catalogue.Value;
+			using (var form = new WordsForm())
+			{
+				string filter = null;
+				form.FilterActivate += (sender, e) => filter = e.Text;
+				form.Init(root.DataSet.Relations);
+				// Before the pane has the focus, which keeps its list.
+				form.SetContents(null, new DataRowsEventArgs(root.Rows.Cast<DataRow>().ToList()));
+				form.Show();
+				var words = Find<CountListBox>(form);
+				SummaryTests.WaitFor(() => words.Visible && words.Items.Count == 3);
+				Assert.Equal(new KeyValuePair<string, int>("Beta", 2), words.Items[0]);
+
+				Find<ToolStrip>(form).Items.OfType<StretchComboBox>().Single().Text = "/^g/";
+				SummaryTests.WaitFor(() => words.Items.Count == 1);
+				words.SelectedIndex = 0;
+				Invoke(words, "OnKeyDown", new KeyEventArgs(Keys.Enter));
+				Assert.Equal("Gamma", filter);
+			}
+		}
+
+		[Fact]
+		public void ThumbnailsShowTheFramesAndPlayFromTheChosenTime()
+		{
+			var root = catalogue.Value;
+			var row = root.Rows[1];
+			string path = row.Field<string>("path"), played = Path.Combine(TestWorkspace.Enter(), "played.txt"), player = Path.Combine(TestWorkspace.Enter(), "player.sh");
+			File.WriteAllText(player, $"#!/bin/sh\necho \"$@\" > \"{played}\"\n");
+			System.Diagnostics.Process.Start("chmod", $"+x \"{player}\"").WaitForExit();
+			File.Delete(played);
+			var (playbackApp, thumbTraditional) = (Settings.Default.playbackApp, Settings.Default.thumbTraditional);
+			using (var form = new ThumbnailsForm())
+			{
+				try
+				{
+					DataRow reading = null;
+					form.ReadingNeeded += (sender, e) => reading = e.Row;
+					form.Show();
+					form.SetContent(null, new DataRowsEventArgs(new[] { row }));
+					Assert.Same(row, reading);
+
+					// The media list reads the frames with ffmpeg and adds the row.
+					Settings.Default.thumbTraditional = true;
+					int id = row.Field<int>("id");
+					var thumbnails = Thumbnails.Read(path, id, row.GetData<double?>("format.duration").Value, out _);
+					root.ChildRelations["thumbnails"].ChildTable.AddRow(id, thumbnails).AcceptChangesEx();
+					var list = Find<ThumbnailsListView>(form);
+					var images = (Image[])typeof(ThumbnailsListView).GetField("images", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(list);
+					SummaryTests.WaitFor(() => list.Visible && images.All(image => image != null));
+					Assert.Equal(Settings.Default.thumbCount, list.Items.Count);
+					// The frame times are kept in the images; without them no tile can be played.
+					Assert.DoesNotContain(double.NaN, images.Select(image => (double)image.Tag));
+
+					Settings.Default.playbackApp = player;
+					list.Items[1].Selected = true;
+					Invoke(list, "OnItemActivate", EventArgs.Empty);
+					SummaryTests.WaitFor(() => File.Exists(played) && new FileInfo(played).Length > 0);
+					Assert.Equal($"--start-time={images[1].Tag} {path}\n", File.ReadAllText(played));
+				}
+				finally
+				{
+					(Settings.Default.playbackApp, Settings.Default.thumbTraditional) = (playbackApp, thumbTraditional);
+				}
+			}
+		}
+
+		[Fact]
+		public void PreferencesApplyChangesTheSettings()
+		{
+			var settings = Settings.Default;
+			var (fileTypes, thumbCount) = (settings.fileTypes, settings.thumbCount);
+			try
+			{
+				using (var owner = new Form())
+				using (var form = new PreferencesForm())
+				{
+					owner.Show();
+					form.Show(owner);
+					SummaryTests.WaitFor(() => form.Visible);
+					Application.DoEvents();
+					Find<TextBox>(form, "fileTypesText").Text = "mp4 .mkv";
+					Find<NumericUpDown>(form, "thumbCountNumber").Value = 12;
+					Find<Button>(form, "applyButton").PerformClick();
+					Assert.Equal((".mp4, .mkv", 12), (settings.fileTypes, settings.thumbCount));
+				}
+			}
+			finally
+			{
+				(settings.fileTypes, settings.thumbCount) = (fileTypes, thumbCount);
+			}
+		}
+	}
+}
