@@ -9,6 +9,8 @@ work=$(mkdir -p "${1:-$top/run}" && cd "${1:-$top/run}" && pwd)
 dotnet build "$top/src/Alledor.csproj" -o "$top/src/bin/start"
 ln -sfn "$(dirname "$(command -v ffprobe)")" "$work/ffmpeg"
 export PATH="$top/stubs/bin:$PATH"
+# Mono's X input method handling crashes on some keys.
+export MONO_WINFORMS_XIM_STYLE=disabled
 cd "$work"
 if [ -n "${DISPLAY:-}" ]; then
 	exec mono "$top/src/bin/start/Alledor.exe"

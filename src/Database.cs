@@ -448,7 +448,7 @@ namespace Alledor
         /// <summary>
         /// Each table needs &lt;name&gt;.xsd and &lt;name&gt;.xml in the db folder;
         /// &lt;name&gt;_errors.xml is optional. Schema and XML errors are rethrown as
-        /// CustomException naming the file and line.
+        /// CustomException naming the file and line, damaged values as one naming the table.
         /// </summary>
         private static void LoadFromFile(DataTableCollection tables, ProgressForm progress)
         {
@@ -478,6 +478,11 @@ namespace Alledor
                 catch (XmlException ex)
                 {
                     throw new CustomException($"{ex.Message}\n\nfile: {xmlFile}\nline: {ex.LineNumber}");
+                }
+                catch (SystemException ex) when (ex is FormatException || ex is IndexOutOfRangeException || ex is ConstraintException)
+                {
+                    // A bad value or duplicate key in the XML, or a bad row index in the errors file.
+                    throw new CustomException($"{ex.Message}\n\ntable: {table.TableName}");
                 }
 
                 progress.Increment();

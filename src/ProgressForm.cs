@@ -86,7 +86,9 @@ namespace Alledor
 			if (!finished)
 			{
 				finished = true;
-				base.Close();
+				// The dialog is always modal, and a result ends it even while another dialog has
+				// disabled it: Mono drops a Close sent then, and the dialog would stay up for good.
+				DialogResult = DialogResult.OK;
 			}
 		}
 

@@ -38,6 +38,14 @@ namespace Alledor
 			return size;
 		}
 
+		protected override void OnBoundsChanged()
+		{
+			// Mono does not resize the hosted combo box with the item, which leaves its text area a
+			// few pixels wide.
+			Control.Width = Width;
+			base.OnBoundsChanged();
+		}
+
 		protected override bool ProcessDialogKey(Keys keyData)
 		{
 			// Ctrl+Tab and Ctrl+Shift+Tab move focus out of the toolbar to the controls of the

@@ -249,10 +249,16 @@ namespace Alledor
                     }
                 }
                 // Reached after a timeout break or after the last run; only a process still
-                // running is killed.
+                // running is killed. One that ends between the check and Kill makes Kill throw.
                 if (!process.HasExited)
                 {
-                    process.Kill();
+                    try
+                    {
+                        process.Kill();
+                    }
+                    catch (SystemException ex) when (ex is Win32Exception || ex is InvalidOperationException)
+                    {
+                    }
                 }
             }
             return builder.ToString().TrimEnd();
@@ -261,8 +267,10 @@ namespace Alledor
         public static void Delete(DataRow thumbnailsRow)
         {
             int rootId = thumbnailsRow.GetDataEx<int>("file_id");
-            thumbnailsRow.Table.RemoveRow(thumbnailsRow);
+            // The folder goes first: removing the row makes the list read the frames again, and
+            // that read must not meet this deletion in the same folder.
             DeleteDirectory(rootId);
+            thumbnailsRow.Table.RemoveRow(thumbnailsRow);
         }
 
         private static void DeleteDirectory(int rootId)

@@ -156,7 +156,6 @@ namespace Alledor
 			var info = isMono
 				? new ListViewHitTestInfo(Items.Cast<ListViewItem>().FirstOrDefault(item => new Rectangle(item.Position, TileSize).Contains(e.Location)), null, ListViewHitTestLocations.None)
 				: HitTest(e.Location);
-			Console.Error.WriteLine($"DBG move {e.Location} item={info.Item?.Index} hot={hotItem?.Index}");
 
 			// Only the tiles losing and gaining hover are repainted, not the whole grid.
 			if (info.Item != hotItem)
@@ -213,7 +212,6 @@ namespace Alledor
 			if (isMono) e = new DrawListViewItemEventArgs(e.Graphics, e.Item, new Rectangle(e.Item.Position, TileSize), e.ItemIndex, Focused ? e.State : e.State & ~ListViewItemStates.Focused);
 
 			base.OnDrawItem(e);
-			Console.Error.WriteLine($"DBG draw {e.ItemIndex} {e.Bounds} hot={e.Item == hotItem} focused={e.Item.Focused} lvFocused={Focused}");
 
 			var imageBounds = thumbnails.GetImageBounds(e.Bounds.Size);
 			imageBounds.Offset(e.Bounds.Location);
@@ -349,10 +347,10 @@ namespace Alledor
 		{
 			// Mono's list moves the focus on the arrow keys in here, before ProcessCmdKey steps it
 			// once more, so there Left and Right go to ProcessCmdKey alone.
-			var keyCode = (Keys)(int)msg.WParam & Keys.KeyCode;
-			if (isMono && msg.Msg == WM_KEYDOWN && (keyCode == Keys.Left || keyCode == Keys.Right))
+			if (isMono && msg.Msg == WM_KEYDOWN)
 			{
-				return ProcessCmdKey(ref msg, keyCode | ModifierKeys);
+				var keyCode = (Keys)(int)msg.WParam & Keys.KeyCode;
+				if (keyCode == Keys.Left || keyCode == Keys.Right) return ProcessCmdKey(ref msg, keyCode | ModifierKeys);
 			}
 
 			return base.PreProcessMessage(ref msg);

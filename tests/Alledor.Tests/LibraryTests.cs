@@ -32,8 +32,18 @@ namespace Alledor.Tests
 			media.ItemSelected += delegate { };
 			library.Show();
 			media.Show();
-			var init = media.Init(root);
-			MediaListTests.WaitFor(() => init.IsCompleted);
+			try
+			{
+				var init = media.Init(root);
+				MediaListTests.WaitFor(() => init.IsCompleted);
+			}
+			catch
+			{
+				// A failed start leaves no window for a later test to take for its dialog.
+				media.Dispose();
+				library.Dispose();
+				throw;
+			}
 			return (library, media, root);
 		}
 

@@ -15,11 +15,17 @@ namespace Alledor.Tests
 			return Database.Create(null);
 		}
 
+		/// <summary>
+		/// The program's db folder. It is fixed against the current directory when Database is first
+		/// used, which need not be the working folder a test entered.
+		/// </summary>
+		internal static DirectoryInfo Db => (DirectoryInfo)typeof(Database).GetField("dbDirectory", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+
 		/// <summary>Deletes the db folder, and refreshes the program's cached view of it.</summary>
 		internal static void DeleteDb()
 		{
 			TestWorkspace.Enter();
-			var db = (DirectoryInfo)typeof(Database).GetField("dbDirectory", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+			var db = Db;
 			if (Directory.Exists(db.FullName)) Directory.Delete(db.FullName, true);
 			db.Refresh();
 		}

@@ -297,9 +297,18 @@ namespace Alledor.Tests
 				File.WriteAllText(Path.Combine(folder, name + ".mp4"), new string('x', size));
 			}
 			var (library, media, root) = LibraryTests.ShowLibrary();
-			var added = library.AddDirectories(new[] { folder });
 			var grid = LibraryTests.Field<MediaDataGridView>(media, "dataGridView");
-			WaitFor(() => added.IsCompleted && grid.RowCount == 3);
+			try
+			{
+				var added = library.AddDirectories(new[] { folder });
+				WaitFor(() => added.IsCompleted && grid.RowCount == 3);
+			}
+			catch
+			{
+				media.Dispose();
+				library.Dispose();
+				throw;
+			}
 			return (library, media, grid, folder);
 		}
 

@@ -1,3 +1,6 @@
+using System;
+using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -34,6 +37,37 @@ namespace Alledor.Tests
 			progress.Increment();
 			progress.Close();
 			Assert.True(progress.Canceled);
+		}
+
+		[Fact]
+		public void TheWorkersCloseEndsTheDialogEvenWhileAMessageBoxIsUp()
+		{
+			var closed = false;
+			using (var owner = new Form())
+			using (var progress = new ProgressForm(steps: 1))
+			{
+				progress.FormClosed += (sender, e) => closed = true;
+				progress.HandleCreated += async (sender, e) =>
+				{
+					await Task.Run(() =>
+					{
+						Form box = null;
+						progress.BeginInvoke((MethodInvoker)(() => MessageBox.Show("busy")));
+						SpinWait.SpinUntil(() => (box = (Form)progress.Invoke((Func<Form>)(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal && form != progress)))) != null);
+						progress.Close();
+						// Returns once the Close posted before it has run, while the box disables the dialog.
+						progress.Invoke((MethodInvoker)delegate { });
+						progress.Invoke((MethodInvoker)box.Close);
+						// A dialog still up after 5 s is hidden, which ends it: the test fails rather than hangs.
+						if (!SpinWait.SpinUntil(() => closed, 5000))
+						{
+							progress.Invoke((MethodInvoker)(() => progress.Visible = false));
+						}
+					});
+				};
+				progress.ShowDialog(owner: owner, closeOnFinish: false);
+			}
+			Assert.True(closed);
 		}
 	}
 }

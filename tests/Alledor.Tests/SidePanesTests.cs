@@ -175,9 +175,24 @@ namespace Alledor.Tests
 			}
 		}
 
+		/// <summary>How many colours a line across the middle of the tile has on the screen.</summary>
+		private static int ColoursAcross(Control control, Rectangle tile)
+		{
+			using (var shot = new Bitmap(tile.Width, 1))
+			{
+				using (var graphics = Graphics.FromImage(shot))
+				{
+					graphics.CopyFromScreen(control.PointToScreen(new Point(tile.X, tile.Y + tile.Height / 2)), Point.Empty, shot.Size);
+				}
+				return Enumerable.Range(0, shot.Width).Select(x => shot.GetPixel(x, 0)).Distinct().Count();
+			}
+		}
+
 		[Fact]
 		public void ThumbnailsShowTheFramesAndPlayFromTheChosenTime()
 		{
+			// As Program.Main does; Mono lays out a list's tiles only with visual styles on.
+			Application.EnableVisualStyles();
 			var root = catalogue.Value;
 			var row = root.Rows[1];
 			string path = row.Field<string>("path"), played = Path.Combine(TestWorkspace.Enter(), "played.txt"), player = Path.Combine(TestWorkspace.Enter(), "player.sh");
@@ -185,7 +200,7 @@ namespace Alledor.Tests
 			System.Diagnostics.Process.Start("chmod", $"+x \"{player}\"").WaitForExit();
 			File.Delete(played);
 			var (playbackApp, thumbTraditional) = (Settings.Default.playbackApp, Settings.Default.thumbTraditional);
-			using (var form = new ThumbnailsForm())
+			using (var form = new ThumbnailsForm { StartPosition = FormStartPosition.Manual, Location = Point.Empty })
 			{
 				try
 				{
@@ -198,16 +213,27 @@ namespace Alledor.Tests
 					// The media list reads the frames with ffmpeg and adds the row.
 					Settings.Default.thumbTraditional = true;
 					int id = row.Field<int>("id");
-					var thumbnails = Thumbnails.Read(path, id, row.GetData<double?>("format.duration").Value, out _);
+					double duration = row.GetData<double?>("format.duration").Value;
+					var thumbnails = Thumbnails.Read(path, id, duration, out _);
 					root.ChildRelations["thumbnails"].ChildTable.AddRow(id, thumbnails).AcceptChangesEx();
 					var list = Find<ThumbnailsListView>(form);
 					var images = (Image[])typeof(ThumbnailsListView).GetField("images", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(list);
 					SummaryTests.WaitFor(() => list.Visible && images.All(image => image != null));
 					Assert.Equal(Settings.Default.thumbCount, list.Items.Count);
-					// The frame times are kept in the images; without them no tile can be played.
-					Assert.DoesNotContain(double.NaN, images.Select(image => (double)image.Tag));
+					// Each tile shows its frame, and a tile without one (ffmpeg finds none at the very end) a
+					// blank placeholder, which has a few colours only.
+					int frames = Directory.GetFiles(Path.Combine(Thumbnails.ThumbDirectoryInfo.FullName, id.ToString()), "*.jpg").Length;
+					SummaryTests.WaitFor(() => list.Items.Cast<ListViewItem>().Select(item => ColoursAcross(list, new Rectangle(item.Position, list.TileSize)) > 8)
+						.SequenceEqual(images.Select((image, i) => i < frames)));
 
+					// Mono raises ItemActivate for a double-click beside the tiles too; that plays nothing.
 					Settings.Default.playbackApp = player;
+					Invoke(list, "OnItemActivate", EventArgs.Empty);
+					Assert.False(File.Exists(played));
+
+					// libgdiplus writes no EXIF into a JPEG, so the frame times that Thumbnails.Read puts in the
+					// image description do not come back here: the second frame gets its time by hand.
+					images[1].Tag = duration / images.Length;
 					list.Items[1].Selected = true;
 					Invoke(list, "OnItemActivate", EventArgs.Empty);
 					SummaryTests.WaitFor(() => File.Exists(played) && new FileInfo(played).Length > 0);

@@ -48,7 +48,7 @@ namespace Alledor.Tests
 		public void AnEditedTagIsWrittenAndReadBack(string column, string xpath, string value)
 		{
 			var log = new List<string>();
-			var form = NewPane(out var rootRow, log);
+			using var form = NewPane(out var rootRow, log);
 			var path = rootRow.GetData<string>("path");
 			PathsEventArgs changed = null;
 			form.Changed += (sender, e) => changed = e;
@@ -70,7 +70,7 @@ namespace Alledor.Tests
 		public void AValueTheFormatCannotHoldBecomesACellErrorAndALogLine()
 		{
 			var log = new List<string>();
-			var form = NewPane(out _, log);
+			using var form = NewPane(out _, log);
 
 			Edit(form, "format.tags.compatible_brands", "foo");
 			Field<ToolStripButton>(form, "writeButton").PerformClick();
@@ -84,7 +84,7 @@ namespace Alledor.Tests
 		[Fact]
 		public void AnEditedFilenameRenamesTheFileAndRaisesMoved()
 		{
-			var form = NewPane(out var rootRow, new List<string>());
+			using var form = NewPane(out var rootRow, new List<string>());
 			var oldPath = rootRow.GetData<string>("path");
 			var newPath = Path.Combine(Path.GetDirectoryName(oldPath), "b.mp4");
 			MovedEventArgs moved = null;
@@ -103,7 +103,7 @@ namespace Alledor.Tests
 		[Fact]
 		public void UndoAndRedoStepThroughTheEdits()
 		{
-			var form = NewPane(out _, new List<string>());
+			using var form = NewPane(out _, new List<string>());
 			var row = Field<DataTable>(form, "table").Rows[0];
 
 			Edit(form, "format.tags.title", "One");
