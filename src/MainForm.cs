@@ -249,7 +249,9 @@ namespace Alledor
 			Properties.Settings.Default.PropertyChanged -= ApplyApplicationSettings;
 			var forms = dockPanel.Contents;
 			// Contents are closed from the last index down, since closing can remove entries from
-			// the collection being walked.
+			// the collection being walked. The focus moves to the panel first: Mono selects the
+			// main form's active control again after each close and throws if it was in that pane.
+			ActiveControl = dockPanel;
 			for (int index = forms.Count - 1; 0 <= index; --index)
 			{
 				((DockContent)forms[index]).Close();

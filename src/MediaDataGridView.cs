@@ -1445,6 +1445,17 @@ namespace Alledor
 
         public void InvalidateRow(DataRow row)
         {
+            // Called from worker threads too. Mono's Invalidate is not thread-safe, so it runs on
+            // the UI thread.
+            if (InvokeRequired)
+            {
+                if (!IsDisposed)
+                {
+                    BeginInvoke((MethodInvoker)(() => InvalidateRow(row)));
+                }
+                return;
+            }
+
             if (Visible && DataSource != null)
             {
                 int rowIndex = ((IList)DataSource).IndexOf(row);
@@ -1471,6 +1482,16 @@ namespace Alledor
         /// </summary>
         private void InvalidateCell(string columnName, DataRow row)
         {
+            // Deletes come from worker threads too; see InvalidateRow.
+            if (InvokeRequired)
+            {
+                if (!IsDisposed)
+                {
+                    BeginInvoke((MethodInvoker)(() => InvalidateCell(columnName, row)));
+                }
+                return;
+            }
+
             DataGridViewColumn viewColumn = Columns[columnName];
             IList dataSource = (IList)DataSource;
             if (viewColumn != null && dataSource != null)
