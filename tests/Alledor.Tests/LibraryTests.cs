@@ -81,6 +81,29 @@ namespace Alledor.Tests
 				Assert.Empty(Paths(root));
 			}
 		}
+		[Fact]
+		public void ShortcutKeysInTheListRunTheContextMenu()
+		{
+			var folder = TestWorkspace.NewFolder("library");
+			var (library, media, root) = ShowLibrary();
+			using (library)
+			using (media)
+			{
+				var added = library.AddDirectories(new[] { folder });
+				MediaListTests.WaitFor(() => added.IsCompleted);
+				var list = Field<ListView>(library, "directoryList");
+				// Under Mono the keys reach the list's KeyDown; Windows takes them as the menu's shortcuts first.
+				Action<Keys> press = keys => typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, new object[] { new KeyEventArgs(keys) });
+				press(Keys.Control | Keys.A);
+				Assert.True(list.Items[0].Selected);
+				using (MediaListTests.AnswerDialogs(MediaListTests.Reply(DialogResult.OK)))
+				{
+					press(Keys.Delete);
+				}
+				Assert.Empty(list.Items);
+			}
+		}
+
 		/// <summary>Raises the base watcher's events, as the file system would, in a given order.</summary>
 		private class Watcher(string path) : MovableFileSystemWatcher(path)
 		{
