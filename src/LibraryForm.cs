@@ -243,12 +243,11 @@ internal class LibraryForm : CmdKeyDockContent
         for (int i = notContainedDirectories.Count - 1; 0 <= i; i--)
         {
             string directory = notContainedDirectories[i];
-            // Strict length comparison means an already registered path equal to a new one is kept
-            // here and replaced below instead.
+            // A path equal to a registered one is dropped as well, so adding a registered folder
+            // again shows the message below.
             if (items.Any(item =>
-                item.Text.Length < directory.Length &&
                 directory.StartsWith(item.Text, fileSystemCaseSensitivity) &&
-                directory[item.Text.Length] == Path.DirectorySeparatorChar))
+                (item.Text.Length == directory.Length || directory[item.Text.Length] == Path.DirectorySeparatorChar)))
             {
                 notContainedDirectories.RemoveAt(i);
             }
@@ -269,8 +268,6 @@ internal class LibraryForm : CmdKeyDockContent
             for (int i = listViewItems.Count - 1; 0 <= i; i--)
             {
                 ListViewItem item = listViewItems[i];
-                // Unlike the checks above, equal length counts as a match, so re-adding a
-                // registered directory replaces its item and watcher.
                 if (notContainedDirectories.Exists(newItem =>
                     item.Text.StartsWith(newItem, fileSystemCaseSensitivity) &&
                     (item.Text.Length == newItem.Length || item.Text[newItem.Length] == Path.DirectorySeparatorChar)))
