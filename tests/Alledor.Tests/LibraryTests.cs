@@ -47,8 +47,9 @@ namespace Alledor.Tests
 			return (library, media, root);
 		}
 
-		internal static IEnumerable<string> Paths(DataTable root) =>
-			root.Rows.Cast<DataRow>().Where(row => row.RowState != DataRowState.Deleted).Select(row => (string)row["path"]).OrderBy(path => path);
+		/// <summary>Read under the catalogue's lock: the watcher's threads remove rows meanwhile.</summary>
+		internal static IEnumerable<string> Paths(DataTable root) => ConcurrentDataSet.Read(() =>
+			root.Rows.Cast<DataRow>().Where(row => row.RowState != DataRowState.Deleted).Select(row => (string)row["path"]).OrderBy(path => path).ToArray());
 
 		[Fact]
 		public void AddedFoldersFillTheListWhichFollowsTheFilesUntilTheFolderIsRemoved()
