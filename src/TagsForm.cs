@@ -49,11 +49,20 @@ namespace Alledor
 			{
 				// The row's edit is ended at once instead of when the row is left, so each changed
 				// cell is one undo step. Mono also reports an edit that changed nothing.
-				if (0 <= e.RowIndex && !Equals(dataGridView[e.ColumnIndex, e.RowIndex].Value, editingValue)
-					&& dataGridView.Rows[e.RowIndex].DataBoundItem is DataRowView view)
+				if (0 <= e.RowIndex && dataGridView.Rows[e.RowIndex].DataBoundItem is DataRowView view)
 				{
-					view.EndEdit();
-					history.Snapshot();
+					// Mono stores a cell left blank as "" where .NET stores DBNull, so passing
+					// through a blank tag would count as a change; it is made DBNull again.
+					var columnName = dataGridView.Columns[e.ColumnIndex].DataPropertyName;
+					if (Equals(view[columnName], string.Empty))
+					{
+						view[columnName] = DBNull.Value;
+					}
+					if (!Equals(view[columnName], editingValue))
+					{
+						view.EndEdit();
+						history.Snapshot();
+					}
 				}
 			};
 			dataGridView.CellBeginEdit += (sender, e) =>

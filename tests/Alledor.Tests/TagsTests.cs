@@ -118,5 +118,18 @@ namespace Alledor.Tests
 			Press(form, Keys.Control | Keys.Y);
 			Assert.Equal("One", row["format.tags.title"]);
 		}
+
+		[Fact]
+		public void ABlankCellLeftBlankIsNoEdit()
+		{
+			using var form = NewPane(out _, new List<string>());
+			var row = Field<DataTable>(form, "table").Rows[0];
+			row["format.tags.title"] = System.DBNull.Value;
+			row.AcceptChanges();
+
+			Edit(form, "format.tags.title", "");
+
+			Assert.Empty(Metadata.Create(row));
+		}
 	}
 }
