@@ -95,6 +95,14 @@ namespace Alledor
 					case Keys.Control | Keys.Y:
 						Redo(this, EventArgs.Empty);
 						return true;
+					case Keys.Control | Keys.C when Type.GetType("Mono.Runtime") != null:
+						// Mono's DataGridView has no Ctrl+C, so the cells' clipboard formats are put
+						// on the clipboard here; .NET's grid does this by itself.
+						if (dataGridView.GetClipboardContent() is DataObject data)
+						{
+							Clipboard.SetDataObject(data);
+						}
+						return true;
 				}
 			}
 			return base.ProcessCmdKey(ref msg, keyData);
