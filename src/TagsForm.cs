@@ -351,6 +351,8 @@ namespace Alledor
 		/// </summary>
 		private void Clear(object sender, EventArgs e)
 		{
+			// Mono throws when the columns are cleared under a cell being typed in.
+			dataGridView.EndEdit();
 			table = new DataTable("tags");
 			// The path identifies the file; it and the format name are read-only, so neither is
 			// metadata nor compared by Verify.

@@ -120,6 +120,19 @@ namespace Alledor.Tests
 		}
 
 		[Fact]
+		public void ClearWhileACellIsBeingTypedInEmptiesThePane()
+		{
+			using var form = NewPane(out _, new List<string>());
+			var grid = Field<DataGridView>(form, "dataGridView");
+			grid.CurrentCell = grid["format.tags.title", 0];
+			grid.BeginEdit(true);
+
+			Field<ToolStripButton>(form, "clearButton").PerformClick();
+
+			Assert.Empty(Field<DataTable>(form, "table").Rows);
+		}
+
+		[Fact]
 		public void ABlankCellLeftBlankIsNoEdit()
 		{
 			using var form = NewPane(out _, new List<string>());
