@@ -67,7 +67,7 @@ namespace Alledor
 			};
 			dataGridView.CellBeginEdit += (sender, e) =>
 			{
-				// Mono begins an edit on any letter key, even the key-up of Ctrl+Z.
+				// Mono begins an edit on any letter key, even with Ctrl held.
 				e.Cancel = ModifierKeys.HasFlag(Keys.Control);
 				editingValue = dataGridView[e.ColumnIndex, e.RowIndex].Value;
 			};
@@ -80,6 +80,18 @@ namespace Alledor
 					dataGridView[e.ColumnIndex, e.RowIndex].ErrorText = view.Row.GetColumnError(columnName);
 				}
 			};
+		}
+
+		protected override bool ProcessKeyPreview(ref Message m)
+		{
+			// Mono's grid also begins an edit on the key-up of a letter, when Ctrl may already be
+			// let go of, so releasing Ctrl+Z could open the cell. Key-ups never begin an edit on .NET.
+			const int WM_KEYUP = 0x0101;
+			if (m.Msg == WM_KEYUP && m.HWnd == dataGridView.Handle && Type.GetType("Mono.Runtime") != null)
+			{
+				return true;
+			}
+			return base.ProcessKeyPreview(ref m);
 		}
 
 		protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
