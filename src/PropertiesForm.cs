@@ -87,6 +87,16 @@ namespace Alledor
 
             this.contentList.Columns.AddRange(columns);
 
+            // Mono's AddRange drops a DisplayIndex set before the columns are added (Windows keeps
+            // it), so the saved order is applied again.
+            if (Type.GetType("Mono.Runtime") != null)
+            {
+                for (int i = 0; i < columns.Length && i < indices.Length; i++)
+                {
+                    columns[i].DisplayIndex = int.Parse(indices[i]);
+                }
+            }
+
             // The handler is attached before Checked is set, so a saved true value also turns on
             // auto sizing.
             this.autoSizeColumnsMenuItem.CheckedChanged += this.AutoSizeColumnHeader;

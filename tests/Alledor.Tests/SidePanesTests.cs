@@ -66,6 +66,26 @@ namespace Alledor.Tests
 		}
 
 		[Fact]
+		public void PropertiesRestoreTheSavedColumnOrder()
+		{
+			string saved = Settings.Default.propertiesColumnIndices;
+			Settings.Default.propertiesColumnIndices = "1, 0";
+			try
+			{
+				using (var form = new PropertiesForm())
+				{
+					form.Show();
+					var columns = Find<AutoSizeListView>(form).Columns.Cast<ColumnHeader>();
+					Assert.Equal(new[] { 1, 0 }, columns.Select(column => column.DisplayIndex));
+				}
+			}
+			finally
+			{
+				Settings.Default.propertiesColumnIndices = saved;
+			}
+		}
+
+		[Fact]
 		public void AutoSizeListViewUpdateShowsTheListAndFillsTheWidth()
 		{
 			using (var form = new Form { ClientSize = new Size(300, 200) })
