@@ -49,16 +49,25 @@ namespace Alledor
 			{
 				// The row's edit is ended at once instead of when the row is left, so each changed
 				// cell is one undo step. Mono also reports an edit that changed nothing.
-				if (0 <= e.RowIndex && !Equals(dataGridView[e.ColumnIndex, e.RowIndex].Value, editingValue)
-					&& dataGridView.Rows[e.RowIndex].DataBoundItem is DataRowView view)
+				if (0 <= e.RowIndex && dataGridView.Rows[e.RowIndex].DataBoundItem is DataRowView view)
 				{
-					view.EndEdit();
-					history.Snapshot();
+					// Mono stores a cell left blank as "" where .NET stores DBNull, so passing
+					// through a blank tag would count as a change; it is made DBNull again.
+					var columnName = dataGridView.Columns[e.ColumnIndex].DataPropertyName;
+					if (Equals(view[columnName], string.Empty))
+					{
+						view[columnName] = DBNull.Value;
+					}
+					if (!Equals(view[columnName], editingValue))
+					{
+						view.EndEdit();
+						history.Snapshot();
+					}
 				}
 			};
 			dataGridView.CellBeginEdit += (sender, e) =>
 			{
-				// Mono begins an edit on any letter key, even the key-up of Ctrl+Z.
+				// Mono begins an edit on any letter key, even with Ctrl held.
 				e.Cancel = ModifierKeys.HasFlag(Keys.Control);
 				editingValue = dataGridView[e.ColumnIndex, e.RowIndex].Value;
 			};
@@ -73,6 +82,18 @@ namespace Alledor
 			};
 		}
 
+		protected override bool ProcessKeyPreview(ref Message m)
+		{
+			// Mono's grid also begins an edit on the key-up of a letter, when Ctrl may already be
+			// let go of, so releasing Ctrl+Z could open the cell. Key-ups never begin an edit on .NET.
+			const int WM_KEYUP = 0x0101;
+			if (m.Msg == WM_KEYUP && m.HWnd == dataGridView.Handle && Type.GetType("Mono.Runtime") != null)
+			{
+				return true;
+			}
+			return base.ProcessKeyPreview(ref m);
+		}
+
 		protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
 		{
 			// A cell being typed in keeps Ctrl+Z and Ctrl+Y for its own text.
@@ -85,6 +106,14 @@ namespace Alledor
 						return true;
 					case Keys.Control | Keys.Y:
 						Redo(this, EventArgs.Empty);
+						return true;
+					case Keys.Control | Keys.C when Type.GetType("Mono.Runtime") != null:
+						// Mono's DataGridView has no Ctrl+C, so the cells' clipboard formats are put
+						// on the clipboard here; .NET's grid does this by itself.
+						if (dataGridView.GetClipboardContent() is DataObject data)
+						{
+							Clipboard.SetDataObject(data);
+						}
 						return true;
 				}
 			}
@@ -334,6 +363,8 @@ namespace Alledor
 		/// </summary>
 		private void Clear(object sender, EventArgs e)
 		{
+			// Mono throws when the columns are cleared under a cell being typed in.
+			dataGridView.EndEdit();
 			table = new DataTable("tags");
 			// The path identifies the file; it and the format name are read-only, so neither is
 			// metadata nor compared by Verify.
