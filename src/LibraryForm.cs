@@ -243,11 +243,12 @@ internal class LibraryForm : CmdKeyDockContent
         for (int i = notContainedDirectories.Count - 1; 0 <= i; i--)
         {
             string directory = notContainedDirectories[i];
-            // A path equal to a registered one is dropped as well, so adding a registered folder
-            // again shows the message below.
+            // Strict length comparison means an already registered path equal to a new one is kept
+            // here and replaced below instead.
             if (items.Any(item =>
+                item.Text.Length < directory.Length &&
                 directory.StartsWith(item.Text, fileSystemCaseSensitivity) &&
-                (item.Text.Length == directory.Length || directory[item.Text.Length] == Path.DirectorySeparatorChar)))
+                directory[item.Text.Length] == Path.DirectorySeparatorChar))
             {
                 notContainedDirectories.RemoveAt(i);
             }
@@ -268,6 +269,8 @@ internal class LibraryForm : CmdKeyDockContent
             for (int i = listViewItems.Count - 1; 0 <= i; i--)
             {
                 ListViewItem item = listViewItems[i];
+                // Unlike the checks above, equal length counts as a match, so re-adding a
+                // registered directory replaces its item and watcher.
                 if (notContainedDirectories.Exists(newItem =>
                     item.Text.StartsWith(newItem, fileSystemCaseSensitivity) &&
                     (item.Text.Length == newItem.Length || item.Text[newItem.Length] == Path.DirectorySeparatorChar)))

@@ -152,7 +152,6 @@ namespace Alledor
 			libraryForm.Sync += mediaForm.SyncFiles;
 			libraryForm.Moved += mediaForm.MoveFile;
 			libraryForm.DirectoriesAdded += directoryFiltersForm.AddDirectories;
-			libraryForm.Sync += directoryFiltersForm.AddDirectories; // a folder missing at start is shown once Sync watches it
 			libraryForm.Deleted += directoryFiltersForm.RemoveDirectories;
 
 			tagsForm.Changed += mediaForm.UpdateMetadata;

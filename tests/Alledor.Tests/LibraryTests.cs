@@ -105,27 +105,6 @@ namespace Alledor.Tests
 			}
 		}
 
-		[Fact]
-		public void AddingARegisteredFolderAgainOnlySaysSo()
-		{
-			var folder = TestWorkspace.NewFolder("library");
-			var (library, media, root) = ShowLibrary();
-			using (library)
-			using (media)
-			{
-				var added = library.AddDirectories(new[] { folder });
-				MediaListTests.WaitFor(() => added.IsCompleted);
-				var captions = new List<string>();
-				using (MediaListTests.AnswerDialogs(MediaListTests.Reply(DialogResult.OK, captions)))
-				{
-					added = library.AddDirectories(new[] { folder });
-					MediaListTests.WaitFor(() => added.IsCompleted);
-				}
-				Assert.Equal(new[] { Properties.Resources.confirm }, captions);
-				Assert.Single(Field<ListView>(library, "directoryList").Items);
-			}
-		}
-
 		/// <summary>Raises the base watcher's events, as the file system would, in a given order.</summary>
 		private class Watcher(string path) : MovableFileSystemWatcher(path)
 		{
