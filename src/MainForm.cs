@@ -249,11 +249,12 @@ namespace Alledor
 			Properties.Settings.Default.PropertyChanged -= ApplyApplicationSettings;
 			var forms = dockPanel.Contents;
 			// Contents are closed from the last index down, since closing can remove entries from
-			// the collection being walked. The focus moves to the panel first: Mono selects the
-			// main form's active control again after each close and throws if it was in that pane.
-			ActiveControl = dockPanel;
+			// the collection being walked. The focus moves to the panel before each close: Mono
+			// selects the main form's active control again after each close and throws if it was
+			// in that pane, and closing a pane can move the focus into another one.
 			for (int index = forms.Count - 1; 0 <= index; --index)
 			{
+				ActiveControl = dockPanel;
 				((DockContent)forms[index]).Close();
 			}
 			preferencesForm.Dispose();
