@@ -56,6 +56,13 @@ namespace Alledor
         {
             base.OnLoad(e);
 
+            // Mono raises Load again when Reset layout moves the pane to another parent; the
+            // columns and the handler are added only the first time.
+            if (this.contentList.Columns.Count != 0)
+            {
+                return;
+            }
+
             var columns = new ColumnHeader[]
             {
                 new ColumnHeader(),

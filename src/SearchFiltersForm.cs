@@ -30,6 +30,8 @@ namespace Alledor
       if (0 < filters.Count)
       {
         filterTree.BeginUpdate();
+        // Mono raises Load again when Reset layout moves the pane to another parent.
+        filterTree.Nodes.Clear();
         foreach (string text in filters)
         {
           string text2 = GetDisplayText(text);
