@@ -1,3 +1,4 @@
+using System;
 using System.Windows.Forms;
 using WeifenLuo.WinFormsUI.Docking;
 
@@ -9,6 +10,34 @@ namespace Alledor
 	/// </summary>
 	internal class CmdKeyDockContent : DockContent
 	{
+		private static readonly bool isMono = Type.GetType("Mono.Runtime") != null;
+		private bool created;
+
+		/// <summary>
+		/// Mono はペインが別の親へ移るたび（レイアウトのリセットなど）にハンドルを作り直しますが、
+		/// 子ウィンドウの重なり順は逆になる（一覧の上に状態表示のラベルが来る）ので、Controls の順に戻します。
+		/// </summary>
+		protected override void OnCreateControl()
+		{
+			base.OnCreateControl();
+			if (created && isMono)
+			{
+				RestoreZOrder(this);
+			}
+			created = true;
+		}
+
+		private static void RestoreZOrder(Control control)
+		{
+			var children = new Control[control.Controls.Count];
+			control.Controls.CopyTo(children, 0);
+			for (int index = children.Length - 1; 0 <= index; --index)
+			{
+				children[index].BringToFront();
+				RestoreZOrder(children[index]);
+			}
+		}
+
 		protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
 		{
 			if (base.ProcessCmdKey(ref msg, keyData))
