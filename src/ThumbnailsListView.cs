@@ -73,6 +73,9 @@ namespace Alledor
 		protected override void OnHandleCreated(EventArgs e)
 		{
 			base.OnHandleCreated(e);
+			// Mono creates the handle again when the pane moves to another parent (Reset layout):
+			// the tiles loaded and the handlers attached the first time are kept.
+			if (isMono && images != null) return;
 
 			// As the thumbnail count is stored in a persistent stroge which may be changed afterwards, 
 			// we cache the count value here
