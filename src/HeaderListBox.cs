@@ -124,10 +124,14 @@ namespace Alledor
 		{
 			base.OnHandleCreated(e);
 
+			// Mono creates the handle again when the pane moves to another parent (Reset layout),
+			// so the handlers that must not run twice are detached first.
+			header.MouseClick -= Header_MouseClick;
 			header.MouseClick += Header_MouseClick;
 			header.MouseEnter += delegate { header.BackColor = hotTrackColor; };
 			header.MouseLeave += delegate { header.ResetBackColor(); };
 
+			listBox.ItemActivate -= ActivateItem;
 			listBox.ItemActivate += ActivateItem;
 
 			if (table != null)
