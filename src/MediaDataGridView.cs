@@ -278,6 +278,12 @@ namespace Alledor
         /// </summary>
         protected override void OnMouseDown(MouseEventArgs e)
         {
+            // Mono's grid moves the current cell and the selection on any button, so a right click
+            // would drop the selection the context menu acts on; Windows does so on the left only.
+            if (e.Button == MouseButtons.Right && Type.GetType("Mono.Runtime") != null)
+            {
+                return;
+            }
             if (IsMultiline && (e.Button & (MouseButtons.Left | MouseButtons.Right)) != 0)
             {
                 HitTestInfo hitTestInfo = HitTest(e.X, e.Y);

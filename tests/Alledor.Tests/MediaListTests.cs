@@ -373,6 +373,12 @@ namespace Alledor.Tests
 				};
 				DataRowsEventArgs edited = null;
 				media.ItemEdit += (sender, e) => edited = e;
+				// A right click on a row keeps the selection the menu acts on.
+				grid.SelectAll();
+				var cell = grid.GetCellDisplayRectangle(0, 0, false);
+				typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)
+					.Invoke(grid, new object[] { new MouseEventArgs(MouseButtons.Right, 1, cell.X + 5, cell.Y + 5, 0) });
+				Assert.Equal(3, grid.SelectedRows.Count);
 				select("a");
 				menu["editMenuItem"].PerformClick();
 				Assert.Equal(new[] { "a" }, edited.Rows.Select(row => (string)row["filename"]));
