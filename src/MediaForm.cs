@@ -1584,6 +1584,8 @@ namespace Alledor
             if (0 < historyLimit
                 && !string.IsNullOrEmpty(trimText) && items.IndexOf(trimText) != 0)
             { // remove duplicated tag
+                int selectedIndex = searchText.SelectedIndex;
+                bool isSelected = 0 <= selectedIndex && (string)items[selectedIndex] == trimText;
                 // The oldest entries are removed first, making room so the list never exceeds
                 // historyLimit.
                 while (historyLimit <= items.Count)
@@ -1591,6 +1593,12 @@ namespace Alledor
                     items.RemoveAt(items.Count - 1);
                 }
                 items.Insert(0, trimText);
+                // Windows moves the selected index down with its item; Mono leaves it on the item
+                // above, and Alt+Left/Right would step from there.
+                if (isSelected && selectedIndex + 1 < items.Count && Type.GetType("Mono.Runtime") != null)
+                {
+                    searchText.SelectedIndex = selectedIndex + 1;
+                }
             }
         }
 

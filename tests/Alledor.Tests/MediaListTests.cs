@@ -424,6 +424,10 @@ namespace Alledor.Tests
 				Press(media, Keys.Alt | Keys.Left);
 				Assert.Equal("b.mp4", search.Text);
 				WaitFor(() => grid.Visible && Names(grid).SequenceEqual(new[] { "b" }));
+				// The step goes to the top of the history, and forward leads back from there.
+				WaitFor(() => search.Items.Count == 3);
+				Press(media, Keys.Alt | Keys.Right);
+				Assert.Equal("C.MP4", search.Text);
 
 				// Words of three letters or more become links; "media" is in every path.
 				search.Text = "zzz media";
