@@ -373,6 +373,12 @@ namespace Alledor.Tests
 				};
 				DataRowsEventArgs edited = null;
 				media.ItemEdit += (sender, e) => edited = e;
+				// A right click on a row keeps the selection the menu acts on.
+				grid.SelectAll();
+				var cell = grid.GetCellDisplayRectangle(0, 0, false);
+				typeof(Control).GetMethod("OnMouseDown", BindingFlags.NonPublic | BindingFlags.Instance)
+					.Invoke(grid, new object[] { new MouseEventArgs(MouseButtons.Right, 1, cell.X + 5, cell.Y + 5, 0) });
+				Assert.Equal(3, grid.SelectedRows.Count);
 				select("a");
 				menu["editMenuItem"].PerformClick();
 				Assert.Equal(new[] { "a" }, edited.Rows.Select(row => (string)row["filename"]));
@@ -418,6 +424,10 @@ namespace Alledor.Tests
 				Press(media, Keys.Alt | Keys.Left);
 				Assert.Equal("b.mp4", search.Text);
 				WaitFor(() => grid.Visible && Names(grid).SequenceEqual(new[] { "b" }));
+				// The step goes to the top of the history, and forward leads back from there.
+				WaitFor(() => search.Items.Count == 3);
+				Press(media, Keys.Alt | Keys.Right);
+				Assert.Equal("C.MP4", search.Text);
 
 				// Words of three letters or more become links; "media" is in every path.
 				search.Text = "zzz media";
