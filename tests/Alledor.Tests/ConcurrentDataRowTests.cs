@@ -49,7 +49,7 @@ namespace Alledor.Tests
 		}
 
 		[Fact]
-		public async Task AReaderWaitsForAWriterThenTimesOut()
+		public void AReaderWaitsForAWriterThenTimesOut()
 		{
 			var root = videoOnly.Value;
 			using (var entered = new ManualResetEventSlim())
@@ -71,7 +71,7 @@ namespace Alledor.Tests
 				{
 					root.Table.RowChanged -= hold;
 					release.Set();
-					await writer;
+					writer.Wait();
 				}
 			}
 		}

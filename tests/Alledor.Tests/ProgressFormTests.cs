@@ -53,7 +53,7 @@ namespace Alledor.Tests
 					{
 						Form box = null;
 						progress.BeginInvoke((MethodInvoker)(() => MessageBox.Show("busy")));
-						SpinWait.SpinUntil(() => (box = (Form)progress.Invoke((Func<Form>)(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal && form != progress)))) != null);
+						SpinWait.SpinUntil(() => (box = (Form)progress.Invoke((Func<Form>)(() => Application.OpenForms.Cast<Form>().FirstOrDefault(form => form.Modal && form.Visible && form != progress)))) != null);
 						progress.Close();
 						// Returns once the Close posted before it has run, while the box disables the dialog.
 						progress.Invoke((MethodInvoker)delegate { });

@@ -4,8 +4,10 @@ using System.IO;
 using Xunit;
 
 // The tests share the process's current directory, which the program resolves db, thumb,
-// user.config and the ffmpeg folder against, so they run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+// user.config and the ffmpeg folder against, so they run one at a time, all on one thread: Mono's
+// WindowsFormsSynchronizationContext posts every await's continuation to the first thread that
+// used Windows Forms, and only that thread's DoEvents runs them.
+[assembly: CollectionBehavior(MaxParallelThreads = 1)]
 
 namespace Alledor.Tests
 {
