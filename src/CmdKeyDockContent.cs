@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows.Forms;
 using WeifenLuo.WinFormsUI.Docking;
 
@@ -43,6 +44,17 @@ namespace Alledor
 			if (base.ProcessCmdKey(ref msg, keyData))
 			{
 				return true;
+			}
+			// Mono registers a menu item's shortcut keys only if they are set before the item joins
+			// its menu, which the designer code does the other way round, so the context menus of
+			// the focused control and its parents are searched here; Windows has run them already.
+			for (var control = isMono ? FromChildHandle(msg.HWnd) : null; control != null && control != this; control = control.Parent)
+			{
+				if (control.ContextMenuStrip?.Items.OfType<ToolStripMenuItem>().FirstOrDefault(item => item.ShortcutKeys == keyData && item.Enabled) is ToolStripMenuItem menuItem)
+				{
+					menuItem.PerformClick();
+					return true;
+				}
 			}
 			return DockPanel?.FindForm() is MainForm mainForm && mainForm.ProcessCmdKeyFromChildForm(msg, keyData);
 		}

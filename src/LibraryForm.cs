@@ -24,17 +24,6 @@ internal class LibraryForm : CmdKeyDockContent
         directoryList.Columns.Add("directory");
         directoryList.HeaderStyle = ColumnHeaderStyle.None;
         directoryList.ListViewItemSorter = new ListViewItemComparer(0, naturalOrder: true);
-        // Mono registers a menu item's shortcut keys only if they are set before the item joins
-        // its menu, which InitializeComponent does the other way round, so Mono passes F5, Delete
-        // and Ctrl+A on to the list; Windows handles them before KeyDown.
-        directoryList.KeyDown += (sender, e) =>
-        {
-            if (contextMenu.Items.OfType<ToolStripMenuItem>().FirstOrDefault(item => item.ShortcutKeys == e.KeyData && item.Enabled) is ToolStripMenuItem menuItem)
-            {
-                menuItem.PerformClick();
-                e.Handled = true;
-            }
-        };
         excludeExt = [".tmp", ".bak", ".TMP"];
         IncludeExt = Settings.Default.fileTypes;
     }

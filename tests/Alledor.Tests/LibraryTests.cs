@@ -93,8 +93,8 @@ namespace Alledor.Tests
 				var added = library.AddDirectories(new[] { folder });
 				MediaListTests.WaitFor(() => added.IsCompleted);
 				var list = Field<ListView>(library, "directoryList");
-				// Under Mono the keys reach the list's KeyDown; Windows takes them as the menu's shortcuts first.
-				Action<Keys> press = keys => typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, new object[] { new KeyEventArgs(keys) });
+				// The keys go the way of a key pressed in the list: up through the pane's ProcessCmdKey.
+				Action<Keys> press = keys => library.GetType().GetMethod("ProcessCmdKey", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(library, new object[] { new Message { HWnd = list.Handle }, keys });
 				press(Keys.Control | Keys.A);
 				Assert.True(list.Items[0].Selected);
 				using (MediaListTests.AnswerDialogs(MediaListTests.Reply(DialogResult.OK)))
