@@ -1625,7 +1625,11 @@ namespace Alledor
             // is running.
             EventHandler redrawThrobber = (e, m) =>
             {
-                dataGridView.Invalidate(throbberBounds);
+                // The animator calls from its own thread, and Mono's Invalidate is not thread-safe.
+                if (!dataGridView.IsDisposed)
+                {
+                    dataGridView.BeginInvoke((MethodInvoker)(() => dataGridView.Invalidate(throbberBounds)));
+                }
             };
             ImageAnimator.Animate(throbber, redrawThrobber);
 

@@ -440,8 +440,8 @@ namespace Alledor
 					cancellationToken.ThrowIfCancellationRequested();
 
 					// The task may finish after the form is closed, and Invalidate on a disposed
-					// control throws.
-					if (!IsDisposed) Invalidate();
+					// control throws. Mono's Invalidate is not thread-safe, so it runs on the UI thread.
+					if (!IsDisposed) BeginInvoke((MethodInvoker)(() => Invalidate()));
 
 				}, tokenSource, tokenSource.Token);  // (taskAction, state, cancellationToken)
 
