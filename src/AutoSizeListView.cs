@@ -51,7 +51,7 @@ namespace Alledor
 				// Under Mono the header of a list shown again can stay unmapped (blank, and a
 				// right-click on it reaches the items) until its layout changes: setting the header
 				// style again does that.
-				if (Type.GetType("Mono.Runtime") != null)
+				if (NativeMethods.IsMono)
 				{
 					ColumnHeaderStyle headerStyle = HeaderStyle;
 					HeaderStyle = ColumnHeaderStyle.None;

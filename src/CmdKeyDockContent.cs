@@ -1,4 +1,3 @@
-using System;
 using System.Linq;
 using System.Windows.Forms;
 using WeifenLuo.WinFormsUI.Docking;
@@ -11,7 +10,6 @@ namespace Alledor
 	/// </summary>
 	internal class CmdKeyDockContent : DockContent
 	{
-		private static readonly bool isMono = Type.GetType("Mono.Runtime") != null;
 		private bool created;
 
 		/// <summary>
@@ -21,7 +19,7 @@ namespace Alledor
 		protected override void OnCreateControl()
 		{
 			base.OnCreateControl();
-			if (created && isMono)
+			if (created && NativeMethods.IsMono)
 			{
 				RestoreZOrder(this);
 			}
@@ -48,7 +46,7 @@ namespace Alledor
 			// Mono registers a menu item's shortcut keys only if they are set before the item joins
 			// its menu, which the designer code does the other way round, so the context menus of
 			// the focused control and its parents are searched here; Windows has run them already.
-			for (var control = isMono ? FromChildHandle(msg.HWnd) : null; control != null && control != this; control = control.Parent)
+			for (var control = NativeMethods.IsMono ? FromChildHandle(msg.HWnd) : null; control != null && control != this; control = control.Parent)
 			{
 				if (control.ContextMenuStrip?.Items.OfType<ToolStripMenuItem>().FirstOrDefault(item => item.ShortcutKeys == keyData && item.Enabled) is ToolStripMenuItem menuItem)
 				{

@@ -280,7 +280,7 @@ namespace Alledor
         {
             // Mono's grid moves the current cell and the selection on any button, so a right click
             // would drop the selection the context menu acts on; Windows does so on the left only.
-            if (e.Button == MouseButtons.Right && Type.GetType("Mono.Runtime") != null)
+            if (e.Button == MouseButtons.Right && NativeMethods.IsMono)
             {
                 return;
             }

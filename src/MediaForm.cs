@@ -1595,7 +1595,7 @@ namespace Alledor
                 items.Insert(0, trimText);
                 // Windows moves the selected index down with its item; Mono leaves it on the item
                 // above, and Alt+Left/Right would step from there.
-                if (isSelected && selectedIndex + 1 < items.Count && Type.GetType("Mono.Runtime") != null)
+                if (isSelected && selectedIndex + 1 < items.Count && NativeMethods.IsMono)
                 {
                     searchText.SelectedIndex = selectedIndex + 1;
                 }

@@ -12,6 +12,11 @@ namespace Alledor
 		public const int SW_RESTORE = 9;
 
 		/// <summary>
+		/// Mono で動いているとき <c>true</c>。
+		/// </summary>
+		public static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
+
+		/// <summary>
 		/// ウィンドウメッセージ。
 		/// </summary>
 		public static class WM

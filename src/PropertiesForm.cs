@@ -96,7 +96,7 @@ namespace Alledor
 
             // Mono's AddRange drops a DisplayIndex set before the columns are added (Windows keeps
             // it), so the saved order is applied again.
-            if (Type.GetType("Mono.Runtime") != null)
+            if (NativeMethods.IsMono)
             {
                 for (int i = 0; i < columns.Length && i < indices.Length; i++)
                 {

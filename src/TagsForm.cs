@@ -87,7 +87,7 @@ namespace Alledor
 			// Mono's grid also begins an edit on the key-up of a letter, when Ctrl may already be
 			// let go of, so releasing Ctrl+Z could open the cell. Key-ups never begin an edit on .NET.
 			const int WM_KEYUP = 0x0101;
-			if (m.Msg == WM_KEYUP && m.HWnd == dataGridView.Handle && Type.GetType("Mono.Runtime") != null)
+			if (m.Msg == WM_KEYUP && m.HWnd == dataGridView.Handle && NativeMethods.IsMono)
 			{
 				return true;
 			}
@@ -107,7 +107,7 @@ namespace Alledor
 					case Keys.Control | Keys.Y:
 						Redo(this, EventArgs.Empty);
 						return true;
-					case Keys.Control | Keys.C when Type.GetType("Mono.Runtime") != null:
+					case Keys.Control | Keys.C when NativeMethods.IsMono:
 						// Mono's DataGridView has no Ctrl+C, so the cells' clipboard formats are put
 						// on the clipboard here; .NET's grid does this by itself.
 						if (dataGridView.GetClipboardContent() is DataObject data)

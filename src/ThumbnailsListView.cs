@@ -20,8 +20,6 @@ namespace Alledor
 		const int TIMEOUT = -1;
 		const int WM_KEYDOWN = 0x0100;
 
-		static readonly bool isMono = Type.GetType("Mono.Runtime") != null;
-
 
 		// Variables
 
@@ -59,7 +57,7 @@ namespace Alledor
 
 			// Mono repaints a tile only within its item bounds, which leave out the tile size there,
 			// so what restyles a tile repaints the whole grid.
-			if (isMono)
+			if (NativeMethods.IsMono)
 			{
 				GotFocus += (sender, e) => Invalidate();
 				LostFocus += (sender, e) => Invalidate();
@@ -75,7 +73,7 @@ namespace Alledor
 			base.OnHandleCreated(e);
 			// Mono creates the handle again when the pane moves to another parent (Reset layout):
 			// the tiles loaded and the handlers attached the first time are kept.
-			if (isMono && images != null) return;
+			if (NativeMethods.IsMono && images != null) return;
 
 			// As the thumbnail count is stored in a persistent stroge which may be changed afterwards, 
 			// we cache the count value here
@@ -156,7 +154,7 @@ namespace Alledor
 
 			// Mono hit-tests by the item bounds, which leave out the tile size there, so the tiles
 			// are searched instead.
-			var info = isMono
+			var info = NativeMethods.IsMono
 				? new ListViewHitTestInfo(Items.Cast<ListViewItem>().FirstOrDefault(item => new Rectangle(item.Position, TileSize).Contains(e.Location)), null, ListViewHitTestLocations.None)
 				: HitTest(e.Location);
 
@@ -211,8 +209,8 @@ namespace Alledor
 			// Under Mono an inner child of the list draws the items in its own paint, which never
 			// passes this WndProc, with bounds that leave out the tile size and a focus state that
 			// ignores whether the list has the focus.
-			if (!inWmPaint && !isMono) return;
-			if (isMono) e = new DrawListViewItemEventArgs(e.Graphics, e.Item, new Rectangle(e.Item.Position, TileSize), e.ItemIndex, Focused ? e.State : e.State & ~ListViewItemStates.Focused);
+			if (!inWmPaint && !NativeMethods.IsMono) return;
+			if (NativeMethods.IsMono) e = new DrawListViewItemEventArgs(e.Graphics, e.Item, new Rectangle(e.Item.Position, TileSize), e.ItemIndex, Focused ? e.State : e.State & ~ListViewItemStates.Focused);
 
 			base.OnDrawItem(e);
 
@@ -350,7 +348,7 @@ namespace Alledor
 		{
 			// Mono's list moves the focus on the arrow keys in here, before ProcessCmdKey steps it
 			// once more, so there Left and Right go to ProcessCmdKey alone.
-			if (isMono && msg.Msg == WM_KEYDOWN)
+			if (NativeMethods.IsMono && msg.Msg == WM_KEYDOWN)
 			{
 				var keyCode = (Keys)(int)msg.WParam & Keys.KeyCode;
 				if (keyCode == Keys.Left || keyCode == Keys.Right) return ProcessCmdKey(ref msg, keyCode | ModifierKeys);
@@ -490,7 +488,7 @@ namespace Alledor
 
 			// Under Mono the list keeps a vertical scroll bar's width free and leaves 4 px across and
 			// 22 px down between tiles, so the tiles shrink by that to keep their columns and rows.
-			if (isMono)
+			if (NativeMethods.IsMono)
 			{
 				width = (containerSize.Width - SystemInformation.VerticalScrollBarWidth + 4) / (containerSize.Width / width) - 4;
 				height = (containerSize.Height + 22) / (containerSize.Height / height) - 22;
