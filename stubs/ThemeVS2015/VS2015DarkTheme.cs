@@ -4,20 +4,16 @@ using System.Drawing;
 
 namespace WeifenLuo.WinFormsUI.Docking
 {
-	public class VS2015DarkTheme : ThemeBase
+	public class VS2015DarkTheme : PlainTheme
 	{
 		public VS2015DarkTheme()
-		{
-			var palette = new PlainPalette(
+			: base(new PlainPalette(
 				background: Color.FromArgb(0x2D, 0x2D, 0x30),
 				text: Color.FromArgb(0xF1, 0xF1, 0xF1),
 				accent: Color.FromArgb(0x00, 0x7A, 0xCC),
 				selected: Color.FromArgb(0x3F, 0x3F, 0x46),
-				border: Color.FromArgb(0x3F, 0x3F, 0x46));
-			Skin = new DockPanelSkin();
-			ColorPalette = new DockPanelColorPalette(palette);
-			ToolStripRenderer = new PlainToolStripRenderer(palette);
-			PlainFactory.SetTo(Extender);
+				border: Color.FromArgb(0x3F, 0x3F, 0x46)))
+		{
 		}
 	}
 }

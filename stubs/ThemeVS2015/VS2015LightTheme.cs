@@ -4,20 +4,16 @@ using System.Drawing;
 
 namespace WeifenLuo.WinFormsUI.Docking
 {
-	public class VS2015LightTheme : ThemeBase
+	public class VS2015LightTheme : PlainTheme
 	{
 		public VS2015LightTheme()
-		{
-			var palette = new PlainPalette(
+			: base(new PlainPalette(
 				background: Color.FromArgb(0xEE, 0xEE, 0xF2),
 				text: Color.FromArgb(0x1E, 0x1E, 0x1E),
 				accent: Color.FromArgb(0x00, 0x7A, 0xCC),
 				selected: Color.FromArgb(0xCC, 0xCE, 0xDB),
-				border: Color.FromArgb(0xCC, 0xCE, 0xDB));
-			Skin = new DockPanelSkin();
-			ColorPalette = new DockPanelColorPalette(palette);
-			ToolStripRenderer = new PlainToolStripRenderer(palette);
-			PlainFactory.SetTo(Extender);
+				border: Color.FromArgb(0xCC, 0xCE, 0xDB)))
+		{
 		}
 	}
 }
