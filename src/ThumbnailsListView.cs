@@ -208,8 +208,9 @@ namespace Alledor
 			// Ignore default drawing. Never call the base method, which calls Graphics.Dispose()
 			// Under Mono an inner child of the list draws the items in its own paint, which never
 			// passes this WndProc, with bounds that leave out the tile size and a focus state that
-			// ignores whether the list has the focus.
-			if (!inWmPaint && !NativeMethods.IsMono) return;
+			// ignores whether the list has the focus, and from the time the tiles exist, before the
+			// list has thumbnails.
+			if (NativeMethods.IsMono ? thumbnails == null : !inWmPaint) return;
 			if (NativeMethods.IsMono) e = new DrawListViewItemEventArgs(e.Graphics, e.Item, new Rectangle(e.Item.Position, TileSize), e.ItemIndex, Focused ? e.State : e.State & ~ListViewItemStates.Focused);
 
 			base.OnDrawItem(e);

@@ -229,6 +229,12 @@ namespace Alledor.Tests
 					form.Show();
 					form.SetContent(null, new DataRowsEventArgs(new[] { row }));
 					Assert.Same(row, reading);
+					// Mono may draw a tile before the list has thumbnails: it draws nothing.
+					var list = Find<ThumbnailsListView>(form);
+					using (var graphics = list.CreateGraphics())
+					{
+						Invoke(list, "OnDrawItem", new DrawListViewItemEventArgs(graphics, list.Items[0], list.Items[0].Bounds, 0, 0));
+					}
 
 					// The media list reads the frames with ffmpeg and adds the row.
 					Settings.Default.thumbTraditional = true;
@@ -236,7 +242,6 @@ namespace Alledor.Tests
 					double duration = row.GetData<double?>("format.duration").Value;
 					var thumbnails = Thumbnails.Read(path, id, duration, out _);
 					root.ChildRelations["thumbnails"].ChildTable.AddRow(id, thumbnails).AcceptChangesEx();
-					var list = Find<ThumbnailsListView>(form);
 					var images = (Image[])typeof(ThumbnailsListView).GetField("images", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(list);
 					SummaryTests.WaitFor(() => list.Visible && images.All(image => image != null));
 					Assert.Equal(Settings.Default.thumbCount, list.Items.Count);
