@@ -49,6 +49,13 @@ namespace Alledor
 			return size;
 		}
 
+		protected override void OnBoundsChanged()
+		{
+			// Mono does not resize the hosted text box with the item.
+			Control.Width = Width;
+			base.OnBoundsChanged();
+		}
+
 		protected override bool ProcessDialogKey(Keys keyData)
 		{
 			// Ctrl+Tab (with Shift to reverse) moves focus out of the tool strip to a neighbouring

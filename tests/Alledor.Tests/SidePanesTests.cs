@@ -56,7 +56,9 @@ namespace Alledor.Tests
 				var title = list.Items["format.tags.title"];
 				Assert.Equal(new[] { "tags.title (タイトル)", "Alpha Beta", "format" }, new[] { title.Text, title.SubItems[1].Text, title.Group.Header });
 
-				Find<ToolStrip>(form).Items.OfType<StretchTextBox>().Single().Text = "タイトル";
+				var search = Find<ToolStrip>(form).Items.OfType<StretchTextBox>().Single();
+				Assert.Equal(search.Width, search.Control.Width);
+				search.Text = "タイトル";
 				SummaryTests.WaitFor(() => list.Items.Count == 1);
 				list.Items[0].Selected = true;
 				list.ContextMenuStrip.Show(list, Point.Empty);
