@@ -139,7 +139,10 @@ namespace Alledor
 				var prefix = table.ParentRelations.Count == 0 ? string.Empty : name + ".";
 				foreach (DataColumn column in table.Columns)
 				{
-					int empty = rows.Count(row => row.IsNull(column));
+					// Filter reads EMPTY of a thumbnails column as no thumb/<file_id> folder.
+					int empty = column.DataType == typeof(Thumbnails)
+						? new Filter(table, false).Apply(prefix + column.ColumnName + "=EMPTY").Count()
+						: rows.Count(row => row.IsNull(column));
 					counts.Add((name, prefix + column.ColumnName + "!=EMPTY", rows.Length - empty));
 					counts.Add((name, prefix + column.ColumnName + "=EMPTY", empty));
 				}

@@ -20,6 +20,12 @@ namespace Alledor.Tests
 			AddFile(root, TestWorkspace.MakeMedia(dir, "v.mp4", "-f lavfi -i testsrc=duration=1"));
 			File.WriteAllText(Path.Combine(dir, "broken.mp4"), "not media");
 			AddFile(root, Path.Combine(dir, "broken.mp4"));
+			// v.mp4 has a frames folder; av.mp4 has a thumbnails value but no folder.
+			var ids = root.Rows.Cast<DataRow>().Select(row => row.Field<int>("id")).ToArray();
+			var noFrames = Path.Combine(Thumbnails.ThumbDirectoryInfo.FullName, ids[0].ToString());
+			if (Directory.Exists(noFrames)) Directory.Delete(noFrames, true);
+			Thumbnails.ThumbDirectoryInfo.CreateSubdirectory(ids[1].ToString());
+			foreach (int id in ids.Take(2)) root.DataSet.Tables["thumbnails"].AddRow(id, Thumbnails.Empty).AcceptChangesEx();
 			return root;
 		});
 
@@ -59,6 +65,7 @@ namespace Alledor.Tests
 		[InlineData("format.tags", "format.tags.title=EMPTY", 1, "v.mp4")]
 		[InlineData("format.tags", "format.tags.title!=EMPTY", 1, "av.mp4")]
 		[InlineData("video", "video.codec_name!=EMPTY", 2, "av.mp4,v.mp4")]
+		[InlineData("thumbnails", "thumbnails.images!=EMPTY", 1, "v.mp4")]
 		public void EntryShowsItsCountAndFiltersItsFiles(string table, string searchText, int count, string files)
 		{
 			var root = catalogue.Value;
