@@ -63,7 +63,8 @@ namespace Alledor
 			{
 				return Clipboard.GetText();
 			}
-			catch (ExternalException)
+			// Mono throws other exceptions for an owner whose data it can't read.
+			catch (Exception e) when (e is ExternalException || NativeMethods.IsMono)
 			{
 				return text;
 			}

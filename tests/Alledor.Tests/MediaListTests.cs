@@ -225,6 +225,30 @@ namespace Alledor.Tests
 			}
 		}
 
+		[Fact]
+		public void ClipboardWatcherKeepsTheLastTextWhileMonoCannotReadTheClipboard()
+		{
+			using (var form = new Form())
+			{
+				form.Show();
+				// After a copy from the program, Mono takes xclip's answer for its own serialized data and throws.
+				Clipboard.SetDataObject(new DataObject("before"), true);
+				var texts = new List<string>();
+				var watcher = new ClipboardWatcher(form);
+				watcher.ClipboardChanged += (sender, e) => texts.Add(e.Text);
+				using (var xclip = Process.Start(new ProcessStartInfo("xclip", "-selection clipboard -t UTF8_STRING") { UseShellExecute = false, RedirectStandardInput = true }))
+				{
+					xclip.StandardInput.Write("unreadable");
+					xclip.StandardInput.Close();
+				}
+				Pump(1500);
+				Clipboard.SetText("after");
+				WaitFor(() => texts.Count == 1);
+				watcher.Dispose();
+				Assert.Equal(new[] { "after" }, texts);
+			}
+		}
+
 		[Theory]
 		[InlineData(DialogResult.Yes, "new", true)]
 		[InlineData(DialogResult.No, "old", true)]
