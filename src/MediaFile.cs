@@ -751,7 +751,8 @@ namespace Alledor
             }
             else if (position == 0)
             {
-                psi = new ProcessStartInfo(file.FullName);
+                // Mono does not run the desktop's opener itself.
+                psi = NativeMethods.IsMono ? new ProcessStartInfo("xdg-open", $"\"{file.FullName}\"") : new ProcessStartInfo(file.FullName);
             }
             else
             {

@@ -288,6 +288,36 @@ namespace Alledor.Tests
 			Assert.Equal(new[] { Resources.failedToOpenDirectory }, captions);
 		}
 
+		[Fact]
+		public void OpenFolderAndPlayWithNoPlayerHandThePathToTheDesktopsOpener()
+		{
+			var folder = TestWorkspace.NewFolder("opener");
+			string opened = Path.Combine(folder, "opened"), file = Path.Combine(folder, "a.mp4"), path = Environment.GetEnvironmentVariable("PATH");
+			File.WriteAllText(Path.Combine(folder, "xdg-open"), $"#!/bin/sh\necho \"$@\" >> \"{opened}\"\n");
+			Process.Start("chmod", $"+x \"{Path.Combine(folder, "xdg-open")}\"").WaitForExit();
+			File.WriteAllText(file, "a");
+			var captions = new List<string>();
+			Environment.SetEnvironmentVariable("PATH", folder + Path.PathSeparator + path);
+			try
+			{
+				using (var form = new Form())
+				using (AnswerDialogs(Reply(DialogResult.OK, captions)))
+				{
+					form.Show();
+					FileManager.OpenDirectory(new FileInfo(file), form);
+					WaitFor(() => File.Exists(opened));
+					Assert.True(MediaFile.Play(file, 0d));
+					WaitFor(() => File.ReadAllLines(opened).Length == 2);
+				}
+			}
+			finally
+			{
+				Environment.SetEnvironmentVariable("PATH", path);
+			}
+			Assert.Equal(new[] { folder, file }, File.ReadAllLines(opened));
+			Assert.Empty(captions);
+		}
+
 		[Theory]
 		[InlineData("renamed", "renamed.mp4", null)]
 		[InlineData("a", "a.mp4", null)]
