@@ -112,7 +112,7 @@ namespace Alledor
 			// whole.
 			int index = fullName.LastIndexOf('.');
 			string columnName = index != -1 ? fullName.Substring(index + 1) : fullName;
-			column = table.Columns[columnName];
+			column = table?.Columns[columnName];
 
 			this.table = table;
 			this.filter = filter;

@@ -147,8 +147,12 @@ namespace Alledor.Tests
 			{
 				string filter = null;
 				form.FilterActivate += (sender, e) => filter = e.Text;
-				form.Init(root.DataSet.Tables);
+				// A column of a table the catalogue does not have gets a box of its own.
+				Settings.Default.aggregationColumns.Add("bogus.thing");
+				try { form.Init(root.DataSet.Tables); }
+				finally { Settings.Default.aggregationColumns.Remove("bogus.thing"); }
 				form.Show();
+				Assert.Single(form.Controls.Find("bogus.thing", true));
 				var genres = Find<ScrollableListBox>(form.Controls.Find("format.tags.genre", true)[0].Parent);
 				SummaryTests.WaitFor(() => genres.Visible && genres.Items.Count == 2);
 
