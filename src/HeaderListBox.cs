@@ -146,6 +146,7 @@ namespace Alledor
 					{
 						MessageBoxEx.Show(this, ex);
 					}
+					table.RowChanging -= UpdateListItem;
 					table.RowChanging += UpdateListItem;
 				}
 				else
@@ -171,6 +172,7 @@ namespace Alledor
 								// the list.
 								items = new ConcurrentDictionary<string, int>();
 								column = col;
+								table.RowChanging -= UpdateListItem;
 								table.RowChanging += UpdateListItem;
 							}
 						}

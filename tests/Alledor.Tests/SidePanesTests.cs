@@ -161,6 +161,16 @@ namespace Alledor.Tests
 				Invoke(genres, "OnKeyDown", new KeyEventArgs(Keys.Enter));
 				Assert.Equal("format.tags.genre=Rock;", filter);
 				Assert.Equal("a1.mp4", Path.GetFileName(new Filter(root, false).Apply(filter).Single().Field<string>("path")));
+
+				// Reset layout creates the box's handle again under Mono; a tag change is still counted once.
+				typeof(Control).GetMethod("RecreateHandle", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(genres.Parent, null);
+				var tags = root.DataSet.Tables[DataRelationTracer.GetTableName("format.tags.genre")].Select("genre = 'Pop'").Single();
+				tags["genre"] = "Rock";
+				tags.AcceptChanges();
+				SummaryTests.WaitFor(() => genres.Items.Cast<KeyValuePair<string, int>>().Any(item => item.Key == "Rock" && item.Value > 1));
+				Assert.Equal(new[] { "Pop=1", "Rock=2" }, genres.Items.Cast<KeyValuePair<string, int>>().Select(item => $"{item.Key}={item.Value}"));
+				tags["genre"] = "Pop";
+				tags.AcceptChanges();
 			}
 		}
 
