@@ -27,9 +27,8 @@ namespace Alledor
 			}
 			try
 			{
-				// The shell opens a folder with its file manager; the handle is not needed. Mono does not
-				// run the desktop's opener itself.
-				using (NativeMethods.IsMono ? Process.Start("xdg-open", $"\"{directory}\"") : Process.Start(directory))
+				// The shell opens a folder with its file manager; the handle is not needed.
+				using (Process.Start(NativeMethods.ShellOpen(directory)))
 				{
 				}
 			}

@@ -751,8 +751,7 @@ namespace Alledor
             }
             else if (position == 0)
             {
-                // Mono does not run the desktop's opener itself.
-                psi = NativeMethods.IsMono ? new ProcessStartInfo("xdg-open", $"\"{file.FullName}\"") : new ProcessStartInfo(file.FullName);
+                psi = NativeMethods.ShellOpen(file.FullName);
             }
             else
             {

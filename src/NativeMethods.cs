@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 
@@ -15,6 +16,13 @@ namespace Alledor
 		/// Mono で動いているとき <c>true</c>。
 		/// </summary>
 		public static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
+
+		/// <summary>
+		/// ファイルやフォルダーを既定のアプリケーションで開く起動情報。Mono はデスクトップのオープナーを
+		/// 自分では起動しないので、xdg-open に渡します。
+		/// </summary>
+		public static ProcessStartInfo ShellOpen(string path) =>
+			IsMono ? new ProcessStartInfo("xdg-open", $"\"{path}\"") : new ProcessStartInfo(path);
 
 		/// <summary>
 		/// ウィンドウメッセージ。
