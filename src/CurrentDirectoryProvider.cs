@@ -137,7 +137,7 @@ namespace Alledor
                     Setting setting = new Setting()
                     {
                         name = value.Name,
-                        value = value.SerializedValue.ToString(),
+                        value = value.SerializedValue?.ToString(),
                         serializeAs = value.Property.SerializeAs
                     };
 
@@ -164,8 +164,9 @@ namespace Alledor
                 using (StreamReader textReader = file.OpenText())
                 using (XmlReader xmlReader = XmlReader.Create(textReader))
                 {
-                    // This matches a setting element at any depth, whatever section it sits in.
-                    while (xmlReader.ReadToFollowing("setting"))
+                    // This matches a setting element at any depth, whatever section it sits in. The
+                    // reader may already stand on the next one, when no whitespace lies between.
+                    while ((xmlReader.NodeType == XmlNodeType.Element && xmlReader.Name == "setting") || xmlReader.ReadToFollowing("setting"))
                     {
                         // Attributes must be read first, because the next call moves the reader
                         // past the element.

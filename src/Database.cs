@@ -4,6 +4,7 @@ using System.Data;
 using System.Globalization;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Xml;
@@ -330,8 +331,9 @@ namespace Alledor
         /// <summary>
         /// Clears the table's flag and watches for the first change that would alter its XML: an
         /// added or deleted row, or an edit to a non-hidden column. That change sets the flag and
-        /// removes all three handlers. The method is only called while the table is flagged, so
-        /// handlers never stack.
+        /// removes all three handlers. The method is only called while the table is flagged; after a
+        /// failed save a table is flagged while still watched, and both sets of handlers then
+        /// remove themselves at the first change.
         /// </summary>
         private void MonitorChanges(DataTable table)
         {
@@ -374,6 +376,7 @@ namespace Alledor
         public void Save(IWin32Window caller)
         {
             var tables = dataSet.Tables;
+            ExceptionDispatchInfo error = null;
             // Two steps per table, one for the copy pass and one for the write pass; 10 tables
             // give 20 steps. Unflagged tables leave a null slot that is skipped when writing but
             // still advances the bar.
@@ -424,6 +427,19 @@ namespace Alledor
 
                             SaveToFile(tables: backup, progress: progress);
                         }
+                        catch (Exception ex) when (ex is TimeoutException || ex is IOException || ex is UnauthorizedAccessException || ex is XmlException)
+                        {
+                            // The copied tables are flagged again, so the next save writes them,
+                            // and the error is thrown to the caller once the dialog is closed.
+                            foreach (var table in backup)
+                            {
+                                if (table != null)
+                                {
+                                    modified[key: table.TableName] = true;
+                                }
+                            }
+                            error = ExceptionDispatchInfo.Capture(ex);
+                        }
                         finally
                         {
                             // Runs even when writing fails: the lock is released and every copy is
@@ -443,6 +459,7 @@ namespace Alledor
                 };
                 progress.ShowDialog(owner: caller, closeOnFinish: false);
             }
+            error?.Throw();
         }
 
         /// <summary>
@@ -477,7 +494,7 @@ namespace Alledor
                 }
                 catch (XmlException ex)
                 {
-                    throw new CustomException($"{ex.Message}\n\nfile: {xmlFile}\nline: {ex.LineNumber}");
+                    throw new CustomException($"{ex.Message}\n\nfile: {new Uri(ex.SourceUri).LocalPath}\nline: {ex.LineNumber}");
                 }
                 catch (SystemException ex) when (ex is FormatException || ex is IndexOutOfRangeException || ex is ConstraintException)
                 {

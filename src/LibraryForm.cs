@@ -613,13 +613,13 @@ internal class LibraryForm : CmdKeyDockContent
         else if (!includeOldName & includeNewName)
         {
             // 旧ファイルの拡張子は検出対象外だが、新ファイルは検出対象の拡張子な場合。
-            string directory = Path.GetDirectoryName(e.FullPath);
+            string directory = ((FileSystemWatcher)sender).Path;
             Watcher_Created(sender, new FileSystemEventArgs(WatcherChangeTypes.Created, directory, e.Name));
         }
         else if (includeOldName && !includeNewName)
         {
             // 旧ファイルの拡張子は検出対象だが、新ファイルは検出対象外の拡張子な場合。
-            string directory = Path.GetDirectoryName(e.OldFullPath);
+            string directory = ((FileSystemWatcher)sender).Path;
             Watcher_Deleted(sender, new FileSystemEventArgs(WatcherChangeTypes.Deleted, directory, e.OldName));
         }
         else

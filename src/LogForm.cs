@@ -45,7 +45,14 @@ namespace Alledor
             {
                 // The append is posted without waiting, so background senders are not blocked by
                 // the UI thread.
-                this.BeginInvoke(method);
+                try
+                {
+                    this.BeginInvoke(method);
+                }
+                catch (InvalidOperationException)
+                {
+                    // The pane was closed after the check above.
+                }
             }
             else
             {

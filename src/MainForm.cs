@@ -186,8 +186,8 @@ namespace Alledor
 			aggregationForm.FilterActivate += setFilterHandler;
 			wordsForm.FilterActivate += setFilterHandler;
 
-			// Restart closes this form before starting the new process. If the close is cancelled,
-			// a second instance still starts.
+			// Restart closes this form before starting the new process, and starts none if the
+			// close is cancelled.
 			preferencesForm.RestartNeeded += Restart;
 			preferencesForm.RegenerateThumbnailsNeeded += (_, __) => database.DeleteThumbnails(this);
 			Properties.Settings.Default.PropertyChanged += ApplyApplicationSettings;
@@ -224,11 +224,11 @@ namespace Alledor
 
 			try
 			{
-				// A TimeoutException from Save cancels the close, so the user can retry instead of
-				// losing the catalogue.
+				// A timeout or a write error from Save cancels the close, so the user can retry
+				// instead of losing the catalogue.
 				database.Save(this);
 			}
-			catch (TimeoutException tae)
+			catch (Exception tae) when (tae is TimeoutException || tae is IOException || tae is UnauthorizedAccessException || tae is XmlException)
 			{
 				MessageBoxEx.Show(this, tae, Properties.Resources.failedToSaveDatabase);
 				e.Cancel = true;
@@ -386,7 +386,7 @@ namespace Alledor
 				{
 					database.Save(this);
 				}
-				catch (TimeoutException tae)
+				catch (Exception tae) when (tae is TimeoutException || tae is IOException || tae is UnauthorizedAccessException || tae is XmlException)
 				{
 					MessageBoxEx.Show(this, tae, Properties.Resources.failedToSaveDatabase);
 				}
@@ -701,7 +701,10 @@ namespace Alledor
 			var info = Process.GetCurrentProcess().StartInfo;
 			info.FileName = Application.ExecutablePath;
 			Close();
-			Process.Start(info);
+			if (IsDisposed)
+			{
+				Process.Start(info);
+			}
 		}
 
 		private static bool IsSystemSupported(out string message)

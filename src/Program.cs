@@ -13,9 +13,10 @@ namespace Alledor
         [STAThread]
         static void Main()
         {
-            // One instance per install directory: the mutex name comes from the hash of the base
-            // directory, so copies started from other folders run side by side.
-            string mutexName = AppDomain.CurrentDomain.BaseDirectory.GetHashCode().ToString("x");
+            // One instance per install directory: the mutex name comes from a hash of the base
+            // directory that every process computes alike, so copies started from other folders
+            // run side by side.
+            string mutexName = AppDomain.CurrentDomain.BaseDirectory.Aggregate(0, (hash, c) => hash * 31 + c).ToString("x");
 
             bool mutexIsNewlyCreated;
             // Passing true asks for initial ownership; the out flag tells whether this process
@@ -53,10 +54,15 @@ namespace Alledor
 
                 // The target must be an earlier process with a window, started from the same
                 // folder as this one, matching the mutex scope.
-                var mainProcess = processes.First(process =>
+                var mainProcess = processes.FirstOrDefault(process =>
                     process.MainWindowHandle != IntPtr.Zero &&
                     process.Id != currentProcess.Id &&
                     Path.GetDirectoryName(process.MainModule.FileName) == processDirectory);
+                // The first instance may have no window yet, or a hidden one.
+                if (mainProcess == null)
+                {
+                    return;
+                }
 
                 var hWnd = new HandleRef(mainProcess, mainProcess.MainWindowHandle);
 

@@ -188,9 +188,9 @@ namespace Alledor
                 for (int i = 0; i < count; ++i)
                 {
                     double position = i * interval;
-                    // -ss placed before -i seeks the input. The seek uses the position rounded to
-                    // whole seconds, while the tag stores the unrounded value.
-                    process.StartInfo.Arguments = $"-ss {position:0} {arguments}";
+                    // -ss placed before -i seeks the input. The seek uses the position to the
+                    // millisecond, while the tag stores the unrounded value.
+                    process.StartInfo.Arguments = $"-ss {position.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture)} {arguments}";
 
                     try
                     {

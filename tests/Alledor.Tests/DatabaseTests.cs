@@ -42,13 +42,25 @@ namespace Alledor.Tests
 
 				Assert.Equal(formatWritten, File.GetLastWriteTimeUtc(formatXml));
 				Assert.NotEqual(fileWritten, File.GetLastWriteTimeUtc(fileXml));
+
+				// A save that cannot write throws once its dialog is closed, and the next save
+				// writes the change.
+				File.Delete(fileXml);
+				Directory.CreateDirectory(fileXml);
+				row.BeginEditEx();
+				row.SetData("size", 8L);
+				row.AcceptChangesEx();
+				var error = Record.Exception(() => db.Save(owner));
+				Assert.True(error is IOException || error is UnauthorizedAccessException, error?.ToString());
+				Directory.Delete(fileXml);
+				db.Save(owner);
 				db.Dispose();
 
 				var loaded = Database.Create(owner);
 				var root = loaded.RootTable;
 				Assert.Null(root.FindRow(unread));
 				var found = root.FindRow(path);
-				Assert.Equal(7L, found.GetData<long>("size"));
+				Assert.Equal(8L, found.GetData<long>("size"));
 				Assert.Equal("Hello", found.GetData<string>("format.tags.title"));
 				Assert.Equal("file error", found.GetRowError());
 				Assert.Equal("column error", found.GetColumnErrorEx("format.format_name"));

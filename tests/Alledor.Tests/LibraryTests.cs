@@ -72,7 +72,19 @@ namespace Alledor.Tests
 				File.Delete(Path.Combine(folder, "c.mp4"));
 				MediaListTests.WaitFor(() => Paths(root).Count() == 1);
 
+				// A rename in a subfolder to and from a listed extension, as Windows reports it (Mono
+				// reports a new file and a deleted one), adds the file and removes it again.
 				var list = Field<ListView>(library, "directoryList");
+				var watcher = (FileSystemWatcher)list.Items[0].Tag;
+				watcher.EnableRaisingEvents = false;
+				File.WriteAllText(Path.Combine(sub, "d.mp4"), "d");
+				Action<string, string> rename = (name, oldName) => typeof(FileSystemWatcher).GetMethod("OnRenamed", BindingFlags.NonPublic | BindingFlags.Instance)
+					.Invoke(watcher, new object[] { new RenamedEventArgs(WatcherChangeTypes.Renamed, folder, Path.Combine("sub", name), Path.Combine("sub", oldName)) });
+				rename("d.mp4", "d.txt");
+				MediaListTests.WaitFor(() => Paths(root).Contains(Path.Combine(sub, "d.mp4")));
+				rename("d.txt", "d.mp4");
+				MediaListTests.WaitFor(() => Paths(root).Count() == 1);
+
 				list.Items[0].Selected = true;
 				using (MediaListTests.AnswerDialogs(MediaListTests.Reply(DialogResult.OK)))
 				{
