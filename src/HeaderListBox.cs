@@ -400,7 +400,14 @@ namespace Alledor
 			// the UI thread for the same reason.
 			Task previousUpdater = Interlocked.Exchange(ref updatingTask, updater);
 			if (previousUpdater != null && !previousUpdater.IsCompleted)
-				((CancellationTokenSource)previousUpdater.AsyncState).Cancel();
+				try
+				{
+					((CancellationTokenSource)previousUpdater.AsyncState).Cancel();
+				}
+				catch (ObjectDisposedException)
+				{
+					// The task ended meanwhile and its source was disposed.
+				}
 		}
 
 		protected override void Dispose(bool disposing)
@@ -409,6 +416,10 @@ namespace Alledor
 			{
 				if (components != null)
 					components.Dispose();
+
+				// The table outlives the box, so its handler must not keep the box alive.
+				if (table != null)
+					table.RowChanging -= UpdateListItem;
 
 				// Only a finished task may be disposed; Task.Dispose throws while the task is
 				// still running.

@@ -256,7 +256,11 @@ namespace Alledor
 
                     case Keys.F3:
                         Point p = CurrentCellAddress;
-                        Sort(p.X);
+                        // With no current cell there is no column to sort by.
+                        if (p.X != -1)
+                        {
+                            Sort(p.X);
+                        }
                         break;
 
                     default:
@@ -1804,9 +1808,9 @@ namespace Alledor
                 // the HTML starts.
                 int startHTML = htmlHeaders[0].Length - "{0:}".Length * 4;
                 int startFragment = startHTML + htmlHeaders[1].Length;
-                // The fragment length is counted with Encoding.Unicode.GetByteCount; the header
-                // and markup count one unit per character.
-                int endFragment = startFragment + Encoding.Unicode.GetByteCount(htmlFragment);
+                // The offsets count UTF-8 bytes: the header and markup are ASCII, one byte per
+                // character, and the fragment is counted with Encoding.UTF8.GetByteCount.
+                int endFragment = startFragment + Encoding.UTF8.GetByteCount(htmlFragment);
                 int endHTML = endFragment + htmlHeaders[2].Length;
                 string html = string.Format(htmlHeaders[0], startHTML, endHTML, startFragment, endFragment) +
                               htmlHeaders[1] + htmlFragment + htmlHeaders[2];

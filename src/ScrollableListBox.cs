@@ -35,6 +35,8 @@ namespace Alledor
 				// wheel message arrives.
 				NativeMethods.SendMessage(new System.Runtime.InteropServices.HandleRef(this, Parent!.Handle), WM_MOUSEWHEEL, new IntPtr(cappedDelta), m.LParam);
 				m.Result = IntPtr.Zero;
+				// Handled here: the default procedure would pass the tilt on to the parent as well.
+				return;
 			}
 			base.WndProc(ref m);
 		}

@@ -23,8 +23,9 @@ namespace Alledor
 			if (Owner.OverflowButton.Visible)
 				width = width - Owner.OverflowButton.Width - Owner.OverflowButton.Margin.Horizontal;
 
+			// Hidden items take no space.
 			foreach (ToolStripItem item in Owner.Items)
-				if (!item.IsOnOverflow)
+				if (item.Available && !item.IsOnOverflow)
 				{
 					width -= item.Margin.Horizontal;
 					// Margins count for every item, including this one, but only the other items'

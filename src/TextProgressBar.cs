@@ -38,12 +38,11 @@ namespace Alledor
 			int textWidth = TextRenderer.MeasureText(valueText, Font).Width;
 			// The count text takes its own measured width on the left, and the meter fills the
 			// rest.
-			Rectangle barBounds = new Rectangle(0, 0, textWidth, e.ClipRectangle.Height);
+			Rectangle barBounds = new Rectangle(0, 0, textWidth, ClientRectangle.Height);
 			TextRenderer.DrawText(e.Graphics, valueText, Font, barBounds, textColor, TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
-			// With Maximum at 0, this gives NaN or infinity, and the cast width below is then
-			// undefined.
-			double factor = (double)Value / Maximum;
-			Rectangle meterBounds = new Rectangle(barBounds.Width, 0, e.ClipRectangle.Width - barBounds.Width, e.ClipRectangle.Height);
+			// With Maximum at 0 there is nothing to count, and the meter stays empty.
+			double factor = Maximum == 0 ? 0 : (double)Value / Maximum;
+			Rectangle meterBounds = new Rectangle(barBounds.Width, 0, ClientRectangle.Width - barBounds.Width, ClientRectangle.Height);
 			// The chunks are inset by one pixel on every side so that the bar's border stays
 			// visible.
 			Rectangle chunksBounds = new Rectangle(meterBounds.X + 1, meterBounds.Y + 1, (int)((meterBounds.Width - 2) * factor), meterBounds.Height - 2);

@@ -107,6 +107,9 @@ namespace Alledor
 				}
 
 				ReleaseImages(images);
+
+				// A pane closed while the main window stays open is no longer kept by the settings.
+				Settings.Default.PropertyChanged -= ApplyApplicationSettings;
 			}
 
 			base.Dispose(disposing);
@@ -401,10 +404,12 @@ namespace Alledor
 					{
 						var image = newThumbnails.CreateImage(i);
 						// Cancellation is checked after each slow step, so a replaced load stops
-						// before it writes its slot.
+						// before it writes its slot, and frees the image it made.
+						if (cancellationToken.IsCancellationRequested) image.Dispose();
 						cancellationToken.ThrowIfCancellationRequested();
 
 						image.Tag = Thumbnails.GetProperty(image);
+						if (cancellationToken.IsCancellationRequested) image.Dispose();
 						cancellationToken.ThrowIfCancellationRequested();
 
 						// The swap publishes the new image before the old one is freed, so a draw
@@ -424,7 +429,9 @@ namespace Alledor
 									throw new TimeoutException();
 								}
 
-								old.Dispose();
+								// A thumbnail count change may have copied the image into the array
+								// shown now, which keeps it.
+								if (Array.IndexOf(images, old) == -1) old.Dispose();
 							}
 							finally
 							{
@@ -518,8 +525,12 @@ namespace Alledor
 				var newImages = new Image[Settings.Default.thumbCount];
 				var oldImages = images;
 				// Keeps images already loaded for slots that still exist after the count changes.
-				Array.Copy(oldImages, 0, newImages, 0, Math.Min(oldImages.Length, newImages.Length));
-				Interlocked.Exchange(ref images, newImages);
+				// A load still filling the old array frees what it replaces only under this lock.
+				lock (oldImages.SyncRoot)
+				{
+					Array.Copy(oldImages, 0, newImages, 0, Math.Min(oldImages.Length, newImages.Length));
+					Interlocked.Exchange(ref images, newImages);
+				}
 
 				UpdateTile(images.Length, ClientSize);
 

@@ -230,7 +230,14 @@ namespace Alledor
 				// The AsyncState of each task is its own CancellationTokenSource, passed in as the
 				// state argument.
 				var oldTokenSource = (CancellationTokenSource)oldTask.AsyncState!;
-				oldTokenSource.Cancel();
+				try
+				{
+					oldTokenSource.Cancel();
+				}
+				catch (ObjectDisposedException)
+				{
+					// The task ended meanwhile and its source was disposed.
+				}
 			}
 		}
 
@@ -289,9 +296,10 @@ namespace Alledor
 					{
 						Match match = categoryRegex.Match(pattern);
 						string key = match.Success ? match.Value : pattern;
-						// Surrounds the word with runs of characters outside its category. For a
-						// key "\p{L}" and the word "abc", this gives "/[^\p{L}]+abc[^\p{L}]+/".
-						filter = string.Format(System.Globalization.CultureInfo.CurrentCulture, "/[^{0}]+{1}[^{2}]+/", key, e.Text, key);
+						// Bounds the word by a character outside its category or by the start or end
+						// of the value. For a key "\p{L}" and the word "abc", this gives
+						// "/(^|[^\p{L}])abc([^\p{L}]|$)/".
+						filter = string.Format(System.Globalization.CultureInfo.CurrentCulture, "/(^|[^{0}]){1}([^{2}]|$)/", key, e.Text, key);
 						break;
 					}
 				}

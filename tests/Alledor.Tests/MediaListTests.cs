@@ -389,6 +389,9 @@ namespace Alledor.Tests
 				Assert.StartsWith(string.Join("  ", string.Format(PluralForms.Default, Resources.selectedFileCount, 3), string.Format(Units.Default, "{0:byte}", 6L)),
 				                  LibraryTests.Field<ToolStripStatusLabel>(media, "itemInfoLabel").Text);
 
+				// F3 with no current cell has no column to sort by.
+				grid.CurrentCell = null;
+				Press(grid, Keys.F3);
 				grid.CurrentCell = grid.Rows[Names(grid).ToList().IndexOf("c")].Cells["filename"];
 				Press(grid, Keys.Control | Keys.C);
 				Assert.Equal("c", Clipboard.GetText());
@@ -406,6 +409,27 @@ namespace Alledor.Tests
 			finally
 			{
 				Settings.Default.playbackApp = "";
+			}
+		}
+
+		/// <summary>
+		/// The status bar's progress bar lays its count and meter out on the whole bar when only a part
+		/// of it is repainted.
+		/// </summary>
+		[Fact]
+		public void TheProgressBarDrawsItsMeterOnTheWholeBar()
+		{
+			using (var form = new Form())
+			using (var bitmap = new Bitmap(200, 20))
+			{
+				var bar = new TextProgressBar { Size = bitmap.Size, Maximum = 4, Value = 4, ForeColor = Color.Red };
+				form.Controls.Add(bar);
+				form.Show();
+				using (var graphics = Graphics.FromImage(bitmap))
+				{
+					bar.GetType().GetMethod("OnPaint", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(bar, new object[] { new PaintEventArgs(graphics, new Rectangle(150, 0, 50, 20)) });
+				}
+				Assert.Equal(Color.Red.ToArgb(), bitmap.GetPixel(190, 10).ToArgb());
 			}
 		}
 

@@ -187,11 +187,15 @@ namespace Alledor.Tests
 			}
 		}
 
-		[Fact]
-		public void WordsCountTheWordsOfTheSelectedFilesAndSearchOne()
+		[Theory]
+		[InlineData(false)]
+		[InlineData(true)]
+		public void WordsCountTheWordsOfTheSelectedFilesAndSearchOne(bool strict)
 		{
 			var root = catalogue.Value;
+			Settings.Default["wordsStrictfilter"] = strict;
 			using (var form = new WordsForm())
+			try
 			{
 				string filter = null;
 				form.FilterActivate += (sender, e) => filter = e.Text;
@@ -207,7 +211,13 @@ namespace Alledor.Tests
 				SummaryTests.WaitFor(() => words.Items.Count == 1);
 				words.SelectedIndex = 0;
 				Invoke(words, "OnKeyDown", new KeyEventArgs(Keys.Enter));
-				Assert.Equal("Gamma", filter);
+				// The strict filter takes the word at the end of "Beta Gamma" as a whole word.
+				Assert.True(strict || filter == "Gamma", filter);
+				Assert.Equal("b2.mp4", Path.GetFileName(new Filter(root, false).Apply(filter).Single().Field<string>("path")));
+			}
+			finally
+			{
+				Settings.Default["wordsStrictfilter"] = false;
 			}
 		}
 
@@ -235,7 +245,7 @@ namespace Alledor.Tests
 			File.WriteAllText(player, $"#!/bin/sh\necho \"$@\" > \"{played}\"\n");
 			System.Diagnostics.Process.Start("chmod", $"+x \"{player}\"").WaitForExit();
 			File.Delete(played);
-			var (playbackApp, thumbTraditional) = (Settings.Default.playbackApp, Settings.Default.thumbTraditional);
+			var (playbackApp, thumbTraditional, thumbCount) = (Settings.Default.playbackApp, Settings.Default.thumbTraditional, Settings.Default.thumbCount);
 			using (var form = new ThumbnailsForm { StartPosition = FormStartPosition.Manual, Location = Point.Empty })
 			{
 				try
@@ -279,10 +289,30 @@ namespace Alledor.Tests
 					Invoke(list, "OnItemActivate", EventArgs.Empty);
 					SummaryTests.WaitFor(() => File.Exists(played) && new FileInfo(played).Length > 0);
 					Assert.Equal($"--start-time={images[1].Tag} {path}\n", File.ReadAllText(played));
+
+					// The thumbnail count changes while another file's frames load: the tiles keep
+					// the images they are given.
+					var other = root.Rows[0];
+					int otherId = other.Field<int>("id");
+					root.ChildRelations["thumbnails"].ChildTable.AddRow(otherId, Thumbnails.Read(other.Field<string>("path"), otherId, other.GetData<double?>("format.duration").Value, out _)).AcceptChangesEx();
+					// The load waits on the images' lock, held here, before it frees the first image it
+					// replaces.
+					System.Threading.Tasks.Task loading;
+					var first = images[0];
+					lock (images.SyncRoot)
+					{
+						form.SetContent(null, new DataRowsEventArgs(new[] { other }));
+						loading = (System.Threading.Tasks.Task)typeof(ThumbnailsListView).GetField("updatingTask", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(list);
+						SummaryTests.WaitFor(() => images[0] != first);
+						Settings.Default.thumbCount = images.Length - 1;
+					}
+					SummaryTests.WaitFor(() => loading.IsCompleted);
+					var shown = (Image[])typeof(ThumbnailsListView).GetField("images", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(list);
+					Assert.All(shown.Where(image => image != null), image => Assert.True(image.Width > 0));
 				}
 				finally
 				{
-					(Settings.Default.playbackApp, Settings.Default.thumbTraditional) = (playbackApp, thumbTraditional);
+					(Settings.Default.playbackApp, Settings.Default.thumbTraditional, Settings.Default.thumbCount) = (playbackApp, thumbTraditional, thumbCount);
 				}
 			}
 		}
