@@ -427,7 +427,7 @@ namespace Alledor
 
                             SaveToFile(tables: backup, progress: progress);
                         }
-                        catch (Exception ex) when (ex is TimeoutException || ex is IOException || ex is UnauthorizedAccessException || ex is XmlException)
+                        catch (Exception ex) when (IsSaveFailure(ex))
                         {
                             // The copied tables are flagged again, so the next save writes them,
                             // and the error is thrown to the caller once the dialog is closed.
@@ -461,6 +461,12 @@ namespace Alledor
             }
             error?.Throw();
         }
+
+        /// <summary>
+        /// What Save throws when it fails: a lock timeout, or an error writing the files.
+        /// </summary>
+        public static bool IsSaveFailure(Exception e) =>
+            e is TimeoutException || e is IOException || e is UnauthorizedAccessException || e is XmlException;
 
         /// <summary>
         /// Each table needs &lt;name&gt;.xsd and &lt;name&gt;.xml in the db folder;

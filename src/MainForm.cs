@@ -228,7 +228,7 @@ namespace Alledor
 				// instead of losing the catalogue.
 				database.Save(this);
 			}
-			catch (Exception tae) when (tae is TimeoutException || tae is IOException || tae is UnauthorizedAccessException || tae is XmlException)
+			catch (Exception tae) when (Database.IsSaveFailure(tae))
 			{
 				MessageBoxEx.Show(this, tae, Properties.Resources.failedToSaveDatabase);
 				e.Cancel = true;
@@ -386,7 +386,7 @@ namespace Alledor
 				{
 					database.Save(this);
 				}
-				catch (Exception tae) when (tae is TimeoutException || tae is IOException || tae is UnauthorizedAccessException || tae is XmlException)
+				catch (Exception tae) when (Database.IsSaveFailure(tae))
 				{
 					MessageBoxEx.Show(this, tae, Properties.Resources.failedToSaveDatabase);
 				}
