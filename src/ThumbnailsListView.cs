@@ -464,7 +464,14 @@ namespace Alledor
 				var beforeTask = Interlocked.Exchange(ref updatingTask, task);
 				if (beforeTask != null && !beforeTask.IsCompleted)
 				{
-					((CancellationTokenSource)beforeTask.AsyncState).Cancel();
+					try
+					{
+						((CancellationTokenSource)beforeTask.AsyncState).Cancel();
+					}
+					catch (ObjectDisposedException)
+					{
+						// The task ended meanwhile and its source was disposed.
+					}
 				}
 			}
 		}
