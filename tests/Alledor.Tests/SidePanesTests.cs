@@ -302,12 +302,12 @@ namespace Alledor.Tests
 					lock (images.SyncRoot)
 					{
 						form.SetContent(null, new DataRowsEventArgs(new[] { other }));
-						loading = (System.Threading.Tasks.Task)typeof(ThumbnailsListView).GetField("updatingTask", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(list);
+						loading = LibraryTests.Field<System.Threading.Tasks.Task>(list, "updatingTask");
 						SummaryTests.WaitFor(() => images[0] != first);
 						Settings.Default.thumbCount = images.Length - 1;
 					}
 					SummaryTests.WaitFor(() => loading.IsCompleted);
-					var shown = (Image[])typeof(ThumbnailsListView).GetField("images", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(list);
+					var shown = LibraryTests.Field<Image[]>(list, "images");
 					Assert.All(shown.Where(image => image != null), image => Assert.True(image.Width > 0));
 				}
 				finally
