@@ -309,6 +309,8 @@ namespace Alledor.Tests
 					SummaryTests.WaitFor(() => loading.IsCompleted);
 					var shown = LibraryTests.Field<Image[]>(list, "images");
 					Assert.All(shown.Where(image => image != null), image => Assert.True(image.Width > 0));
+					// Other tests count this file's thumbnails as EMPTY by its folder.
+					Directory.Delete(Path.Combine(Thumbnails.ThumbDirectoryInfo.FullName, otherId.ToString()), true);
 				}
 				finally
 				{
