@@ -103,7 +103,7 @@ namespace Alledor
 
 			foreach (DataGridViewColumn viewColumn in Columns)
 			{
-				FomatViewColumn(viewColumn);
+				FormatViewColumn(viewColumn);
 			}
 
 			// The sort moves from the removed column to the new column of the same name, together
@@ -127,7 +127,7 @@ namespace Alledor
 		/// 作り直した列ごとに呼ばれます。
 		/// </summary>
 		/// <param name="viewColumn">追加された列。</param>
-		protected virtual void FomatViewColumn(DataGridViewColumn viewColumn)
+		protected virtual void FormatViewColumn(DataGridViewColumn viewColumn)
 		{
 		}
 

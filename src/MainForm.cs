@@ -439,7 +439,7 @@ namespace Alledor
 					hasSlidingMenu = DockHelper.IsDockStateAutoHide(content.DockState);
 					// Only a content docked on one of the four sides can be pinned to auto-hide,
 					// which relies on DockTop through DockRight being a contiguous range.
-					isPinned = content.DockState >= DockState.DockTop && content.DockState <= DockState.DockRight; // DockState.Fromtingは未想定扱い
+					isPinned = content.DockState >= DockState.DockTop && content.DockState <= DockState.DockRight; // DockState.Floatは未想定扱い
 				}
 				dockMenuItem.Enabled = hasSlidingMenu;
 				autoHideMenuItem.Enabled = isPinned;

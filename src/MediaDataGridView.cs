@@ -227,7 +227,7 @@ namespace Alledor
         /// Programmatic, so header clicks don't trigger the grid's own sorting; Sort reorders the
         /// list itself.
         /// </summary>
-        protected override void FomatViewColumn(DataGridViewColumn viewColumn)
+        protected override void FormatViewColumn(DataGridViewColumn viewColumn)
         {
             viewColumn.SortMode = DataGridViewColumnSortMode.Programmatic;
         }
@@ -1799,9 +1799,9 @@ namespace Alledor
                     "<HTML><BODY><!--StartFragment-->",
                     "<!--EndFragment--></BODY></HTML>"
                 };
-                string encodedtText = HttpUtility.HtmlEncode(text);
+                string encodedText = HttpUtility.HtmlEncode(text);
                 string htmlFragment = "<TABLE><TR><TD>" +    // Required for formatted HTML
-                                      encodedtText.Replace("\r\n", "\n").Replace("\n", "<br style='mso-data-placement:same-cell'>") +
+                                      encodedText.Replace("\r\n", "\n").Replace("\n", "<br style='mso-data-placement:same-cell'>") +
                                       "</TD></TR></TABLE>";
                 // Each placeholder such as {0:00000000} is 12 characters but prints 8 digits.
                 // Subtracting 4 per placeholder gives the length of the formatted header, where

@@ -186,7 +186,7 @@ namespace Alledor
             foreach (XmlNode streamNode in document.GetElementsByTagName("stream"))
             {
                 string streamName;
-                int steramIndex;
+                int streamIndex;
 
                 // Streams other than video and audio are skipped and do not advance either
                 // counter.
@@ -194,11 +194,11 @@ namespace Alledor
                 {
                     case "video":
                         streamName = "video";
-                        steramIndex = videoStreamIndex++;
+                        streamIndex = videoStreamIndex++;
                         break;
                     case "audio":
                         streamName = "audio";
-                        steramIndex = audioStreamIndex++;
+                        streamIndex = audioStreamIndex++;
                         break;
                     default:
                         continue;
@@ -210,9 +210,9 @@ namespace Alledor
                     var streamRows = rootRow.GetChildRowsEx(streamName);
                     DataRow streamRow;
 
-                    if (steramIndex < streamRows.Length)
+                    if (streamIndex < streamRows.Length)
                     {
-                        streamRow = streamRows[steramIndex];
+                        streamRow = streamRows[streamIndex];
                         streamRow.ClearAllErrors();
                         ReadFromAttribute(streamRow, streamNode.Attributes);
                     }

@@ -95,9 +95,9 @@ namespace Alledor
             this.rootTable = newRootTable;
             this.filter = new Filter(newRootTable, caseSensitiveButton.Checked);
 
-            var thumbnailColums = newRootTable.DataSet.Tables["thumbnails"];
-            thumbnailColums.RowChanged += new DataRowChangeEventHandler(dataGridView.InvalidateCell);
-            thumbnailColums.RowDeleting += new DataRowChangeEventHandler(dataGridView.InvalidateCell);
+            var thumbnailsTable = newRootTable.DataSet.Tables["thumbnails"];
+            thumbnailsTable.RowChanged += new DataRowChangeEventHandler(dataGridView.InvalidateCell);
+            thumbnailsTable.RowDeleting += new DataRowChangeEventHandler(dataGridView.InvalidateCell);
 
             string sortColumnName = Properties.Settings.Default.mediaSortColumn;
             var sortColumnOrder = Properties.Settings.Default.mediaSortOrder;
@@ -664,7 +664,7 @@ namespace Alledor
                     catch (Exception ex) when ((ex.InnerException != null && ex.InnerException.HResult == unchecked((int)0x80131537)) // Invalid expression
                                                    || ex is FormatException || ex is NotSupportedException || ex is ArgumentException
                                                    || ex is TimeoutException)
-                    { // OvererflowException
+                    { // OverflowException
                         ShowStatus(ex.Message);
                     }
                     this.UpdateItemCount(itemCount);
@@ -1256,7 +1256,7 @@ namespace Alledor
             catch (Exception ex) when ((ex.InnerException != null && ex.InnerException.HResult == unchecked((int)0x80131537)) // Invalid expression
                                            || ex is FormatException || ex is NotSupportedException || ex is ArgumentException
                                            || ex is TimeoutException)
-            { // OvererflowException
+            { // OverflowException
                 ShowStatus(ex.Message);
             }
             this.UpdateItemCount(itemCount);
@@ -1656,7 +1656,7 @@ namespace Alledor
                 catch (Exception ex) when ((ex.InnerException != null && ex.InnerException.HResult == unchecked((int)0x80131537)) // Invalid expression
                                                || ex is FormatException || ex is NotSupportedException || ex is ArgumentException
                                                || ex is TimeoutException)
-                { // OvererflowException
+                { // OverflowException
                     // A bad search expression yields an empty list plus a status message, never an
                     // exception that escapes to the continuation.
                     rows = new List<DataRow>(0);
