@@ -87,7 +87,7 @@ internal class CountListBox : ListBox
 			int index = this.IndexFromPoint(e.Location);
 			if (index != this.SelectedIndex)
 			{
-				if (index == -1)
+				if (index == ListBox.NoMatches)
 				{
 					this.ClearSelected();
 					if (this.SelectedIndex != -1)

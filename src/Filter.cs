@@ -168,8 +168,7 @@ namespace Alledor
 			{
 				// DateTime values are compared at whole-second precision. 12:00:00.7 and
 				// 12:00:00.2 both give the same second count, so they count as equal.
-				const long OFFSET = TimeSpan.TicksPerSecond;
-				long second = DateTime.Parse(member).Ticks / OFFSET;
+				long second = DateTime.Parse(member).Ticks / TimeSpan.TicksPerSecond;
 #pragma warning disable RCS1163 // Unused parameter.
 				query = rows.Where(row => CompareToDateTime(row, column, type, second));
 #pragma warning restore RCS1163 // Unused parameter.
@@ -190,7 +189,7 @@ namespace Alledor
 			{
 				// The regex's case rule follows the current case setting, and matchTimeout limits
 				// how long a single match may take.
-				var opt = (RegexOptions)(caseSensitive == (int)StringComparison.OrdinalIgnoreCase ? RegexOptions.IgnoreCase : 0);
+				var opt = caseSensitive == (int)StringComparison.OrdinalIgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None;
 				var regex = new Regex(m.Value, opt, matchTimeout);
 #pragma warning disable RCS1163 // Unused parameter.
 				query = rows.Where(row => CompareToRegex(row, column, type, regex));
@@ -200,7 +199,7 @@ namespace Alledor
 			else if (member[member.Length - 1] == tagSeparator)///区切り文字で終わる文字列で照合するなら厳密な検索
 			{
 				string escaped = Regex.Escape(member.Remove(member.Length - 1));
-				var opt = (RegexOptions)(caseSensitive == (int)StringComparison.OrdinalIgnoreCase ? RegexOptions.IgnoreCase : 0);
+				var opt = caseSensitive == (int)StringComparison.OrdinalIgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None;
 				var regex = new Regex($"(^|{tagSeparator}){escaped}({tagSeparator}|$)", opt, matchTimeout);
 #pragma warning disable RCS1163 // Unused parameter.
 				query = rows.Where(row => CompareToRegex(row, column, type, regex));
@@ -310,8 +309,7 @@ namespace Alledor
 			}
 			catch (RowNotInTableException) { return false; }
 			catch (DeletedRowInaccessibleException) { return false; }
-			const long OFFSET = TimeSpan.TicksPerSecond;
-			long ticks = dt.Ticks / OFFSET;
+			long ticks = dt.Ticks / TimeSpan.TicksPerSecond;
 			int compared = ticks.CompareTo(second);
 			return ot switch
 			{
@@ -367,7 +365,7 @@ namespace Alledor
 		}
 		private IEnumerable<DataRow> GetRegexWordQuery(IEnumerable<DataRow> source, string pattern)
 		{
-			var opt = (RegexOptions)(caseSensitive == (int)StringComparison.OrdinalIgnoreCase ? RegexOptions.IgnoreCase : 0);
+			var opt = caseSensitive == (int)StringComparison.OrdinalIgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None;
 			var regex = new Regex(pattern, opt, matchTimeout);
 #pragma warning disable RCS1163 // Unused parameter.
 			bool condition(object obj) => obj != null && regex.IsMatch(obj.ToString());

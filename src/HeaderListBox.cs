@@ -207,9 +207,8 @@ namespace Alledor
 		{
 			if (e.Button.HasFlag(MouseButtons.Left))
 			{
-				// Cycles None, Ascending, Descending and back to None; the enum values are 0, 1
-				// and 2, so anything past 2 wraps.
-				if (2 < (int)++sortOrder)
+				// Cycles None, Ascending, Descending and back to None; anything past Descending wraps.
+				if (SortOrder.Descending < ++sortOrder)
 					sortOrder = SortOrder.None;
 				header.ImageKey = sortOrder.ToString();
 				if (items != null)

@@ -1738,7 +1738,7 @@ namespace Alledor
             {
                 MediaFile.Play(((DataRow)viewRow.DataBoundItem).GetData<string>("path"));
             }
-            catch (Win32Exception ex) when (ex.ErrorCode == -2147467259)
+            catch (Win32Exception ex) when (ex.ErrorCode == (int)COMErrorCode.E_FAIL)
             {
                 string message = Resources.noApplicationIsAssociated;
                 MessageBoxEx.Show(this, message, Resources.unableToPlayFile, MessageBoxIcon.Hand);

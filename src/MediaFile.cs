@@ -82,7 +82,7 @@ namespace Alledor
                 {
                     ffprobe.Start();
                 }
-                catch (Win32Exception e) when (e.ErrorCode == unchecked((int)0x80004005))
+                catch (Win32Exception e) when (e.ErrorCode == (int)COMErrorCode.E_FAIL)
                 {
                     throw new FileNotFoundException(e.Message, ffprobe.StartInfo.FileName);
                 }
@@ -474,7 +474,7 @@ namespace Alledor
                 return false;
             }
             // PropertySystemException.ErrorCode seems to always return COR_E_UNAUTHORIZEDACCESS, so checks the inner exception instead.
-            catch (AggregateException e) when (e.InnerException is PropertySystemException && (e.InnerException.InnerException.HResult & 0xFFFF) == 0x0020)
+            catch (AggregateException e) when (e.InnerException is PropertySystemException && (e.InnerException.InnerException.HResult & 0xFFFF) == (int)Win32ErrorCode.ERROR_SHARING_VIOLATION)
             {
                 throw new IOException(Win32ErrorCode.ERROR_SHARING_VIOLATION.ToString(), e.InnerException.InnerException.HResult);
             }
@@ -546,7 +546,7 @@ namespace Alledor
                 {
                     ffmpeg.Start();
                 }
-                catch (Win32Exception e) when (e.ErrorCode == unchecked((int)0x80004005))
+                catch (Win32Exception e) when (e.ErrorCode == (int)COMErrorCode.E_FAIL)
                 {
                     throw new FileNotFoundException(e.Message, ffmpeg.StartInfo.FileName);
                 }
@@ -793,7 +793,7 @@ namespace Alledor
             {
                 file.MoveTo(newPath);
             }
-            catch (IOException e) when (e is FileNotFoundException || e is PathTooLongException || (e.HResult & 0xFFFF) == 0x0020)
+            catch (IOException e) when (e is FileNotFoundException || e is PathTooLongException || (e.HResult & 0xFFFF) == (int)Win32ErrorCode.ERROR_SHARING_VIOLATION)
             {
                 error = e.Message;
                 return false;
@@ -840,7 +840,7 @@ namespace Alledor
                 {
                     ffprobe.Start();
                 }
-                catch (Win32Exception e) when (e.ErrorCode == unchecked((int)0x80004005))
+                catch (Win32Exception e) when (e.ErrorCode == (int)COMErrorCode.E_FAIL)
                 {
                     throw new FileNotFoundException(e.Message, ffprobe.StartInfo.FileName);
                 }

@@ -361,7 +361,7 @@ namespace Alledor
                 {
                     Thumbnails.DeleteAllDirectory();
                 }
-                catch (IOException ex) when ((ex.HResult & 0xFFFF) == 32)
+                catch (IOException ex) when ((ex.HResult & 0xFFFF) == (int)Win32ErrorCode.ERROR_SHARING_VIOLATION)
                 {
                     // ERROR_SHARING_VIOLATION
                 }
@@ -922,7 +922,7 @@ namespace Alledor
                     { // GetChildRow
                         ; // do nothing
                     }
-                    catch (IOException ex) when ((ex.HResult & 0xFFFF) == 32)
+                    catch (IOException ex) when ((ex.HResult & 0xFFFF) == (int)Win32ErrorCode.ERROR_SHARING_VIOLATION)
                     { // ERROR_SHARING_VIOLATION
                         ; // do nothing
                     }
@@ -1331,7 +1331,7 @@ namespace Alledor
                     thumbnails = Thumbnails.Read(path, id, (double)duration, out error);
                 }
             }
-            catch (SystemException ex) when (ex is FileNotFoundException || (ex is IOException && (ex.HResult & 0xFFFF) == 32)
+            catch (SystemException ex) when (ex is FileNotFoundException || (ex is IOException && (ex.HResult & 0xFFFF) == (int)Win32ErrorCode.ERROR_SHARING_VIOLATION)
                                                                          || ex is DllNotFoundException || ex is SEHException)
             {
                 error = ex.Message;
@@ -1470,7 +1470,7 @@ namespace Alledor
                     { // SortedList access
                         ; // do nothing
                     }
-                    catch (IOException ex) when ((ex.HResult & 0xFFFF) == 32)
+                    catch (IOException ex) when ((ex.HResult & 0xFFFF) == (int)Win32ErrorCode.ERROR_SHARING_VIOLATION)
                     { // ERROR_SHARING_VIOLATION
                         errors.AppendLine(ex.Message);
                     }

@@ -151,7 +151,7 @@ namespace Alledor {
                     handler(this, new TextEventArgs(Properties.Resources.general));
                 }
             }
-            catch(System.ComponentModel.Win32Exception ex) when(ex.ErrorCode == unchecked((int)0x80004005)) {
+            catch(System.ComponentModel.Win32Exception ex) when(ex.ErrorCode == (int)COMErrorCode.E_FAIL) {
                 var message = Properties.Resources.noApplicationIsAssociated;
                 MessageBoxEx.Show(this, message, Properties.Resources.unableToPlayFile, MessageBoxIcon.Error);
             }

@@ -7,8 +7,7 @@ namespace Alledor
 	{
 		protected override bool ProcessDialogKey(Keys keyData)
 		{
-			// Back (8) has all its bits inside Tab (9), so this value is just Shift+Tab.
-			if (keyData == (Keys.Back | Keys.Shift | Keys.Tab))
+			if (keyData == (Keys.Shift | Keys.Tab))
 			{
 				var containerControl = GetContainerControl();
 				var parentControl = containerControl.ActiveControl;

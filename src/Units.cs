@@ -34,13 +34,13 @@ namespace Alledor
                     long value = Convert.ToInt64(arg);
                     // Two decimals in the largest fitting unit: 1536 gives "1.50 KiB".
                     if (TERA <= value)
-                        return $"{value / 1099511627776.0:.00} TiB";
+                        return $"{value / (double)TERA:.00} TiB";
                     if (GIGA <= value)
-                        return $"{value / 1073741824.0:.00} GiB";
+                        return $"{value / (double)GIGA:.00} GiB";
                     if (MEGA <= value)
-                        return $"{value / 1048576.0:.00} MiB";
+                        return $"{value / (double)MEGA:.00} MiB";
                     if (KILO <= value)
-                        return $"{value / 1024.0:.00} KiB";
+                        return $"{value / (double)KILO:.00} KiB";
 
                     // Values below 1024 are shown whole, with "1 byte" singular and "0 bytes"
                     // plural.
