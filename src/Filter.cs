@@ -114,12 +114,12 @@ namespace Alledor
 		}
 		private static IEnumerable<DataRow> GetPresentExpQuery(DataTable table)
 		{
-			var relativesQuery = table.AsEnumerable().Cast<DataRow>().Select(row => GetRootRow(row, table.ParentRelations));
+			var relativesQuery = table.AsEnumerable().Select(row => GetRootRow(row, table.ParentRelations));
 			return relativesQuery;
 		}
 		private static IEnumerable<DataRow> GetErrorExpQuery(DataTable table)
 		{
-			var relativesQuery = table.AsEnumerable().Cast<DataRow>().Where(row => row.HasErrors).Select(row => GetRootRow(row, table.ParentRelations));
+			var relativesQuery = table.AsEnumerable().Where(row => row.HasErrors).Select(row => GetRootRow(row, table.ParentRelations));
 			return relativesQuery;
 		}
 		private IEnumerable<DataRow> GetStdExpQuery(DataTableCollection tables, string fullName, OperatorType type, string member)
@@ -417,7 +417,7 @@ namespace Alledor
 
 				// A plain search follows only the first child relation of the root table. A search
 				// starting with '?' walks every child relation and tests every column value.
-				var relations = fullSearch ? rootRow.Table.ChildRelations.Cast<DataRelation>() : (IEnumerable<DataRelation>)new[] { rootRow.Table.ChildRelations[0] };
+				var relations = fullSearch ? rootRow.Table.ChildRelations.Cast<DataRelation>() : new[] { rootRow.Table.ChildRelations[0] };
 				foreach (var relation in relations)
 				{
 					var rows = ConcurrentDataRow.GetChildRowsEx(rootRow, relation);

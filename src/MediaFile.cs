@@ -105,7 +105,7 @@ namespace Alledor
                 }
 
                 stdout = task1.Result;
-                error = task2.Result.TrimEnd(Array.Empty<char>());
+                error = task2.Result.TrimEnd();
             }
 
             // Empty output means nothing could be parsed, so this throws instead of letting
@@ -566,7 +566,7 @@ namespace Alledor
                     throw new TimeoutException(Properties.Resources.timedOut);
                 }
 
-                error = task.Result.TrimEnd(Array.Empty<char>());
+                error = task.Result.TrimEnd();
             }
         }
 

@@ -588,8 +588,7 @@ namespace Alledor
                 try
                 {
                     // An empty name is stored as null, matching InitFilename.
-                    var add = rootTable.AddRow(null, path, file.Length, file.CreationTime, file.LastWriteTime, filename.Length == 0 ? null : filename);
-                    addedRows.Add(add);
+                    addedRows.Add(rootTable.AddRow(null, path, file.Length, file.CreationTime, file.LastWriteTime, filename.Length == 0 ? null : filename));
                 }
                 catch (SystemException ex) when (ex is FileNotFoundException || ex is ConstraintException)
                 { // File removed, ReadOnlyException, arg.IAE, arg.OOR

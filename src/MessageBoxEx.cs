@@ -10,20 +10,19 @@ namespace Alledor
     {
         public static void Show(Control owner, ExternalException e, string caption)
         {
-            string m;
+            string message;
             // Only codes defined in COMErrorCode get a symbolic name appended, e.g. "Failed (code:
             // 0x80004005 / E_FAIL)".
             if (Enum.IsDefined(typeof(COMErrorCode), e.ErrorCode))
             {
-                COMErrorCode x = (COMErrorCode)e.ErrorCode;
-                m = string.Format("{0} (code: 0x{1:X} / {2})", e.Message, e.ErrorCode, x);
+                message = string.Format("{0} (code: 0x{1:X} / {2})", e.Message, e.ErrorCode, (COMErrorCode)e.ErrorCode);
             }
             else
             {
-                m = string.Format("{0} (code: 0x{1:X})", e.Message, e.ErrorCode);
+                message = string.Format("{0} (code: 0x{1:X})", e.Message, e.ErrorCode);
             }
 
-            Show(owner, m, caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            Show(owner, message, caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
         public static void Show(Control owner, Exception e)
@@ -35,8 +34,8 @@ namespace Alledor
             {
                 c = c.Parent;
             }
-            string s = string.Format(Properties.Resources.problemWith, c.Text);
-            Show(owner, e.Message, s, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            string caption = string.Format(Properties.Resources.problemWith, c.Text);
+            Show(owner, e.Message, caption, MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
 
         public static void Show(Control owner, Exception e, string caption) => Show(owner, e.Message, caption, MessageBoxButtons.OK, MessageBoxIcon.Error);

@@ -181,8 +181,7 @@ partial class PreferencesForm : Form {
 			settings.searchHistoryLimit = searchHistoryLimit;
 		}
 		if (cultureChanged) {
-			string text2 = Resources.restartNow;
-			if (MessageBoxEx.Show(this, text2, Resources.confirm, MessageBoxButtons.OKCancel, MessageBoxIcon.Information) is DialogResult.OK) {
+			if (MessageBoxEx.Show(this, Resources.restartNow, Resources.confirm, MessageBoxButtons.OKCancel, MessageBoxIcon.Information) is DialogResult.OK) {
 				// The dialog ends first and the restart follows it: Mono does not close a window that a
 				// modal dialog disables.
 				DialogResult = DialogResult.OK;

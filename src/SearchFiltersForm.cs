@@ -34,8 +34,7 @@ namespace Alledor
         filterTree.Nodes.Clear();
         foreach (string text in filters)
         {
-          string text2 = GetDisplayText(text);
-          filterTree.Nodes.Add(text2);
+          filterTree.Nodes.Add(GetDisplayText(text));
         }
         filterTree.EndUpdate();
         return;
@@ -99,8 +98,7 @@ namespace Alledor
           {
             foreach (string text in filters_)
             {
-              string text2 = GetDisplayText(text);
-              filterTree.Nodes.Add(text2);
+              filterTree.Nodes.Add(GetDisplayText(text));
             }
             // An earlier empty list may have hidden the tree.
             filterTree.Visible = true;

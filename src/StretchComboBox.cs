@@ -30,7 +30,7 @@ namespace Alledor
 					width -= item.Margin.Horizontal;
 					// Margins count for every item, including this one, but only the other items'
 					// widths are taken away.
-					if ((object)item != this)
+					if (item != this)
 						width -= item.Width;
 				}
 

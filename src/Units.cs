@@ -21,8 +21,7 @@ namespace Alledor
         public object GetFormat(Type formatType)
         {
             // Returning null for other types leaves standard formatting to the runtime.
-            var sender = formatType == typeof(ICustomFormatter) ? this : null;
-            return sender;
+            return formatType == typeof(ICustomFormatter) ? this : null;
         }
 
         public string Format(string format, object arg, IFormatProvider formatProvider)
