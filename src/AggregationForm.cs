@@ -165,7 +165,7 @@ namespace Alledor
                         ForeColor, TextFormatFlags.EndEllipsis | TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 }
             };
-            searchText.TextChanged += (x, m) => {
+            searchText.TextChanged += (sender, _e) => {
                 var pattern = searchText.Text.Trim();
                 foreach (var listBox in ListBoxes)
                     listBox.Filter = pattern;

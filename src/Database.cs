@@ -99,7 +99,7 @@ namespace Alledor
                     progress.Text = Resources.loadingDatabase;
                     // Work starts once the dialog has a handle, so progress updates have a window
                     // to reach.
-                    progress.HandleCreated += async (e, m) =>
+                    progress.HandleCreated += async (sender, e) =>
                     {
                         await Task.Run(action: () =>
                         {
@@ -303,7 +303,7 @@ namespace Alledor
             using (var progress = new ProgressForm(steps: rows.Count))
             {
                 progress.Text = Resources.deleting;
-                progress.HandleCreated += async (e, m) =>
+                progress.HandleCreated += async (sender, e) =>
                 {
                     await Task.Run(action: () =>
                     {
@@ -383,7 +383,7 @@ namespace Alledor
             using (var progress = new ProgressForm(steps: tables.Count * 2))
             {
                 progress.Text = Resources.savingDatabase;
-                progress.HandleCreated += async (e, m) =>
+                progress.HandleCreated += async (sender, e) =>
                 {
                     await Task.Run(action: () =>
                     {

@@ -380,7 +380,7 @@ namespace Alledor
 		private void InitFileMenu()
 		{
 			addMenuItem.Click += libraryForm.SelectDirectory;
-			saveMenuItem.Click += (e, m) =>
+			saveMenuItem.Click += (sender, e) =>
 			{
 				try
 				{
@@ -391,11 +391,11 @@ namespace Alledor
 					MessageBoxEx.Show(this, tae, Properties.Resources.failedToSaveDatabase);
 				}
 			};
-			preferencesMenuItem.Click += (e, m) =>
+			preferencesMenuItem.Click += (sender, e) =>
 			{
 				preferencesForm.ShowDialog(this);
 			};
-			exitMenuItem.Click += (e, m) => { this.Close(); };
+			exitMenuItem.Click += (sender, e) => { this.Close(); };
 		}
 
 		private void InitViewMenu(IEnumerable<Control> controls)
@@ -429,7 +429,7 @@ namespace Alledor
 
 		private void InitWindowMenu()
 		{
-			windowMenuItem.DropDownOpening += (e, m) =>
+			windowMenuItem.DropDownOpening += (sender, e) =>
 			{
 				bool hasSlidingMenu = false;
 				bool isPinned = false;
@@ -446,27 +446,27 @@ namespace Alledor
 				floatMenuItem.Enabled = !(content is null);
 				closeMenuItem.Enabled = !(content is null);
 			};
-			floatMenuItem.Click += (e, m) =>
+			floatMenuItem.Click += (sender, e) =>
 			{
 				var content = (DockContent)dockPanel.ActiveContent;
 				content.IsFloat = true;
 			};
-			dockMenuItem.Click += (e, m) =>
+			dockMenuItem.Click += (sender, e) =>
 			{
 				var content = (DockContent)dockPanel.ActiveContent;
 				content.DockState = DockHelper.ToggleAutoHideState(content.DockState);
 			};
-			autoHideMenuItem.Click += (e, m) =>
+			autoHideMenuItem.Click += (sender, e) =>
 			{
 				var content = (DockContent)dockPanel.ActiveContent;
 				content.DockState = DockHelper.ToggleAutoHideState(content.DockState);
 			};
-			closeMenuItem.Click += (e, m) =>
+			closeMenuItem.Click += (sender, e) =>
 			{
 				var content = (DockContent)dockPanel.ActiveContent;
 				content.IsHidden = true;
 			};
-			closeAllMenuItem.Click += (e, m) =>
+			closeAllMenuItem.Click += (sender, e) =>
 			{
 				dockPanel.SuspendLayout(false);
 				foreach (var content in dockPanel.Contents)
@@ -475,7 +475,7 @@ namespace Alledor
 				}
 				dockPanel.ResumeLayout(true, false);
 			};
-			resetLayoutMenuItem.Click += (e, m) =>
+			resetLayoutMenuItem.Click += (sender, e) =>
 			{
 				// 現在アクティブなフォーム（あれば）を取得しておく
 				var activeDocument = (DockContent)dockPanel.ActiveContent;

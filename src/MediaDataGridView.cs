@@ -684,10 +684,10 @@ namespace Alledor
                 if (e.State.HasFlag(DataGridViewElementStates.Selected))
                 {
                     Size glyphSize = CheckBoxRenderer.GetGlyphSize(e.Graphics, CheckBoxState.CheckedNormal);
-                    Rectangle invalidRect = e.CellBounds;
-                    invalidRect.Offset((invalidRect.Width - glyphSize.Width) / 2,
-                                       (invalidRect.Height - glyphSize.Height) / 2);
-                    CheckBoxRenderer.DrawCheckBox(e.Graphics, invalidRect.Location, CheckBoxState.CheckedNormal);
+                    Rectangle glyphBounds = e.CellBounds;
+                    glyphBounds.Offset((glyphBounds.Width - glyphSize.Width) / 2,
+                                       (glyphBounds.Height - glyphSize.Height) / 2);
+                    CheckBoxRenderer.DrawCheckBox(e.Graphics, glyphBounds.Location, CheckBoxState.CheckedNormal);
                 }
             }
             else if (e.RowIndex == -1)
@@ -1535,9 +1535,9 @@ namespace Alledor
                 return;
             }
 
-            var rootTable = (DataTable)sender;
-            string columnName = rootTable.TableName;
-            DataRow rootRow = e.Row.GetParentRow(rootTable.ParentRelations[0]);
+            var childTable = (DataTable)sender;
+            string columnName = childTable.TableName;
+            DataRow rootRow = e.Row.GetParentRow(childTable.ParentRelations[0]);
             if (e.Action.HasFlag(DataRowAction.Delete))
             {
                 InvalidateCell(columnName, rootRow);
@@ -1819,10 +1819,10 @@ namespace Alledor
             else
             {
                 var row = (DataRow)cell.OwningRow.DataBoundItem;
-                string columnItem = cell.OwningColumn.DataPropertyName;
+                string dataPropertyName = cell.OwningColumn.DataPropertyName;
                 try
                 {
-                    object data = row.GetData<object>(columnItem);
+                    object data = row.GetData<object>(dataPropertyName);
                     if (data != null)
                     {
                         dataObject = new DataObject(data.ToString());

@@ -246,7 +246,7 @@ namespace Alledor
             openDirectoryMenuItem.Click += new EventHandler(dataGridView.OpenDirectory);
 
             searchText.TextChanged += new EventHandler(UpdateFilter);
-            caseSensitiveButton.CheckedChanged += (@do, m) =>
+            caseSensitiveButton.CheckedChanged += (sender, _e) =>
             {
                 filter.CaseSensitive = caseSensitiveButton.Checked;
                 UpdateFilter();
@@ -257,7 +257,7 @@ namespace Alledor
             // watcher through the handler.
             clipboardSearchButton.Checked = Properties.Settings.Default.clipboardSearch;
 
-            singlelineButton.CheckedChanged += (dx, m) =>
+            singlelineButton.CheckedChanged += (sender, _e) =>
             {
                 bool isChecked = singlelineButton.Checked;
                 // The two radio buttons sit in separate ToolStripControlHosts and are not grouped,
@@ -268,7 +268,7 @@ namespace Alledor
                     multilineButton.Checked = !isChecked;
                 }
             };
-            multilineButton.CheckedChanged += (id, m) =>
+            multilineButton.CheckedChanged += (sender, _e) =>
             {
                 bool isChecked = multilineButton.Checked;
                 if (singlelineButton.Checked == isChecked)
@@ -298,7 +298,7 @@ namespace Alledor
                     _e.Graphics.DrawImage(throbber, throbberBounds);
                 }
             };
-            MouseEventHandler mouseUpHandler = (sender, _e) =>
+            MouseEventHandler mouseDownHandler = (sender, _e) =>
             {
                 if (_e.Button.HasFlag(MouseButtons.XButton1))
                 {
@@ -311,8 +311,8 @@ namespace Alledor
             };
             // Mouse back and forward buttons step through search history, as Alt+Left and
             // Alt+Right do.
-            dataGridView.MouseDown += mouseUpHandler;
-            statusLabel.MouseDown += mouseUpHandler;
+            dataGridView.MouseDown += mouseDownHandler;
+            statusLabel.MouseDown += mouseDownHandler;
 
             statusLabel.LinkClicked += (sender, _e) =>
             {
@@ -1098,7 +1098,7 @@ namespace Alledor
                         await Task.Delay(10);
                         // Rows read by every worker are collected in readRow and filtered in a
                         // single batch when no task is left running, not once per row.
-                        if (readingTasks.All(obj => obj == null || obj.IsCompleted))
+                        if (readingTasks.All(task => task == null || task.IsCompleted))
                         {
                             DataRow[] rows;
                             // The lock covers the copy and Clear together, so a row added by a
@@ -1499,7 +1499,7 @@ namespace Alledor
         {
             // avoid SystemException: Thread pool thread aborted in .NET 4.7.2 on physically created Form
             EventHandler addToEditing = null;
-            addToEditing = async (object e, EventArgs m) =>
+            addToEditing = async (object sender, EventArgs e) =>
             {
                 // The handler removes itself so it runs on the first DataSourceChanged only.
                 dataGridView.DataSourceChanged -= addToEditing;
@@ -1622,7 +1622,7 @@ namespace Alledor
             // The throbber sits in the grid's top-left corner; invalidating only that rectangle on
             // each frame keeps redraws cheap, and the Paint handler draws it only while filterTask
             // is running.
-            EventHandler redrawThrobber = (e, m) =>
+            EventHandler redrawThrobber = (sender, e) =>
             {
                 // The animator calls from its own thread, and Mono's Invalidate is not thread-safe.
                 if (!dataGridView.IsDisposed)
