@@ -228,9 +228,9 @@ namespace Alledor
 				// instead of losing the catalogue.
 				database.Save(this);
 			}
-			catch (Exception tae) when (Database.IsSaveFailure(tae))
+			catch (Exception ex) when (Database.IsSaveFailure(ex))
 			{
-				MessageBoxEx.Show(this, tae, Properties.Resources.failedToSaveDatabase);
+				MessageBoxEx.Show(this, ex, Properties.Resources.failedToSaveDatabase);
 				e.Cancel = true;
 				base.OnFormClosing(e);
 				return;
@@ -386,9 +386,9 @@ namespace Alledor
 				{
 					database.Save(this);
 				}
-				catch (Exception tae) when (Database.IsSaveFailure(tae))
+				catch (Exception ex) when (Database.IsSaveFailure(ex))
 				{
-					MessageBoxEx.Show(this, tae, Properties.Resources.failedToSaveDatabase);
+					MessageBoxEx.Show(this, ex, Properties.Resources.failedToSaveDatabase);
 				}
 			};
 			preferencesMenuItem.Click += (sender, e) =>
@@ -431,17 +431,17 @@ namespace Alledor
 		{
 			windowMenuItem.DropDownOpening += (sender, e) =>
 			{
-				bool hasSlidingMenu = false;
+				bool isAutoHidden = false;
 				bool isPinned = false;
 				var content = dockPanel.ActiveContent as DockContent;
 				if (!(content is null))
 				{
-					hasSlidingMenu = DockHelper.IsDockStateAutoHide(content.DockState);
+					isAutoHidden = DockHelper.IsDockStateAutoHide(content.DockState);
 					// Only a content docked on one of the four sides can be pinned to auto-hide,
 					// which relies on DockTop through DockRight being a contiguous range.
 					isPinned = content.DockState >= DockState.DockTop && content.DockState <= DockState.DockRight; // DockState.Floatは未想定扱い
 				}
-				dockMenuItem.Enabled = hasSlidingMenu;
+				dockMenuItem.Enabled = isAutoHidden;
 				autoHideMenuItem.Enabled = isPinned;
 				floatMenuItem.Enabled = !(content is null);
 				closeMenuItem.Enabled = !(content is null);
