@@ -32,10 +32,10 @@ namespace Alledor
         string ListWidths {
             get {
                 var listBoxes = ListBoxes;
-                var widthAndWeights = new List<string>(listBoxes.Length);
+                var widths = new List<string>(listBoxes.Length);
                 foreach (var listBox in listBoxes)
-                    widthAndWeights.Add(listBox.Width.ToString());
-                return string.Join(", ", widthAndWeights);
+                    widths.Add(listBox.Width.ToString());
+                return string.Join(", ", widths);
             }
             set {
                 var widths = value.Split(',');
@@ -210,16 +210,16 @@ namespace Alledor
             var width = panel.ClientSize.Width - 2 /* border */ * listBoxes.Length;
             var weightSum = listBoxes.Sum(listBox => listBox.FillWeight);
             panel.SuspendLayout();
-            var gridWidth = width;
+            var remainingWidth = width;
             var listBoxEnumerator = listBoxes.GetEnumerator();
             // The enumerator is advanced before sizing, so moveNext tells whether the current box
             // is the last one, which takes the leftover width.
             for (var moveNext = listBoxEnumerator.MoveNext(); moveNext;) {
                 var listBox = (HeaderListBox)listBoxEnumerator.Current;
                 moveNext = listBoxEnumerator.MoveNext();
-                var nextWidth = moveNext ? (int)(width * (listBox.FillWeight / weightSum)) : gridWidth;
+                var nextWidth = moveNext ? (int)(width * (listBox.FillWeight / weightSum)) : remainingWidth;
                 listBox.Width = nextWidth;
-                gridWidth -= nextWidth;
+                remainingWidth -= nextWidth;
             }
             panel.ResumeLayout();
         }
@@ -287,13 +287,13 @@ namespace Alledor
 
         void EditColumn(object sender, EventArgs e)
         {
-            StringCollection w = Settings.Default.aggregationColumns;
+            StringCollection columnNames = Settings.Default.aggregationColumns;
             var ptn = @"(?<=^ *){0}(?= *\r?$)";
-            using (var dlg = new TextAreaForm(Resources.chooseColumns, w, ptn)) {
+            using (var dlg = new TextAreaForm(Resources.chooseColumns, columnNames, ptn)) {
                 if (dlg.ShowDialog(this) == DialogResult.OK && dlg.Modified) {
                     var lines = dlg.Lines;
-                    w.Clear();
-                    w.AddRange(lines);
+                    columnNames.Clear();
+                    columnNames.AddRange(lines);
                     
                     var listBoxes = ListBoxes;
                     // Widths are keyed by header name, so kept columns keep their width. For a

@@ -36,13 +36,13 @@ internal class CountListBox : ListBox
 			return;
 		}
 
-		System.Drawing.Color back_color;
+		System.Drawing.Color textColor;
 		// Without focus the selection is painted in the control background colour, so only the
 		// focused list shows a highlight.
 		if (!this.Focused && e.State.HasFlag(DrawItemState.Selected))
 		{
 			// unselect
-			back_color = this.ForeColor;
+			textColor = this.ForeColor;
 			using System.Drawing.Brush fill = new System.Drawing.SolidBrush(System.Drawing.SystemColors.Control);
 			{
 				e.Graphics.FillRectangle(fill, e.Bounds);
@@ -50,7 +50,7 @@ internal class CountListBox : ListBox
 		}
 		else
 		{
-			back_color = e.ForeColor;
+			textColor = e.ForeColor;
 			e.DrawBackground();
 		}
 
@@ -63,9 +63,9 @@ internal class CountListBox : ListBox
 		path_rect.Width -= System.Windows.Forms.TextRenderer.MeasureText(count_text, e.Font).Width; // Width less counter
 
 		// Counter
-		TextRenderer.DrawText(e.Graphics, count_text, e.Font, e.Bounds, back_color, TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
+		TextRenderer.DrawText(e.Graphics, count_text, e.Font, e.Bounds, textColor, TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
 		// Path
-		TextRenderer.DrawText(e.Graphics, pair.Key, e.Font, path_rect, back_color, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+		TextRenderer.DrawText(e.Graphics, pair.Key, e.Font, path_rect, textColor, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
 		e.DrawFocusRectangle();
 	}
 

@@ -36,7 +36,7 @@ namespace Alledor
 		/// <param name="formatProvider">使われていない</param>
 		public string Format(string? format, object? arg, IFormatProvider? formatProvider)
 		{
-			int num = (int)arg!;
+			int count = (int)arg!;
 			if (format != null)
 			{
 				string[] forms = format.Split(new[] { ';' }, 2);
@@ -44,12 +44,12 @@ namespace Alledor
 				{
 					// A count of exactly 1 takes the singular form, and any other count, including
 					// 0, takes the plural.
-					string form = forms[num == 1 ? 0 : 1];
-					return string.Format("{0:N0} {1}", num, form);
+					string form = forms[count == 1 ? 0 : 1];
+					return string.Format("{0:N0} {1}", count, form);
 				}
 			}
 			// Without a ';' in the format, only the number is shown, with thousands separators.
-			return num.ToString("N0");
+			return count.ToString("N0");
 		}
 	}
 }

@@ -435,14 +435,14 @@ namespace Alledor
 
                 // An alias is looked up by the full name, for example "video.0.width", and shown
                 // after the name in parentheses.
-                string alias = Config.Aliases.TryGetValue(displayName, out string value) ? $"{columnName} ({value})" : columnName;
+                string itemText = Config.Aliases.TryGetValue(displayName, out string value) ? $"{columnName} ({value})" : columnName;
 
-                if (alias.IndexOf(filter, caseSensitivity) == -1)
+                if (itemText.IndexOf(filter, caseSensitivity) == -1)
                 {
                     continue;
                 }
 
-                var item = new ListViewItem(alias, group) { Name = displayName };
+                var item = new ListViewItem(itemText, group) { Name = displayName };
 
                 // A null value is listed only when the column has an error text, drawn in the
                 // error color.

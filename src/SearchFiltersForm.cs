@@ -89,14 +89,14 @@ namespace Alledor
       using (var form = new TextAreaForm(Resources.filters, filters, Format))
         if (form.ShowDialog(this) == DialogResult.OK && form.Modified)
         {
-          var filters_ = form.Lines;
+          var lines = form.Lines;
           filters.Clear();
-          filters.AddRange(filters_);
+          filters.AddRange(lines);
           filterTree.BeginUpdate();
           filterTree.Nodes.Clear();
-          if (0 < filters_.Length)
+          if (0 < lines.Length)
           {
-            foreach (string text in filters_)
+            foreach (string text in lines)
             {
               filterTree.Nodes.Add(GetDisplayText(text));
             }

@@ -27,9 +27,9 @@ internal partial class TextAreaForm : Form {
 				foreach (var alias in Config.Aliases) {
 					// The format is a regex with a {0} slot; the escaped alias value matches
 					// literally. This undoes the constructor's key-to-value swap.
-					string s = string.Format(format, Regex.Escape(alias.Value));
-					string r = alias.Key;
-					content = Regex.Replace(content, s, r, RegexOptions.Multiline);
+					string pattern = string.Format(format, Regex.Escape(alias.Value));
+					string replacement = alias.Key;
+					content = Regex.Replace(content, pattern, replacement, RegexOptions.Multiline);
 				}
 			}
 			return content;
@@ -60,9 +60,9 @@ internal partial class TextAreaForm : Form {
 
 		string content = string.Join(Environment.NewLine, lines.Cast<string>());
 		foreach (var alias in Config.Aliases) {
-			string s = string.Format(format, Regex.Escape(alias.Key));
-			string r = alias.Value;
-			content = Regex.Replace(content, s, r, RegexOptions.Multiline);
+			string pattern = string.Format(format, Regex.Escape(alias.Key));
+			string replacement = alias.Value;
+			content = Regex.Replace(content, pattern, replacement, RegexOptions.Multiline);
 		}
 
 		Text = title;
