@@ -89,12 +89,12 @@ namespace Alledor
 
                 // Both pipes are drained concurrently. If one were read to the end first, the
                 // other could fill its buffer and block the child process forever.
-                Task<string> task1 = ffprobe.StandardOutput.ReadToEndAsync();
-                Task<string> task2 = ffprobe.StandardError.ReadToEndAsync();
+                Task<string> outputTask = ffprobe.StandardOutput.ReadToEndAsync();
+                Task<string> errorTask = ffprobe.StandardError.ReadToEndAsync();
 
                 // If the wait times out, the process is killed before throwing. Otherwise it would
                 // keep running after the using block disposes the handle.
-                if (!Task.WaitAll(new Task<string>[] { task1, task2 }, readingTimeout))
+                if (!Task.WaitAll(new Task<string>[] { outputTask, errorTask }, readingTimeout))
                 {
                     if (!ffprobe.HasExited)
                     {
@@ -104,8 +104,8 @@ namespace Alledor
                     throw new TimeoutException(Properties.Resources.timedOut);
                 }
 
-                stdout = task1.Result;
-                error = task2.Result.TrimEnd();
+                stdout = outputTask.Result;
+                error = errorTask.Result.TrimEnd();
             }
 
             // Empty output means nothing could be parsed, so this throws instead of letting
@@ -845,11 +845,11 @@ namespace Alledor
                     throw new FileNotFoundException(e.Message, ffprobe.StartInfo.FileName);
                 }
 
-                Task<string> task1 = ffprobe.StandardOutput.ReadToEndAsync();
-                Task<string> task2 = ffprobe.StandardError.ReadToEndAsync();
+                Task<string> outputTask = ffprobe.StandardOutput.ReadToEndAsync();
+                Task<string> errorTask = ffprobe.StandardError.ReadToEndAsync();
 
                 // The timeout here is fixed and ignores the reading setting.
-                if (!Task.WaitAll(new Task<string>[] { task1, task2 }, 100000))
+                if (!Task.WaitAll(new Task<string>[] { outputTask, errorTask }, 100000))
                 {
                     if (!ffprobe.HasExited)
                     {
@@ -859,8 +859,8 @@ namespace Alledor
                     throw new TimeoutException();
                 }
 
-                stdout = task1.Result;
-                error = task2.Result;
+                stdout = outputTask.Result;
+                error = errorTask.Result;
             }
 
             // Splitting on CRLF only gives a single element if the tool writes bare LF line

@@ -242,8 +242,8 @@ namespace Alledor
                             }
                             SetProperty(image, position);
 
-                            string path2 = Path.Combine(directory.FullName, $"{i}.jpg");
-                            image.Save(path2, ImageFormat.Jpeg);
+                            string framePath = Path.Combine(directory.FullName, $"{i}.jpg");
+                            image.Save(framePath, ImageFormat.Jpeg);
                             continue;
                         }
                     }
@@ -317,8 +317,8 @@ namespace Alledor
                 // The step spreads the drawn frames over all indexes. Length 10 and count 4 give a
                 // step of 2.5, so i is 0, 2.5, 5, 7.5 and the indexes are 0, 2, 5, 8 (Math.Round
                 // rounds 2.5 to even); at 10 the loop stops.
-                double progress = (double)length / count;
-                for (double i = 0; ; i += progress)
+                double step = (double)length / count;
+                for (double i = 0; ; i += step)
                 {
                     int index = (int)Math.Round(i);
                     if (index >= length)

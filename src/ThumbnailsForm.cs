@@ -90,8 +90,8 @@ namespace Alledor {
                         }
                     }
                     else if(File.Exists(ConcurrentDataRow.GetData<string>(root, "path"))) {
-                        var e = this.ReadingNeeded;
-                        e(this, new DataRowEventArgs(root));
+                        var handler = this.ReadingNeeded;
+                        handler(this, new DataRowEventArgs(root));
                         status = Properties.Resources.creating;
                     }
                     else {
@@ -116,7 +116,7 @@ namespace Alledor {
             this.UpdateList(thumbnails, status);
         }
 
-        void UpdateList(Thumbnails thumbnails, string state) {
+        void UpdateList(Thumbnails thumbnails, string status) {
             if(this.IsDisposed) {
                 return;
             }
@@ -126,7 +126,7 @@ namespace Alledor {
                 // The list shows only with images; otherwise the status label shows.
                 bool hasItems = thumbnails is { IsEmpty: false };
                 this.listView.Visible = hasItems;
-                this.statusLabel.Text = state;
+                this.statusLabel.Text = status;
             };
             if(this.InvokeRequired) {
                 this.BeginInvoke(callback);
