@@ -95,9 +95,9 @@ namespace Alledor
 				else if ((m = stdExp.Match(searchText)).Success)//列名=値
 				{
 					string fullName = GetCanonicalName(m.Groups[1].Value);
-					string match = m.Groups[3].Value;
+					string value = m.Groups[3].Value;
 					var type = OperatorTypeFactory.Create(m.Groups[2].Value);
-					query = GetStdExpQuery(rootTable.DataSet.Tables, fullName, type, match);
+					query = GetStdExpQuery(rootTable.DataSet.Tables, fullName, type, value);
 				}
 				else if ((m = regexWord.Match(searchText)).Success)//正規表現
 				{
@@ -122,7 +122,7 @@ namespace Alledor
 			var relativesQuery = table.AsEnumerable().Where(row => row.HasErrors).Select(row => GetRootRow(row, table.ParentRelations));
 			return relativesQuery;
 		}
-		private IEnumerable<DataRow> GetStdExpQuery(DataTableCollection tables, string fullName, OperatorType type, string member)
+		private IEnumerable<DataRow> GetStdExpQuery(DataTableCollection tables, string fullName, OperatorType type, string value)
 		{
 			var names = fullName.Split('.');
 			var table = tables[DataRelationTracer.GetTableName(names)];
@@ -143,7 +143,7 @@ namespace Alledor
 			IEnumerable<DataRow> query;
 			// EMPTY tests for a missing value. For thumbnail columns, "missing" means no
 			// subdirectory whose name parses as an integer matches the row's file_id.
-			if (member == "EMPTY")
+			if (value == "EMPTY")
 			{
 				if (column.DataType == typeof(Thumbnails))
 				{
@@ -168,7 +168,7 @@ namespace Alledor
 			{
 				// DateTime values are compared at whole-second precision. 12:00:00.7 and
 				// 12:00:00.2 both give the same second count, so they count as equal.
-				long second = DateTime.Parse(member).Ticks / TimeSpan.TicksPerSecond;
+				long second = DateTime.Parse(value).Ticks / TimeSpan.TicksPerSecond;
 #pragma warning disable RCS1163 // Unused parameter.
 				query = rows.Where(row => CompareToDateTime(row, column, type, second));
 #pragma warning restore RCS1163 // Unused parameter.
@@ -179,13 +179,13 @@ namespace Alledor
 				var converter = TypeDescriptor.GetConverter(column.DataType);
 				// The value text is converted with the column type's converter. Text that cannot
 				// be converted throws here, before any row is read.
-				object obj = converter.ConvertFromString(member);
+				object obj = converter.ConvertFromString(value);
 #pragma warning disable RCS1163 // Unused parameter.
 				query = rows.Where(row => CompareToObject(row, column, type, obj));
 #pragma warning restore RCS1163 // Unused parameter.
 
 			}
-			else if (regexWord.Match(member) is Match m && m.Success)///正規表現
+			else if (regexWord.Match(value) is Match m && m.Success)///正規表現
 			{
 				// The regex's case rule follows the current case setting, and matchTimeout limits
 				// how long a single match may take.
@@ -196,9 +196,9 @@ namespace Alledor
 #pragma warning restore RCS1163 // Unused parameter.
 
 			}
-			else if (member[member.Length - 1] == tagSeparator)///区切り文字で終わる文字列で照合するなら厳密な検索
+			else if (value[value.Length - 1] == tagSeparator)///区切り文字で終わる文字列で照合するなら厳密な検索
 			{
-				string escaped = Regex.Escape(member.Remove(member.Length - 1));
+				string escaped = Regex.Escape(value.Remove(value.Length - 1));
 				var opt = caseSensitive == (int)StringComparison.OrdinalIgnoreCase ? RegexOptions.IgnoreCase : RegexOptions.None;
 				var regex = new Regex($"(^|{tagSeparator}){escaped}({tagSeparator}|$)", opt, matchTimeout);
 #pragma warning disable RCS1163 // Unused parameter.
@@ -213,10 +213,10 @@ namespace Alledor
 				bool endWildcard = false;
 				// A lone "*" has length 1, so it is compared literally rather than treated as a
 				// wildcard.
-				if (1 < member.Length)
+				if (1 < value.Length)
 				{
-					beginWildcard = member[0] == WILD_CARD;
-					endWildcard = member[member.Length - 1] == WILD_CARD;
+					beginWildcard = value[0] == WILD_CARD;
+					endWildcard = value[value.Length - 1] == WILD_CARD;
 				}
 
 				var comparisonType = (StringComparison)caseSensitive;
@@ -224,22 +224,22 @@ namespace Alledor
 				// matches text starting with it, and "ab" must match the whole value.
 				if (beginWildcard && endWildcard)
 				{
-					string text = member.Substring(1, member.Length - 2);
+					string text = value.Substring(1, value.Length - 2);
 					condition = str => str.IndexOf(text, comparisonType) != -1;
 				}
 				else if (beginWildcard)
 				{
-					string text = member.Substring(1);
+					string text = value.Substring(1);
 					condition = str => str.EndsWith(text, comparisonType);
 				}
 				else if (endWildcard)
 				{
-					string text = member.Remove(member.Length - 1);
+					string text = value.Remove(value.Length - 1);
 					condition = str => str.StartsWith(text, comparisonType);
 				}
 				else
 				{
-					string text = member;
+					string text = value;
 					condition = str => str.Equals(text, comparisonType);
 				}
 				query = rows.Where(row => CompareToString(row, column, type, condition));
