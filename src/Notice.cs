@@ -48,9 +48,9 @@ namespace Alledor
 		/// </summary>
 		/// <param name="obj"><c>null</c>チェックするオブジェクト</param>
 		/// <returns>nullだったら、<c>true</c>。違ったら、<c>false</c></returns>
-		[SuppressMessage("Microsoft.Design", "CA1062:CheckParameterNotNull", MessageId = "0")]
+		[SuppressMessage("Microsoft.Design", "CA1062:ValidateArgumentsOfPublicMethods", MessageId = "0")]
 		[SuppressMessage("Microsoft.Usage", "CA2225:OperatorOverloadsHaveNamedAlternates", MessageId = "null")]
-		[SuppressMessage("Microsoft.Design", "CA1062:CheckParameterNotNull", MessageId = "obj")]
+		[SuppressMessage("Microsoft.Design", "CA1062:ValidateArgumentsOfPublicMethods", MessageId = "obj")]
 		public static bool IsNull(object? obj)
 		{
 			// Callers such as Copy return early when this is true, so the beep is the only
@@ -68,7 +68,7 @@ namespace Alledor
 		/// </summary>
 		/// <param name="num">数</param>
 		/// <returns>0だったら、<c>true</c>。違ったら、<c>false</c></returns>
-		[SuppressMessage("Microsoft.Design", "CA1062:CheckParameterNotNull", MessageId = "0")]
+		[SuppressMessage("Microsoft.Design", "CA1062:ValidateArgumentsOfPublicMethods", MessageId = "0")]
 		[SuppressMessage("Microsoft.Usage", "CA2225:OperatorOverloadsHaveNamedAlternates", MessageId = "null")]
 		public static bool IsZero(int num)
 		{
@@ -85,7 +85,7 @@ namespace Alledor
 		/// </summary>
 		/// <param name="collection">コレクション</param>
 		/// <returns>empyだったら、<c>true</c>。違ったら、<c>false</c></returns>
-		[SuppressMessage("Microsoft.Design", "CA1062:CheckForNullReference", MessageId = "collection")]
+		[SuppressMessage("Microsoft.Design", "CA1062:ValidateArgumentsOfPublicMethods", MessageId = "collection")]
 		public static bool NoElement(this ICollection collection)
 		{
 			// A null collection throws a NullReferenceException here rather than counting as

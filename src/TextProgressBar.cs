@@ -16,7 +16,7 @@ namespace Alledor
 		/// <summary>
 		/// 親コントロールの色を前景色とした初期化を行います。
 		/// </summary>
-		[SuppressMessage("Microsoft.Design", "CA1062:CheckForNullReference", MessageId = "Parent/return")]
+		[SuppressMessage("Microsoft.Design", "CA1062:ValidateArgumentsOfPublicMethods", MessageId = "Parent/return")]
 		protected override void OnHandleCreated(EventArgs e)
 		{
 			base.OnHandleCreated(e);

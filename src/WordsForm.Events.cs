@@ -33,9 +33,9 @@ namespace Alledor
 		/// <summary>
 		/// 表示された時に各コントロールのイベントハンドラーを登録します。
 		/// </summary>
-		[SuppressMessage("Microsoft.Design", "CA1062:CheckForNullReference", MessageId = "0")]
-		[SuppressMessage("Microsoft.Design", "CA1062:CheckForNullReference", MessageId = "1")]
-		[SuppressMessage("Microsoft.Design", "CA1062:CheckForNullReference", MessageId = "2")]
+		[SuppressMessage("Microsoft.Design", "CA1062:ValidateArgumentsOfPublicMethods", MessageId = "0")]
+		[SuppressMessage("Microsoft.Design", "CA1062:ValidateArgumentsOfPublicMethods", MessageId = "1")]
+		[SuppressMessage("Microsoft.Design", "CA1062:ValidateArgumentsOfPublicMethods", MessageId = "2")]
 		protected override void OnShown(EventArgs e)
 		{
 			base.OnShown(e);
@@ -329,7 +329,7 @@ namespace Alledor
 			}
 		}
 
-		[SuppressMessage("Microsoft.Design", "CA1062:CheckParameterNotNull", MessageId = "sender")]
+		[SuppressMessage("Microsoft.Design", "CA1062:ValidateArgumentsOfPublicMethods", MessageId = "sender")]
 		void ContextMenu_Opening(object? sender, CancelEventArgs e)
 		{
 			if (wordList.SelectedItem is null)
@@ -341,7 +341,7 @@ namespace Alledor
 		/// <summary>
 		/// マウスボタンでコンテキストメニューを表示します。
 		/// </summary>
-		[SuppressMessage("Microsoft.Design", "CA1062:CheckForNullReference", MessageId = "0")]
+		[SuppressMessage("Microsoft.Design", "CA1062:ValidateArgumentsOfPublicMethods", MessageId = "0")]
 		void Header_MouseClick(object? sender, MouseEventArgs e)
 		{
 			if (e.Button.HasFlag(MouseButtons.Right))
@@ -354,7 +354,7 @@ namespace Alledor
 		/// リストで表示する列をリクエストします。
 		/// </summary>
 		[SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes")]
-		[SuppressMessage("Microsoft.Design", "CA1062:CheckForNullReference", MessageId = "0")]
+		[SuppressMessage("Microsoft.Design", "CA1062:ValidateArgumentsOfPublicMethods", MessageId = "0")]
 		void EditColumn(object? sender, EventArgs e)
 		{
 			StringCollection columnNames = Properties.Settings.Default.wordsColumns;
