@@ -23,17 +23,17 @@ namespace Alledor
 			const int WM_MOUSEHWHEEL = 0x020E;
 			if (m.Msg == WM_MOUSEHWHEEL)
 			{
-				int delta = (int)(long)m.WParam;
+				int wParam = (int)(long)m.WParam;
 				// The high word of WParam holds the wheel delta, and the low word holds the key
 				// state flags.
-				int deltaHi = delta >> 16;
-				int deltaLo = delta & 0xFFFF;
+				int delta = wParam >> 16;
+				int keyState = wParam & 0xFFFF;
 				// Negates the delta, so a right tilt scrolls the parent as the wheel rotated
 				// toward the user.
-				int cappedDelta = ((~deltaHi + 1) << 16) | (deltaLo);
+				int reversedWParam = ((~delta + 1) << 16) | (keyState);
 				// The message goes to the parent, so Parent must be set before any horizontal
 				// wheel message arrives.
-				NativeMethods.SendMessage(new System.Runtime.InteropServices.HandleRef(this, Parent!.Handle), WM_MOUSEWHEEL, new IntPtr(cappedDelta), m.LParam);
+				NativeMethods.SendMessage(new System.Runtime.InteropServices.HandleRef(this, Parent!.Handle), WM_MOUSEWHEEL, new IntPtr(reversedWParam), m.LParam);
 				m.Result = IntPtr.Zero;
 				// Handled here: the default procedure would pass the tilt on to the parent as well.
 				return;

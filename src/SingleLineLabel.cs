@@ -15,8 +15,8 @@ namespace Alledor
 		{
 			var bounds = ClientRectangle;
 			// 下側にエッジを追加
-			int lineHeight = bounds.Bottom - 1;
-			e.Graphics.DrawLine(System.Drawing.SystemPens.ControlDark, bounds.Left, lineHeight, bounds.Right, lineHeight);
+			int lineY = bounds.Bottom - 1;
+			e.Graphics.DrawLine(System.Drawing.SystemPens.ControlDark, bounds.Left, lineY, bounds.Right, lineY);
 			var image = Image;
 			if (image != null)
 			{

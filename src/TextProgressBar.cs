@@ -38,11 +38,11 @@ namespace Alledor
 			int textWidth = TextRenderer.MeasureText(valueText, Font).Width;
 			// The count text takes its own measured width on the left, and the meter fills the
 			// rest.
-			Rectangle barBounds = new Rectangle(0, 0, textWidth, ClientRectangle.Height);
-			TextRenderer.DrawText(e.Graphics, valueText, Font, barBounds, textColor, TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
+			Rectangle textBounds = new Rectangle(0, 0, textWidth, ClientRectangle.Height);
+			TextRenderer.DrawText(e.Graphics, valueText, Font, textBounds, textColor, TextFormatFlags.Right | TextFormatFlags.VerticalCenter);
 			// With Maximum at 0 there is nothing to count, and the meter stays empty.
 			double factor = Maximum == 0 ? 0 : (double)Value / Maximum;
-			Rectangle meterBounds = new Rectangle(barBounds.Width, 0, ClientRectangle.Width - barBounds.Width, ClientRectangle.Height);
+			Rectangle meterBounds = new Rectangle(textBounds.Width, 0, ClientRectangle.Width - textBounds.Width, ClientRectangle.Height);
 			// The chunks are inset by one pixel on every side so that the bar's border stays
 			// visible.
 			Rectangle chunksBounds = new Rectangle(meterBounds.X + 1, meterBounds.Y + 1, (int)((meterBounds.Width - 2) * factor), meterBounds.Height - 2);

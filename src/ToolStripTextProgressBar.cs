@@ -50,8 +50,8 @@ namespace Alledor
 		/// <summary>
 		/// その値を<see cref="Maximum"/>に加算して、<see cref="Visible"/>プロパティを<c>true</c>をセットします。
 		/// </summary>
-		/// <param name="num">足す値</param>
-		public void AddToMaximum(int num)
+		/// <param name="amount">足す値</param>
+		public void AddToMaximum(int amount)
 		{
 			var owner = Owner;
 			if (owner == null || owner.IsDisposed)
@@ -61,8 +61,8 @@ namespace Alledor
 			MethodInvoker lambda = () =>
 			{
 				// Maximum may shrink, so visibility is based on the new state rather than on the
-				// sign of num.
-				host.Maximum += num;
+				// sign of amount.
+				host.Maximum += amount;
 				// Maximum変更で減る場合も考慮
 				if (!IsCompleted)
 				{

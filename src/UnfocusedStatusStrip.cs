@@ -10,10 +10,10 @@ namespace Alledor
 			if (keyData == (Keys.Shift | Keys.Tab))
 			{
 				var containerControl = GetContainerControl();
-				var parentControl = containerControl.ActiveControl;
+				var activeControl = containerControl.ActiveControl;
 				// Step backwards within the strip without wrapping; once that finds nothing, the
 				// parent moves focus to the control before the strip, wrapping.
-				return SelectNextControl(parentControl, false, true, true, false)
+				return SelectNextControl(activeControl, false, true, true, false)
 					|| Parent.SelectNextControl(this, false, true, true, true);
 			}
 
