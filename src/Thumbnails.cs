@@ -24,7 +24,6 @@ namespace Alledor
         const int PROPERTY_TAG_IMAGE_DESCRIPTION = 270;
         const int READER_UNSUPPORTED = -1072875836;
         const int READER_CANNOT_EXTRACT = -1072875794;
-        const int E_FAIL = -2147467259;
         static readonly int readingTimeout = Properties.Settings.Default.thumbReadingTimeout;
         static readonly double frameAspect = Properties.Settings.Default.aspectRatio;
         static readonly string thumbDirectory = Path.Combine(Environment.CurrentDirectory, "thumb");
@@ -196,7 +195,7 @@ namespace Alledor
                     {
                         process.Start();
                     }
-                    catch (Win32Exception ex) when (ex.ErrorCode == E_FAIL)
+                    catch (Win32Exception ex) when (ex.ErrorCode == (int)COMErrorCode.E_FAIL)
                     {
                         throw new FileNotFoundException(ex.Message, process.StartInfo.FileName);
                     }
